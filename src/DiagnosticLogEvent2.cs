@@ -1,0 +1,16 @@
+/*
+ * Renders a log event as one text line: local time to milliseconds, level, type name, message,
+ * then any exception details.
+ */
+using System;
+
+namespace DraleRel
+{
+    internal sealed partial class DiagnosticLogEvent2 : IDiagnosticLogEventClass
+    {
+        public override string ToString()
+        {
+            return $@"{DateTime.Now.ToString("dd/MMM HH:mm:ss.fff")} {Level.ToString()} {Type.Name} {Message} {(Exception != null ? Exception.Message + "\r\n" + Exception.StackTrace : "")}";
+        }
+    }
+}

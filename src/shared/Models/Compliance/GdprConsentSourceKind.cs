@@ -1,0 +1,11 @@
+/*
+ * Records who set GDPR consent; explicit ints keep stored values stable.
+ */
+namespace DraleRel.shared.Models.Compliance
+{
+    internal enum GdprConsentSourceKind : int
+    {
+        Publisher = 0,
+        ZentezaModal = 1,
+    }
+}
