@@ -12,7 +12,7 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(101384192u)]
-    internal sealed partial class AdConfig2 : IAdConfigClass
+    public sealed partial class AdConfig : IAdConfigClass
     {
         public string[] Extra
         {

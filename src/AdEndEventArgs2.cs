@@ -11,9 +11,9 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(typeof(IAdEndEventArgsFactory), 101384192u)]
-    internal sealed partial class AdEndEventArgs2 : IAdEndEventArgsClass
+    public sealed partial class AdEndEventArgs : IAdEndEventArgsClass
     {
-        public AdEndEventArgs2([In]  string id, [In]  bool callToActionClicked, [In]  string placement, [In]  bool isCompletedView, [In] TimeSpan watchedDuration, [In] bool msftNotify)
+        public AdEndEventArgs([In]  string id, [In]  bool callToActionClicked, [In]  string placement, [In]  bool isCompletedView, [In] TimeSpan watchedDuration, [In] bool msftNotify)
         {
             Id = id;
             Placement = placement;

@@ -10,9 +10,9 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(typeof(IAdEventArgsFactory), 101384192u)]
-    internal sealed partial class AdEventArgs2 : IAdEventArgsClass
+    public sealed partial class AdEventArgs : IAdEventArgsClass
     {
-        public AdEventArgs2([In]  string id, [In]  string placement, [In]  string campaignID, [In]  string creativeID)
+        public AdEventArgs([In]  string id, [In]  string placement, [In]  string campaignID, [In]  string creativeID)
         {
             Id = id;
             Placement = placement;

@@ -11,7 +11,6 @@ using System;
 using System.Runtime.InteropServices;
 using DraleRel.shared.Controllers;
 using DraleRel.shared;
-using DraleRel.shared.Helpers;
 using DraleRel.shared.Controllers._6._7.x;
 using DraleRel.shared.Models;
 using Windows.Foundation;

@@ -11,9 +11,9 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(typeof(IAdPlacementConfigFactory), 101384192u)]
-    internal sealed partial class AdPlacementConfig2 : IAdPlacementConfigClass
+    public sealed partial class AdPlacementConfig : IAdPlacementConfigClass
     {
-        public AdPlacementConfig2([In]  string referenceId, [In]  bool isAutoCached, [In]  bool isIncentivized, [In] bool isHeaderBidding, [In] int maxHeaderBiddingCache)
+        public AdPlacementConfig([In]  string referenceId, [In]  bool isAutoCached, [In]  bool isIncentivized, [In] bool isHeaderBidding, [In] int maxHeaderBiddingCache)
         {
             ReferenceId = referenceId;
             IsAutoCached = isAutoCached;

@@ -10,9 +10,9 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(typeof(IAdPlayableEventArgsFactory), 101384192u)]
-    internal sealed partial class AdPlayableEventArgs2 : IAdPlayableEventArgsClass
+    public sealed partial class AdPlayableEventArgs : IAdPlayableEventArgsClass
     {
-        public AdPlayableEventArgs2([In]  bool adPlayable, [In]  string placement)
+        public AdPlayableEventArgs([In]  bool adPlayable, [In]  string placement)
         {
             AdPlayable = adPlayable;
             Placement = placement;

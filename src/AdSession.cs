@@ -7,7 +7,6 @@
  */
 using System;
 using System.Linq;
-using DraleRel.shared.Helpers;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using DraleRel.Models;

@@ -11,9 +11,9 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     [MarshalingBehavior(MarshalingType.Agile), Threading(ThreadingModel.Both), Version(101384192u), Activatable(typeof(IAdViewEventArgsFactory), 101384192u)]
-    internal sealed partial class AdViewEventArgs2 : IAdViewEventArgsClass
+    public sealed partial class AdViewEventArgs : IAdViewEventArgsClass
     {
-        public AdViewEventArgs2([In]  bool isCompletedView, [In]  TimeSpan watchedMillis, [In]  TimeSpan videoDurationMillis, [In]  string id, [In] string placement)
+        public AdViewEventArgs([In]  bool isCompletedView, [In]  TimeSpan watchedMillis, [In]  TimeSpan videoDurationMillis, [In]  string id, [In] string placement)
         {
             IsCompletedView = isCompletedView;
             WatchedDuration = watchedMillis;

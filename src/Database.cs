@@ -15,7 +15,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using DraleRel.shared;
 using DraleRel.shared.Controllers;
-using DraleRel.shared.Models.Mvp.DataStorage;
 using DraleRel.shared.Models.Storage;
 using DraleRel.utils;
 using System.Text;

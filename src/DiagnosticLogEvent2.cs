@@ -6,7 +6,7 @@ using System;
 
 namespace DraleRel
 {
-    internal sealed partial class DiagnosticLogEvent2 : IDiagnosticLogEventClass
+    public sealed partial class DiagnosticLogEvent : IDiagnosticLogEventClass
     {
         public override string ToString()
         {

@@ -3,9 +3,7 @@
  */
 namespace DraleRel
 {
-    public sealed class DiagnosticLogEvent
+    public sealed partial class DiagnosticLogEvent
     {
-        public extern DiagnosticLogEvent();
-        public sealed override extern string ToString();
     }
 }

@@ -115,19 +115,16 @@ namespace DraleRel
         BAD = 5,
     }
 
-    public sealed class AdConfig
+    public sealed partial class AdConfig
     {
-        public extern AdConfig();
     }
 
-    public sealed class AdEndEventArgs
+    public sealed partial class AdEndEventArgs
     {
-        public extern AdEndEventArgs(string id, bool callToActionClicked, string placement, bool isCompletedView, TimeSpan watchedDuration, bool msftNotify);
     }
 
-    public sealed class AdEventArgs
+    public sealed partial class AdEventArgs
     {
-        public extern AdEventArgs(string id, string placement, string campaignID, string creativeID);
     }
 
     public sealed class AdFactory
@@ -165,20 +162,16 @@ namespace DraleRel
         public static extern void UpdateCoppaStatus(bool value);
     }
 
-    public sealed class AdPlacementConfig
+    public sealed partial class AdPlacementConfig
     {
-        public extern AdPlacementConfig(string referenceId, bool isAutoCached, bool isIncentivized, bool isHeaderBidding, int maxHeaderBiddingCache);
     }
 
-    public sealed class AdPlayableEventArgs
+    public sealed partial class AdPlayableEventArgs
     {
-        public extern AdPlayableEventArgs(bool adPlayable, string placement);
-        public sealed override extern string ToString();
     }
 
-    public sealed class AdViewEventArgs
+    public sealed partial class AdViewEventArgs
     {
-        public extern AdViewEventArgs(bool isCompletedView, TimeSpan watchedMillis, TimeSpan videoDurationMillis, string id, string placement);
     }
 
     internal enum ConfigConnectionType : int
@@ -191,10 +184,17 @@ namespace DraleRel
     /// One constructor takes an initialized flag and placement configs; the other takes only an
     /// error message.
     /// </summary>
-    public sealed class ConfigEventArgs
+    public sealed partial class ConfigEventArgs
     {
-        public extern ConfigEventArgs(bool initialized, params AdPlacementConfig[] placements);
-        public extern ConfigEventArgs(string errorMessage);
+        public ConfigEventArgs(bool initialized, params AdPlacementConfig[] placements)
+        {
+            Initialized = initialized;
+            Placements = placements;
+        }
+        public ConfigEventArgs(string errorMessage)
+        {
+            ErrorMessage = errorMessage;
+        }
     }
 
     /// <summary>

@@ -21,9 +21,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 
-using DraleRel.Logging;
-using Database;
-using DraleRel.Exceptions;
 using System.Collections.Concurrent;
 
 using static DraleRel.shared.CrossCuttingConcerns.LocalStorage;
@@ -32,12 +29,9 @@ using static DraleRel.utils.MiscUtils;
 using DraleRel.utils;
 using Windows.Data.Json;
 using DraleRel.shared.Controllers._6._7.x;
-using DraleRel.shared.Controllers._7;
 using Windows.Networking.Connectivity;
 using DraleRel.shared.Controllers._6._11.x;
-using DraleRel.shared.Models.Environment;
 using DraleRel.shared.Models.Storage;
-using static DraleRel.shared.Models.Environment.ModuleAppCommunication;
 using static System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeMarshal;
 
 namespace DraleRel

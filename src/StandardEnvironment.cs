@@ -18,6 +18,7 @@ using DraleRel.shared.Models;
 using DraleRel.shared.Models.Compliance;
 using DraleRel.shared.Models.CleverCache;
 using DraleRel.shared.Models.SessionData.Events;
+using Controllers = DraleRel.shared.Controllers;
 using DraleRel.shared.Models.Storage;
 using DraleRel.shared.Models.Network;
 using DraleRel.shared.Models.SdkVision;

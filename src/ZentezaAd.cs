@@ -10,8 +10,6 @@ using System.Diagnostics;
 using System.Linq;
 using Windows.Foundation;
 using DraleRel.adplay;
-using DraleRel.Epic;
-using DraleRel.Logging;
 using DraleRel.shared.Controllers;
 using DraleRel.shared.Controllers._6._11.x;
 using DraleRel.shared.Controllers._6._9.x;

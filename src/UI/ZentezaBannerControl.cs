@@ -17,7 +17,6 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
-using DraleRel.shared.Ascent;
 using DraleRel.shared.Models.Compliance;
 using DraleRel.shared.Models.SkinnyBanners;
 using DraleRel.utils;

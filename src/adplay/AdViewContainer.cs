@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices.WindowsRuntime;
 using DraleRel.utils;
-using DraleRel.ImaSdkWrapper;
 using DraleRel.shared;
 using Windows.Data.Json;
 using Windows.Foundation;

@@ -17,7 +17,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Animation;
 using Windows.UI.Xaml.Media.Imaging;
-using DraleRel.log;
 using DraleRel.shared.CrossCuttingConcerns;
 using DraleRel.utils;
 

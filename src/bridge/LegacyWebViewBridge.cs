@@ -9,8 +9,6 @@
 using System;
 using System.IO;
 using DraleRel.adplay;
-using DraleRel.app;
-using DraleRel.shared.AdViews;
 using DraleRel.shared.Views;
 using DraleRel.utils;
 using Windows.UI.Core;
@@ -18,7 +16,6 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using DraleRel.shared.Models.Storage;
 using System.Threading.Tasks;
-using static DraleRel.shared.Views.IUwpWebViewHandle;
 
 namespace DraleRel.bridge
 {

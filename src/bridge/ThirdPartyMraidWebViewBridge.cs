@@ -13,7 +13,6 @@ using Windows.Web;
 using DraleRel.adplay;
 using DraleRel.shared.CrossCuttingConcerns;
 using DraleRel.shared.Models.Storage;
-using DraleRel.shared.Native;
 using DraleRel.shared.Views;
 using DraleRel.utils;
 

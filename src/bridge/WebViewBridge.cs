@@ -23,13 +23,7 @@ using Windows.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.Storage;
 using DraleRel.adplay;
-using DraleRel.configuration;
-using DraleRel.analytics;
-using DraleRel.cache;
-using DraleRel.network;
 using DraleRel.utils;
-using DraleRel.repository;
-using DraleRel.constants;
 using DraleRel.shared.Views;
 
 namespace DraleRel.bridge

@@ -7,10 +7,8 @@ namespace DraleRel.shared.Controllers
 {
     using System.Collections.Generic;
     using System.Threading.Tasks;
-    using Network;
     using Models;
     using Models.SdkVision;
-    using Helpers;
     using Windows.Data.Json;
 
     

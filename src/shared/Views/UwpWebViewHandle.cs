@@ -9,7 +9,6 @@ using System;
 using System.Threading.Tasks;
 
 using DraleRel.shared.CrossCuttingConcerns;
-using DraleRel.shared.Utilities;
 using DraleRel.utils;
 using DraleRel.adplay;
 using Windows.ApplicationModel.Core;

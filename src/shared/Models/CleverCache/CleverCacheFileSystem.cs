@@ -9,7 +9,6 @@
 using System;
 using System.Threading.Tasks;
 using DraleRel.shared.Models.Storage;
-using DraleRel.shared.LogSystem;
 
 namespace DraleRel.shared.Models.CleverCache {
     internal class CleverCacheFileSystem : ModelBase {

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DraleRel.shared.External;
 using DraleRel.shared.Models.SessionData.Events;
 
 namespace DraleRel.shared.Models.SessionData

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using DraleRel.shared;
 using DraleRel.shared.CrossCuttingConcerns;
 using DraleRel.shared.Models.CacheBust;
-using DraleRel.shared.Models.Events;
 using DraleRel.utils;
 
 namespace DraleRel.shared.Controllers._6._9.x

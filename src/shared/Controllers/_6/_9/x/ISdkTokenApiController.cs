@@ -13,8 +13,6 @@ namespace DraleRel.shared.Controllers._6._9.x
     using System.Collections.Generic;
     using Models;
     using System.Threading.Tasks;
-    using Helpers;
-    using Network;
 
     internal interface ISdkTokenApiController
     {
