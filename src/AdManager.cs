@@ -25,7 +25,6 @@ namespace DraleRel
     using Windows.Storage;
     using Windows.Storage.FileProperties;
     using System.Threading;
-    using Windows.Data.Xml.Dom;
     using System.Runtime.InteropServices.WindowsRuntime;
     using DraleRel.shared.CrossCuttingConcerns;
     using DraleRel.shared.Controllers;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using DraleRel.Models;
-using Windows.Data.Xml.Dom;
 using Windows.Storage;
 using System.Runtime.Serialization;
 using Windows.Storage.Streams;

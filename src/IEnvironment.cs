@@ -23,7 +23,7 @@ namespace DraleRel
     internal interface IEnvironment
     {
         // events
-        EventRegistrationTokenTable<EventHandler<DiagnosticLogEvent2>> Diagnostic { get; }
+        event EventHandler<DiagnosticLogEvent2> Diagnostic;
         /// <summary>
         /// Suspending and Resuming report the app's lifecycle; Suspending carries the platform's
         /// SuspendingEventArgs.

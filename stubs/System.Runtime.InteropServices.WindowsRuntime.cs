@@ -15,7 +15,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
     public sealed class EventRegistrationTokenTable<T> where T : class
     {
-        private readonly System.Collections.Generic.Dictionary<long, T> handlers = new System.Collections.Generic.Dictionary<long, T>();
+        private readonly global::System.Collections.Generic.Dictionary<long, T> handlers = new global::System.Collections.Generic.Dictionary<long, T>();
         private long next;
         private T invocationList;
 
@@ -66,7 +66,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         private void Rebuild()
         {
             Delegate combined = null;
-            var keys = new System.Collections.Generic.List<long>(handlers.Keys);
+            var keys = new global::System.Collections.Generic.List<long>(handlers.Keys);
             keys.Sort();
             foreach (var key in keys) combined = Delegate.Combine(combined, (Delegate)(object)handlers[key]);
             invocationList = (T)(object)combined;

@@ -63,7 +63,7 @@ namespace Windows.Data.Json
         {
             using (var ms = new MemoryStream())
             {
-                using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, SkipValidation = true }))
+                using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Encoder = global::System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, SkipValidation = true }))
                     Write(w, value);
                 return Encoding.UTF8.GetString(ms.ToArray());
             }

@@ -1,4 +1,4 @@
-// Stand-in for Windows.Foundation, Windows.Foundation.Collections and Windows.Foundation.Diagnostics, for running the SDK off Windows.
+// Stand-in for Windows.Foundation and Windows.Foundation.Collections, for running the SDK off Windows.
 using System;
 using System.Threading.Tasks;
 
@@ -54,8 +54,5 @@ namespace Windows.Foundation
 
 namespace Windows.Foundation.Collections
 {
-}
-
-namespace Windows.Foundation.Diagnostics
-{
+    public interface IPropertySet : global::System.Collections.Generic.IDictionary<string, object> { }
 }

@@ -14,7 +14,6 @@ namespace DraleRel.adplay
 
     using global::Windows.Data.Json;
     using global::Windows.UI.Xaml.Controls;
-    using global::Windows.Web.Http;
     using Windows.UI.Xaml;
     using Windows.Foundation;
 

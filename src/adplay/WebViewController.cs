@@ -10,7 +10,6 @@
 using System;
 using Windows.ApplicationModel;
 using Windows.Foundation;
-using Windows.Foundation.Diagnostics;
 using Windows.Graphics.Display;
 using Windows.System.Display;
 using Windows.UI.Xaml;

@@ -123,7 +123,7 @@ namespace DraleRel.shared.Controllers._6._9.x
             m_cacheBustTimer = new CacheBustTimer(nameSpace);
         }
 
-        void NetManager_RequestComplete(object sender, DraleRel.shared.NetworkResult e)
+        void NetManager_RequestComplete(object sender, DraleRel.NetworkResult e)
         {
             // Work moves off the thread that raised the event; nothing awaits this task, so the
             // catch below is the only place its failures show up.
