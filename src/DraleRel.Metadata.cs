@@ -24,6 +24,10 @@ namespace DraleRel
         Greater = 1,
         Less = 2,
         Equal = 4,
+        More = Greater,
+        LessThan = Less,
+        GreaterOr = Greater | Equal,
+        LessOr = Less | Equal,
     }
 
     /// <summary>

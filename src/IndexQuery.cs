@@ -160,6 +160,11 @@ namespace DraleRel
 			return this;
 		}
 
+		public IEnumerable<TResult> Select<TResult>(Func<T, TResult> selector)
+		{
+			return ToList().Select(selector);
+		}
+
 		public List<T> ToList()
 		{
 			execute();

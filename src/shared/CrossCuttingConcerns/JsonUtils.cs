@@ -674,7 +674,7 @@ catch (Exception ex)
 /// Returns default(T) for a null object or a missing key, and otherwise converts the JSON value to
 /// T with Convert.ChangeType, e.g. the number 3.5 read as int gives 4.
 /// </summary>
-public static T GetNamedValue<T>(JsonObject obj, string valueName)
+public static T GetNamedValue<T>(this JsonObject obj, string valueName)
 {
 try
 {
