@@ -194,7 +194,7 @@ namespace DraleRel
         private EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>> xy;
         public event EventHandler<AdAvailaibilityEvent> AdAvailability
         {
-            add { return EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>>.GetOrCreateEventRegistrationTokenTable(ref xy).AddEventHandler(value); }
+            add { EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>>.GetOrCreateEventRegistrationTokenTable(ref xy).AddEventHandler(value); }
             remove { EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>>.GetOrCreateEventRegistrationTokenTable(ref xy).RemoveEventHandler(value); }
         }
         /// <summary>
@@ -1247,12 +1247,12 @@ namespace DraleRel
             // later requests. An exception gives false, so the request goes ahead without a size.
             if (InstanceManager.Environemnt[ns].SkinnyBannerController.GetBannerPlacements().Contains(placement))
             {
-                if (this.BannerSize != BannerSize.InvalidBanner) 
+                if (this.BannerSize != BannerSize.Unknown) 
                 {
                     return false;
                 }
                 BannerSize bannerSize = InstanceManager.Environemnt[ns].PersistentSettings.GetCleverCacheLastLoadedSize(placement);
-                if (bannerSize != BannerSize.InvalidBanner) 
+                if (bannerSize != BannerSize.Unknown) 
                 {
                     this.BannerSize = bannerSize;
                     return false;
@@ -1882,7 +1882,7 @@ namespace DraleRel
                                         return false;
                                     }
                                     ad.RequestAd = item.Stringify();
-                                    if (this.BannerSize != BannerSize.InvalidBanner) ad.BannerSize = ConvertBannerEnumToString(this.BannerSize);
+                                    if (this.BannerSize != BannerSize.Unknown) ad.BannerSize = ConvertBannerEnumToString(this.BannerSize);
                                     ad.BidToken = JsonUtils.GetStringValue(item, "bid_token", Log);
                                     ad.TimeStampDelivered = GetTimeStampDelivered(item, Log);
                                     // Looks for an earlier bundle of the same campaign among the

@@ -5,6 +5,7 @@
  */
 using System;
 using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
 
 namespace DraleRel
 {
@@ -32,7 +33,7 @@ namespace DraleRel
         /// <summary>
         /// The element the ad is shown in; null shows it full screen.
         /// </summary>
-        public UIElement AdContainer { get; set; }
+        public UserControl AdContainer { get; set; }
         public bool Incentivized { get; set; }
         internal ScreenOrientation Orientation { get; set; }
         public bool SoundEnabled { get; set; } = true;

@@ -74,6 +74,7 @@ namespace DraleRel
         Custom = 0,
         FullScreen = 1,
         None = 2,
+        Flex = 3,
     }
 
     internal enum SerializationMode : int
@@ -98,6 +99,7 @@ namespace DraleRel
     {
         ZentezaConsentAccepted = 1,
         ZentezaConsentDenied = 2,
+        ZentezaDeniedByTimeout = 3,
     }
 
     /// <summary>

@@ -226,7 +226,7 @@ namespace DraleRel
                 lock (objectLock)
                 {
                     IEnvironment env = InstanceManager.Environemnt[m_ns];
-                    return env.Diagnostic.AddEventHandler(value);
+                    env.Diagnostic += value;
                 }
             }
 
@@ -235,7 +235,7 @@ namespace DraleRel
                 lock (objectLock)
                 {
                     IEnvironment env = InstanceManager.Environemnt[m_ns];
-                    env.Diagnostic.RemoveEventHandler(value);
+                    env.Diagnostic -= value;
                 }
             }
         }
@@ -249,7 +249,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).AddEventHandler(value);
             }
 
             remove
@@ -262,7 +262,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).AddEventHandler(value);
             }
 
             remove
@@ -275,7 +275,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).AddEventHandler(value);
             }
 
             remove
@@ -288,7 +288,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<InitCompletedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onInitCompletedTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<InitCompletedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onInitCompletedTable).AddEventHandler(value);
             }
 
             remove
@@ -305,7 +305,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<InitCompletedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onReInitCompletedTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<InitCompletedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onReInitCompletedTable).AddEventHandler(value);
             }
 
             remove
@@ -356,11 +356,11 @@ namespace DraleRel
             {
                 if (DraleRel.shared.Models.SdkVersionModel.DidVersionChange)
                 {
-                    return DraleRel.shared.Controllers._6._9.x.SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxSuperTokenSize, sdkVersionChanged: true).AsAsyncOperation();
+                    return DraleRel.shared.Controllers._6._9.x.SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxSuperTokenSize, removeOldBidTokens: true).AsAsyncOperation();
                 }
                 else
                 {
-                    return DraleRel.shared.Controllers._6._9.x.SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxSuperTokenSize, sdkVersionChanged: false).AsAsyncOperation();
+                    return DraleRel.shared.Controllers._6._9.x.SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxSuperTokenSize, removeOldBidTokens: false).AsAsyncOperation();
                 }
             }
             catch (Exception) { }
@@ -1593,8 +1593,8 @@ namespace DraleRel
 
                 // Run again before each play.
                 InstanceManager.Environemnt[m_ns].GDPRManager.CheckWatchForTimeout();
-                DisplayOrientations curOrienation = DisplayOrientations.None;
-                DisplayOrientations origOrienation = DisplayOrientations.None;
+                Windows.Graphics.Display.DisplayOrientations curOrienation = Windows.Graphics.Display.DisplayOrientations.None;
+                Windows.Graphics.Display.DisplayOrientations origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
 
                 IAdViewPlay player = null;
                 // Must run on the UI thread, as in showAd. The player gets a clone of config, so
@@ -2936,7 +2936,7 @@ namespace DraleRel
                     // Example: a 10-minute ConfigUpdateDelay schedules the request ten minutes
                     // from now, and a zero delay makes it due immediately.
                     request.When = DateTime.Now + delay;
-                    await netManager.AddRequestAsync(request, startImmediately: true);
+                    await netManager.AddRequestAsync(request, sendSynchronously: true);
                 }
                 catch (Exception e)
                 {

@@ -118,8 +118,8 @@ namespace Windows.Networking.Connectivity
     [Flags]
     public enum WwanDataClass : uint
     {
-        None = 0, Gprs = 1, Edge = 2, Umts = 4, Hsdpa = 8, Hsupa = 16, LteAdvanced = 32, Cdma1xRtt = 65536, Cdma1xEvdo = 131072,
-        Cdma1xEvdoRevA = 262144, Cdma1xEvdv = 524288, Cdma3xRtt = 1048576, Cdma1xEvdoRevB = 2097152, CdmaUmb = 4194304, Custom = 2147483648
+        None = 0, Gprs = 1, Edge = 2, Umts = 4, Hsdpa = 8, Hsupa = 16, Lte = 32, Cdma1xRtt = 65536, Cdma1xEvdo = 131072,
+        Cdma1xEvdoRevA = 262144, Cdma1xEvdv = 524288, Cdma3xRtt = 1048576, Cdma1xEvdoRevB = 2097152, UmbRevC = 4194304, Custom = 2147483648
     }
 
     public delegate void NetworkStatusChangedEventHandler(object sender);

@@ -167,6 +167,14 @@ namespace Windows.Storage
             return new StorageFile(p);
         });
 
+        public IAsyncOperation<IStorageItem> GetItemAsync(string name) => Run<IStorageItem>(() =>
+        {
+            string p = global::System.IO.Path.Combine(Path, name);
+            if (Directory.Exists(p)) return new StorageFolder(p);
+            if (File.Exists(p)) return new StorageFile(p);
+            throw new FileNotFoundException("The item does not exist.", p);
+        });
+
         public IAsyncOperation<IStorageItem> TryGetItemAsync(string name) => Run<IStorageItem>(() =>
         {
             string p = global::System.IO.Path.Combine(Path, name);

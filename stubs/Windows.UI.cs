@@ -183,7 +183,7 @@ namespace Windows.UI.Xaml
     public enum VerticalAlignment { Top = 0, Center = 1, Bottom = 2, Stretch = 3 }
     public enum GridUnitType { Auto = 0, Pixel = 1, Star = 2 }
     public enum ElementTheme { Default = 0, Light = 1, Dark = 2 }
-    public enum TextWrapping { NoWrap = 1, Wrap = 2 }
+    public enum TextWrapping { NoWrap = 1, Wrap = 2, WrapWholeWords = 3 }
     public enum TextAlignment { Center = 0, Left = 1, Right = 2, Justify = 3 }
     public enum FlowDirection { LeftToRight = 0, RightToLeft = 1 }
 
@@ -211,7 +211,8 @@ namespace Windows.UI.Xaml
 
     public struct Duration
     {
-        public Duration(TimeSpan timeSpan) { TimeSpan = timeSpan; }
+        public Duration(TimeSpan timeSpan) { TimeSpan = timeSpan; HasTimeSpan = true; }
+        public bool HasTimeSpan { get; }
         public TimeSpan TimeSpan { get; }
     }
 
@@ -271,6 +272,7 @@ namespace Windows.UI.Xaml
         public Size RenderSize { get; internal set; }
         public event Windows.UI.Xaml.Input.TappedEventHandler Tapped;
         public event Windows.UI.Xaml.Input.KeyEventHandler KeyDown;
+        public event RoutedEventHandler GotFocus;
 
         public GeneralTransform TransformToVisual(UIElement visual) => new TranslateTransform();
         public void UpdateLayout() { }
@@ -280,6 +282,13 @@ namespace Windows.UI.Xaml
         {
             if (IsTapEnabled && IsHitTestVisible && Visibility == Visibility.Visible)
                 Tapped?.Invoke(this, new Windows.UI.Xaml.Input.TappedRoutedEventArgs { OriginalSource = this });
+        }
+
+        // Focus moving to an element bubbles GotFocus up through its parents.
+        internal void RaiseGotFocus()
+        {
+            var args = new RoutedEventArgs { OriginalSource = this };
+            for (DependencyObject e = this; e is UIElement u; e = (u as FrameworkElement)?.Parent) u.GotFocus?.Invoke(u, args);
         }
 
         public void RaiseKeyDown(Windows.System.VirtualKey key) => KeyDown?.Invoke(this, new Windows.UI.Xaml.Input.KeyRoutedEventArgs { Key = key, OriginalSource = this });
@@ -621,7 +630,15 @@ namespace Windows.UI.Xaml.Controls
         public bool IsEnabled { get; set; } = true;
         public bool IsTabStop { get; set; } = true;
         public FocusState FocusState { get; private set; }
-        public bool Focus(FocusState value) { FocusState = value; return true; }
+        public int TabIndex { get; set; }
+        public bool Focus(FocusState value) { FocusState = value; RaiseGotFocus(); return true; }
+    }
+
+    public static class Canvas
+    {
+        private static readonly DependencyProperty s_zIndex = new DependencyProperty("Canvas.ZIndex");
+        public static void SetZIndex(UIElement element, int value) => element.SetValue(s_zIndex, value);
+        public static int GetZIndex(UIElement element) => element.GetValue(s_zIndex) is int i ? i : 0;
     }
 
     public class ContentControl : Control
@@ -793,6 +810,9 @@ namespace Windows.UI.Xaml.Controls
         public event TypedEventHandler<WebView, WebViewDOMContentLoadedEventArgs> DOMContentLoaded;
         public event TypedEventHandler<WebView, WebViewNavigationCompletedEventArgs> NavigationCompleted;
         public event NotifyEventHandler ScriptNotify;
+        public event LoadCompletedEventHandler LoadCompleted;
+        public FocusState FocusState { get; private set; }
+        public bool Focus(FocusState value) { FocusState = value; RaiseGotFocus(); return true; }
 
         public void Navigate(Uri source) => Load(source, () => Task.FromResult<string>(null));
         public void NavigateToString(string text) => Load(null, () => Task.FromResult(text));
@@ -822,6 +842,7 @@ namespace Windows.UI.Xaml.Controls
                 if (ok) ContentLoading?.Invoke(this, new WebViewContentLoadingEventArgs(uri));
                 if (ok) DOMContentLoaded?.Invoke(this, new WebViewDOMContentLoadedEventArgs(uri));
                 NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs(uri, ok));
+                if (ok) LoadCompleted?.Invoke(this, new Windows.UI.Xaml.Navigation.NavigationEventArgs { Uri = uri });
             });
         }
 
@@ -839,6 +860,7 @@ namespace Windows.UI.Xaml.Controls
     }
 
     public delegate void NotifyEventHandler(object sender, NotifyEventArgs e);
+    public delegate void LoadCompletedEventHandler(object sender, Windows.UI.Xaml.Navigation.NavigationEventArgs e);
 
     // A media element with no decoder: Play opens the source, plays it and ends it after its duration
     // (NaturalDurationOverride, zero by default), raising MediaOpened, CurrentStateChanged and MediaEnded.

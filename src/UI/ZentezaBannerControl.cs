@@ -164,6 +164,13 @@ namespace DraleRel.UI
             }
         }
 
+        public string Placement { get; set; }
+        public string NameSpace { get; set; }
+        public bool IsBannerAd { get; set; }
+        public bool AutoRun { get; set; }
+        public bool CleanStart { get; set; }
+        public string ApiEndpoint { get; set; }
+
         /// <summary>
         /// These accessors pass straight through to m_config, so AdConfig must hold a value first
         /// or they throw NullReferenceException.

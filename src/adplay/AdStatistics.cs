@@ -143,9 +143,9 @@ namespace DraleRel.adplay
             // type are skipped.
             foreach (string key in tpat.Keys)
             {
-                if (tpat.Values[key].ValueType == JsonValueType.Array)
+                if (tpat[key].ValueType == JsonValueType.Array)
                 {
-                    tpatUrls[key] = JsonUtils.ExtractUrlsFromJsonArrayIntoList(tpat.Values[key]);
+                    tpatUrls[key] = JsonUtils.ExtractUrlsFromJsonArrayIntoList(tpat[key]);
                 }
             }
         }
@@ -157,7 +157,7 @@ namespace DraleRel.adplay
             // ignored, and a key that is absent simply gets no entry.
             if (tpat.ContainsKey("play_percentage"))
             {
-                extractPlayPercentage(tpat.Values["play_percentage"].GetArray());
+                extractPlayPercentage(tpat["play_percentage"].GetArray());
             }
 
             extractUrlsByKey(tpat, "mute");
@@ -172,7 +172,7 @@ namespace DraleRel.adplay
         {
             if (tpat.ContainsKey(key))
             {
-                tpatUrls[key] = JsonUtils.ExtractUrlsFromJsonArrayIntoList(tpat.Values[key]);
+                tpatUrls[key] = JsonUtils.ExtractUrlsFromJsonArrayIntoList(tpat[key]);
             }
         }
 

@@ -856,7 +856,7 @@ namespace DraleRel.adplay
             await activeViewController(tag);
         }
 
-        public async Task<bool> closeAsync(bool forceClose)
+        public async Task<bool> closeAsync(bool forceClose = false)
         {
             try
             {

@@ -32,7 +32,7 @@ namespace DraleRel.adplay {
 
 		async public Task processMRAIDCommand(string command, Dictionary<String, String> commandParams) {
 			this.Log.Info(String.Format("processMRAIDCommand received: {0} Params:{1}", command, 
-				shared.CrossCuttingConcerns.JsonUtils.DictionaryToJson(commandParams, isIndent:false).Stringify()));
+				shared.CrossCuttingConcerns.JsonUtils.DictionaryToJson(commandParams, false).Stringify()));
 			await registerCommand(new KeyValuePair<String, Dictionary<String, String>>(command, commandParams));
 			// Not awaited, so the caller returns once the command is queued, not when it has run.
 			handleMRAIDCommand();

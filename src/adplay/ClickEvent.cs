@@ -7,7 +7,7 @@ namespace DraleRel.adplay {
 	class ClickEvent : EventArgs {
 		// Enumerating sks for click event
 		public enum Action {
-			Close, CTA, Download, Replay, Mute, UnMute, Back
+			Close, CTA, Download, Replay, Mute, UnMute, Back, None
 		}
 
 		public ClickEvent(Action action) {

@@ -188,6 +188,8 @@ namespace DraleRel.utils
             return string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
         }
 
+        internal static string FixBadFilenameChars(string name) => ConvertToValidFolderName(name);
+
         internal static bool IsValidUrl(string url)
         {
             return Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);

@@ -44,7 +44,7 @@ namespace DraleRel.shared.Controllers
 
         internal event EventHandler DatabaseChanged
         {
-            add { return EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DatabaseChanged).AddEventHandler(value); }
+            add { EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DatabaseChanged).AddEventHandler(value); }
             remove { EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DatabaseChanged).RemoveEventHandler(value); }
         }
 
@@ -52,7 +52,7 @@ namespace DraleRel.shared.Controllers
 
         internal event EventHandler DataScienceCacheFieldChanged
         {
-            add { return EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DataScienceCacheFieldChanged).AddEventHandler(value); }
+            add { EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DataScienceCacheFieldChanged).AddEventHandler(value); }
             remove { EventRegistrationTokenTable<EventHandler>.GetOrCreateEventRegistrationTokenTable(ref m_DataScienceCacheFieldChanged).RemoveEventHandler(value); }
         }
 
@@ -424,7 +424,7 @@ namespace DraleRel.shared.Controllers
                 {
                     // Only Wi-Fi selects the Wi-Fi limit; every other connection type, including
                     // unknown ones, uses the mobile-data limit.
-                    if (new ConnectionInfo(m_nameSpace).ConnectionType == ConnectionType.WiFi)
+                    if (new ConnectionInfo(m_nameSpace).ConnectionType == ConfigConnectionType.WIFI)
                     {
                         sdkVisionItems = await GetSdkVisionReportAsDictionary(m_parameters.WifiViewLimit);
                     }

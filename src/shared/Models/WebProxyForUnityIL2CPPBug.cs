@@ -10,6 +10,15 @@ namespace DraleRel.shared.Models
 {
     internal partial class WebProxyForUnityIL2CPPBug : IWebProxy
     {
+        private ICredentials m_creds;
+        private string m_proxyUrl;
+
+        public ICredentials Credentials
+        {
+            get { return m_creds; }
+            set { m_creds = value; }
+        }
+
         /// <summary>
         /// Sets m_creds to the default credentials of the current security context.
         /// </summary>

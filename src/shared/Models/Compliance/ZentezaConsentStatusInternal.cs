@@ -10,5 +10,6 @@ namespace DraleRel.shared.Models.Compliance
         ZentezaConsentAccepted = 1,
         ZentezaConsentDenied = 2,
         VungledDeniedByTimeout = 3,
+        Corrupted = 4,
     }
 }

@@ -183,7 +183,7 @@ namespace DraleRel.shared.Models.SkinnyBanners
                             m_smartElapsedTimer.Reset();
                             m_webViewController = null;
                             OnAdPlayableChangedController.ForgetLastStatus(m_placement);
-                            m_adControl.SetupAndLoadBannerAd(m_placement, m_bannerSize, isRefreshable: true, directlyCallStart: false);
+                            m_adControl.SetupAndLoadBannerAd(m_placement, m_bannerSize, startBannerAd: true, logSessionDataLoad: false);
                         }
                         else
                         {

@@ -292,7 +292,7 @@ namespace DraleRel.shared.Models.SessionData.Events
             // is returned as a one-element array.
             if (name == k_timestamp)
             {
-                return new object[] { ToPrimitiveType(Timestamp) };
+                return new object[] { Timestamp.ToPrimitiveType() };
             }
             throw new NotImplementedException("Index is not implemented");
         }
@@ -300,7 +300,7 @@ namespace DraleRel.shared.Models.SessionData.Events
         public object GetPrimaryKey()
         {
             // Id is the primary key the table uses for DeleteByKey.
-            return ToPrimitiveType(Id);
+            return Id.ToPrimitiveType();
         }
     }
 }

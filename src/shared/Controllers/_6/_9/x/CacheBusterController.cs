@@ -586,7 +586,7 @@ namespace DraleRel.shared.Controllers._6._9.x
             {
                 foreach (AdBundle bundle in bundles)
                 {
-                    m_cacheBustHistory.AddCreativeRecord(creativeId, bundle.Id, bundle.TimeStampDelivered, placement);
+                    m_cacheBustHistory.AddCreativeRecord(creativeId, bundle.Id, bundle.TimeStampDelivered, placement, true);
                     m_log.Info(String.Format("last_updated : {0}; Cleanup Timestamp : {1}; Target {2}; ID : {3}; Placement {4}; Event ID : {5}",
                         LastCacheBustTimestamp, MiscUtils.ConvertToTimestamp(DateTime.Now), k_creative_target, creativeId, placement, bundle.Id));
                 }
@@ -607,7 +607,7 @@ namespace DraleRel.shared.Controllers._6._9.x
             {
                 foreach(AdBundle bundle in bundles)
                 {
-                    m_cacheBustHistory.AddCampaignRecord(placement, campaignId, bundle.Id, bundle.TimeStampDelivered);
+                    m_cacheBustHistory.AddCampaignRecord(placement, campaignId, bundle.Id, bundle.TimeStampDelivered, true);
                     m_log.Info(String.Format("last_updated : {0}; Cleanup Timestamp : {1}; Target {2}; ID : {3}; Placement {4}; Event ID : {5}",
                         LastCacheBustTimestamp, MiscUtils.ConvertToTimestamp(DateTime.Now), k_campaign_target, campaignId, placement, bundle.Id));
                 }

@@ -1017,7 +1017,7 @@ namespace DraleRel.shared.Controllers._6._9.x
                             {
                                 await adManagers[referenceId].PingBundleSynchronously();
                             }
-                            zentezaAd.InternalLoadAd(referenceId, null, disableDelayedAppOpenAd: true);
+                            zentezaAd.InternalLoadAd(referenceId, null, dontPing: true);
                             await adManagers[referenceId].PingBundleSynchronously();
                             referenceId = null;
                         }
