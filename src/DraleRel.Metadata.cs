@@ -135,12 +135,33 @@ namespace DraleRel
 
     public sealed class AdFactory
     {
-        public extern AdFactory();
-        public static extern void ForceUnityProxy(string proxy);
-        public static extern CcpaConsentStatus GetCcpaStatus();
-        public static extern bool GetCoppaStatus();
+        /// <summary>
+        /// The public wrapper of the controller last handed out; a new controller, as after
+        /// DisposeInstance, gets a new wrapper.
+        /// </summary>
+        private static ZentezaAd s_ad;
+        private static readonly object s_adLock = new object();
+
+        public AdFactory()
+        {
+        }
+        public static void ForceUnityProxy(string proxy)
+        {
+            AdFactory2.ForceUnityProxy(proxy);
+        }
+        public static CcpaConsentStatus GetCcpaStatus()
+        {
+            return (CcpaConsentStatus)AdFactory2.GetCcpaStatus();
+        }
+        public static bool GetCoppaStatus()
+        {
+            return AdFactory2.GetCoppaStatus();
+        }
         [Overload("GetInstance1")]
-        public static extern ZentezaAd GetInstance(string appID);
+        public static ZentezaAd GetInstance(string appID)
+        {
+            return Wrap(AdFactory2.GetInstance(appID));
+        }
         /// <summary>
         /// The placement-list overloads are marked obsolete for C# and deprecated for Windows
         /// Runtime callers.
@@ -148,24 +169,64 @@ namespace DraleRel
         [Obsolete]
         [Deprecated("", DeprecationType.Deprecate, 101384192u)]
         [Overload("GetInstance2")]
-        public static extern ZentezaAd GetInstance(string appID, params string[] placements);
+        public static ZentezaAd GetInstance(string appID, params string[] placements)
+        {
+            return Wrap(AdFactory2.GetInstance(appID, placements));
+        }
         /// <summary>
         /// Two overloads take two arguments, so Windows Runtime needs one marked DefaultOverload.
         /// This config version is the one picked by languages that resolve calls by argument count.
         /// </summary>
         [DefaultOverload]
         [Overload("GetInstance3")]
-        public static extern ZentezaAd GetInstance(string appID, DraleRelConfig config);
+        public static ZentezaAd GetInstance(string appID, DraleRelConfig config)
+        {
+            return Wrap(AdFactory2.GetInstance(appID, config));
+        }
         [Obsolete]
         [Deprecated("", DeprecationType.Deprecate, 101384192u)]
         [Overload("GetInstance4")]
-        public static extern ZentezaAd GetInstance(string appID, DraleRelConfig config, params string[] placements);
-        public static extern DisplayAdMethod GetMethodOfDisplayingAds();
-        public static extern string GetSdkVersion();
-        public static extern bool IsInitialized();
-        public static extern void SetMethodOfDisplayingAds(DisplayAdMethod method);
-        public static extern void UpdateCcpaStatus(CcpaConsentStatus status);
-        public static extern void UpdateCoppaStatus(bool value);
+        public static ZentezaAd GetInstance(string appID, DraleRelConfig config, params string[] placements)
+        {
+            return Wrap(AdFactory2.GetInstance(appID, config, placements));
+        }
+        public static DisplayAdMethod GetMethodOfDisplayingAds()
+        {
+            return (DisplayAdMethod)AdFactory2.GetMethodOfDisplayingAds();
+        }
+        public static string GetSdkVersion()
+        {
+            return AdFactory2.GetSdkVersion();
+        }
+        public static bool IsInitialized()
+        {
+            return AdFactory2.IsInitialized();
+        }
+        public static void SetMethodOfDisplayingAds(DisplayAdMethod method)
+        {
+            AdFactory2.SetMethodOfDisplayingAds((AdPresentationMode)method);
+        }
+        public static void UpdateCcpaStatus(CcpaConsentStatus status)
+        {
+            AdFactory2.UpdateCcpaStatus((ConsentOption)status);
+        }
+        public static void UpdateCoppaStatus(bool value)
+        {
+            AdFactory2.UpdateCoppaStatus(value);
+        }
+
+        /// <summary>
+        /// Reuses the wrapper while AdFactory2 keeps returning the same controller.
+        /// </summary>
+        private static ZentezaAd Wrap(ZentezaAdController controller)
+        {
+            lock (s_adLock)
+            {
+                if (s_ad == null || s_ad.Controller != controller)
+                    s_ad = new ZentezaAd(controller);
+                return s_ad;
+            }
+        }
     }
 
     public sealed partial class AdPlacementConfig

@@ -1,20 +1,15 @@
 /*
- * Provides ZentezaAd calls reachable from the HTML5 layer: fetching header-bidding super tokens,
- * checking, loading and closing ads, dumping stored ad content, and setting the flex-view close
- * time. Most calls log and then delegate, to SessionDataController for ordinary placements and to
- * CrossPlatformCore for mediated markup and tokens. Only the static path returns a real super
- * token; the instance overloads return a fixed message instead.
+ * ZentezaAd is the public face of the internal ZentezaAdController that AdFactory hands out: it
+ * holds that controller and passes its events and play calls straight through. It also provides
+ * the calls reachable from the HTML5 layer: fetching header-bidding super tokens, checking,
+ * loading and closing ads, dumping stored ad content, and setting the flex-view close time. Most
+ * of these log and then delegate to the controller, for ordinary and mediated placements alike.
+ * Only the static path returns a real super token; the instance overloads return a fixed message
+ * instead.
  */
 using System;
 using System.Diagnostics;
-using System.Linq;
 using Windows.Foundation;
-using DraleRel.adplay;
-using DraleRel.shared.Controllers;
-using DraleRel.shared.Controllers._6._11.x;
-using DraleRel.shared.Controllers._6._9.x;
-using DraleRel.shared.Models;
-using DraleRel.shared.Models.Compliance;
 
 namespace DraleRel
 {
@@ -22,6 +17,104 @@ namespace DraleRel
     // javascript uses the api
     public sealed partial class ZentezaAd
     {
+        /// <summary>
+        /// Only AdFactory creates these, one per controller.
+        /// </summary>
+        internal ZentezaAd(ZentezaAdController controller)
+        {
+            Controller = controller;
+        }
+
+        /// <summary>
+        /// The controller that does all the ad work behind this object.
+        /// </summary>
+        internal ZentezaAdController Controller { get; }
+
+        /// <summary>
+        /// Taken from the SDK environment on each use, so it follows the environment that
+        /// AdFactory registered last.
+        /// </summary>
+        private IDiagnosticLog Log => InstanceManager.Environemnt[AdFactory2.k_sdkNamespace].GetLogger<ZentezaAd>();
+
+        /// <summary>
+        /// True while any placement of the controller plays in full screen.
+        /// </summary>
+        private bool IsFullScreenAdCurrentlyPlaying => Controller.IsFullScreenAdPlaying();
+
+        #region Controller calls
+
+        public event EventHandler<DiagnosticLogEvent> Diagnostic
+        {
+            add
+            {
+                Controller.Diagnostic += value;
+            }
+            remove
+            {
+                Controller.Diagnostic -= value;
+            }
+        }
+
+        public event EventHandler<AdPlayableEventArgs> OnAdPlayableChanged
+        {
+            add
+            {
+                Controller.OnAdPlayableChanged += value;
+            }
+            remove
+            {
+                Controller.OnAdPlayableChanged -= value;
+            }
+        }
+
+        public event EventHandler<AdEventArgs> OnAdStart
+        {
+            add
+            {
+                Controller.OnAdStart += value;
+            }
+            remove
+            {
+                Controller.OnAdStart -= value;
+            }
+        }
+
+        public event EventHandler<AdEndEventArgs> OnAdEnd
+        {
+            add
+            {
+                Controller.OnAdEnd += value;
+            }
+            remove
+            {
+                Controller.OnAdEnd -= value;
+            }
+        }
+
+        public event EventHandler<ConfigEventArgs> OnInitCompleted
+        {
+            add
+            {
+                Controller.OnInitCompleted += value;
+            }
+            remove
+            {
+                Controller.OnInitCompleted -= value;
+            }
+        }
+
+        public IAsyncOperation<string> PlayAdAsync(AdConfig config, string placement)
+        {
+            return Controller.PlayAdAsync(config, placement);
+        }
+
+        public IAsyncOperation<string> PlayMediatedAd(string placementId, AdConfig config, string adMarkup)
+        {
+            return Controller.PlayMediatedAd(placementId, config, adMarkup);
+        }
+
+        #endregion
+
         #region Zenteza V.05 Static HTML5 Calls
 
         private const int c_KIB_IN_BYTES              = 1024;
@@ -33,55 +126,33 @@ namespace DraleRel
         public static IAsyncOperation<string> GetMediationSuperTokenBeforeInitialization(
             Int64 maxSuperTokenSize)
         {
-            // Narrows the Int64 size to int and passes a null target placement, so the public
-            // static call cannot pick a placement.
-            return ZentezaAd.GetMediationSuperTokenBeforeInitialization(
-                null,  /* targetPlacement */
-                (int)maxSuperTokenSize);
-        }
-
-        private static IAsyncOperation<string> GetMediationSuperTokenBeforeInitialization(
-            string targetPlacement,
-            int maxSuperTokenSize)
-        {
-            // Token building is left entirely to CrossPlatformCore; this call returns its async
-            // operation unchanged.
-            return CrossPlatformCore.GetMediationSuperToken(targetPlacement, maxSuperTokenSize);
+            // Works before any controller exists, and takes no target placement. Token building
+            // is left entirely to ZentezaAdController; this call returns its async operation
+            // unchanged.
+            return ZentezaAdController.GetMediationSuperTokenBeforeInitialization(maxSuperTokenSize);
         }
 
         // Called by HTML5
         public void CloseFlexViewAd(string placementId)
         {
-            // The placementId argument plays no part here: the single DisplayAdController is
-            // closed with the PROGRAMMTIC and TIMEOUT flags combined.
-            BaseController.TryInitialiseController<DisplayAdController>().Close(eDELEGATE_CLOSE_OPTIONS.PROGRAMMTIC | eDELEGATE_CLOSE_OPTIONS.TIMEOUT);
+            // Closes only the player of this placement, and only a FlexView or MREC ad unless
+            // ZentezaAdController.s_allowCloseOfAllAdTypes is set.
+            Controller.CloseFlexViewAd(placementId);
         }
 
         // Called by HTML5
         public string DumpContent()
         {
-            AdManager am = null;
-            // The callback accepts every manager it is given and keeps the last one in am, so the
-            // description comes from that manager.
-            AdContainerStorage[] dumpResult = AdManager.DumpContent(a =>
-            {
-                am = a;
-                return true;
-            });
-            // Returns an empty string when nothing was dumped or no manager was seen; otherwise it
-            // describes only the first dumped container's ad.
-            return ((!dumpResult.Any()) || am == null)
-                ? string.Empty
-                : am.DumpContentInformation(dumpResult.First().Ad);
+            // A JSON snapshot of the network manager and every placement's AdManager.
+            return Controller.DumpContent();
         }
 
         // Called by HTML5
         public string GetConsentMessageVersion()
         {
             const string cannedResult = "";
-            // Logs the fixed result to both the debug console and analytics before returning it.
-            DebugConsole.Log($"ZentezaAd.GetConsentMessageVersion() {cannedResult}");
-            Analytics.LogInfo($"ZentezaAd.GetConsentMessageVersion() {cannedResult}");
+            // Logs the fixed result before returning it.
+            Log.Info($"ZentezaAd.GetConsentMessageVersion() {cannedResult}");
             return cannedResult;
         }
 
@@ -109,45 +180,42 @@ namespace DraleRel
         public bool IsAdPlayable(string placement)
         {
             // The logged value is IsFullScreenAdCurrentlyPlaying, not the playable result.
-            DebugConsole.Log(String.Format("IsAdPlayable for placement {0} : {1}", placement, IsFullScreenAdCurrentlyPlaying));
-            string ad =SessionDataController.ShowAd(placement);
-            // An ad counts as playable when ShowAd returns a non-null, non-empty string; null or
-            // an empty string gives false.
-            return string.IsNullOrEmpty(ad) ? false : true;
+            Log.Debug(String.Format("IsAdPlayable for placement {0} : {1}", placement, IsFullScreenAdCurrentlyPlaying));
+            // The controller's cached playable flag; header-bidding placements always give false.
+            return Controller.IsAdPlayable(placement);
         }
 
         // Called by HTML5
         public bool IsMediatedAdPlayable(string placement, string adMarkup)
         {
-            DebugConsole.Log("IsMediatedAdPlayable for placement " + placement + " : " + IsFullScreenAdCurrentlyPlaying);
+            Log.Debug("IsMediatedAdPlayable for placement " + placement + " : " + IsFullScreenAdCurrentlyPlaying);
 
             // Mediated playability depends on both the placement and the ad markup, as checked by
-            // CrossPlatformCore.
-            return CrossPlatformCore.IsAdPlayable(placement, adMarkup);
+            // the controller.
+            return Controller.IsMediatedAdPlayable(placement, adMarkup);
         }
 
         // Called by HTML5
         public void LoadAd(string placement)
         {
-            DebugConsole.Log($"ZentezaAd.LoadAd for placement {placement} : {IsFullScreenAdCurrentlyPlaying}");
+            Log.Debug($"ZentezaAd.LoadAd for placement {placement} : {IsFullScreenAdCurrentlyPlaying}");
             // Returns nothing, so the caller cannot learn here whether the load started.
-            SessionDataController.LoadAd(placement);
+            Controller.LoadAd(placement);
         }
 
         // Called by HTML5
         public bool LoadMediatedAd(string placement, string headerBiddingMarkup)
         {
-            DebugConsole.Log("ZentezaAd.LoadMediatedAd for placement " + placement + " : " + IsFullScreenAdCurrentlyPlaying);
-            // Returns true only when storing the markup yields ResultCode.SUCCESS; any other code
-            // gives false.
-            return CrossPlatformCore.SetMediationAdMarkup(placement, headerBiddingMarkup) == ResultCode.SUCCESS;
+            Log.Debug("ZentezaAd.LoadMediatedAd for placement " + placement + " : " + IsFullScreenAdCurrentlyPlaying);
+            // Returns true only when the markup is valid and the load started; otherwise false.
+            return Controller.LoadMediatedAd(placement, headerBiddingMarkup);
         }
 
         // Called by HTML5
         public void SetFlexViewCloseTimeInSec(string placementId, int seconds)
         {
-            // Converts seconds to milliseconds, for example 5 becomes 5000.
-            DraleRel.shared.Controllers._6._9.x.SessionDataController.SetFlexviewCloseTimeInSec(placementId, seconds * 1000);
+            // The controller closes the placement's ad once that many seconds have passed.
+            Controller.SetFlexViewCloseTimeInSec(placementId, seconds);
         }
         #endregion
     }
