@@ -61,18 +61,18 @@ namespace DraleRel.shared.Views.AdDisplays
 
 		private double GetDesiredWidth()
 		{
-			return WindowMetrics.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
+			return WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
 		}
 
 		private double GetDesiredHeight()
 		{
-			return WindowMetrics.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
+			return WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
 		}
 
 		private void Window_SizeChanged(object sender, WindowSizeChangedEventArgs e)
         {
-            double width = WindowMetrics.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
-            double height = WindowMetrics.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
+            double width = WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
+            double height = WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
             
             m_popup.Width = width;
             m_popup.Height = height;
