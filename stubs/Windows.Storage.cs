@@ -281,7 +281,7 @@ namespace Windows.Storage
         {
             var result = new Dictionary<string, object>();
             foreach (var n in names)
-                if (n == "global::System.FreeSpace") result[n] = (ulong)new DriveInfo(global::System.IO.Path.GetPathRoot(global::System.IO.Path.GetFullPath(m_path))).AvailableFreeSpace;
+                if (n == "System.FreeSpace") result[n] = (ulong)new DriveInfo(global::System.IO.Path.GetPathRoot(global::System.IO.Path.GetFullPath(m_path))).AvailableFreeSpace;
             return result;
         }).AsAsyncOperation();
     }

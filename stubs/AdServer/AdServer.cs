@@ -1,0 +1,174 @@
+/*
+ * Stand-in for the ad server (not the real service): a small HTTP listener on a free localhost
+ * port that answers the SDK's requests from what each request carries. /config returns the
+ * placements registered for the app id in the request, with endpoints pointing back here; an
+ * unknown app id gets a 400 with an error message. Every request is kept in Requests.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+
+namespace AdServer
+{
+    /// <summary>A placement the stand-in hands out for an app id.</summary>
+    public sealed class PlacementInfo
+    {
+        public PlacementInfo(string referenceId) { ReferenceId = referenceId; }
+        public string ReferenceId { get; }
+        public bool Incentivized { get; set; }
+        public bool HeaderBidding { get; set; }
+        public bool AutoCached { get; set; }
+        /// <summary>"banner" or "mrec" for banner placements; null for full-screen ones.</summary>
+        public string Format { get; set; }
+    }
+
+    public sealed class ReceivedRequest
+    {
+        public string Method { get; set; }
+        public string Path { get; set; }
+        public string AppId { get; set; }
+        public string Body { get; set; }
+        public override string ToString() => $"{Method} {Path} {Body}";
+    }
+
+    public sealed partial class LocalAdServer : IDisposable
+    {
+        private readonly HttpListener m_listener = new HttpListener();
+        private readonly Dictionary<string, PlacementInfo[]> m_apps = new Dictionary<string, PlacementInfo[]>();
+        private readonly List<ReceivedRequest> m_requests = new List<ReceivedRequest>();
+
+        public Uri BaseUri { get; private set; }
+
+        public ReceivedRequest[] Requests { get { lock (m_requests) return m_requests.ToArray(); } }
+
+        public void AddApp(string appId, params PlacementInfo[] placements) { lock (m_apps) m_apps[appId] = placements; }
+
+        public Uri Start()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUri = new Uri($"http://127.0.0.1:{port}/");
+            m_listener.Prefixes.Add(BaseUri.ToString());
+            m_listener.Start();
+            Task.Run(Serve);
+            return BaseUri;
+        }
+
+        private async Task Serve()
+        {
+            while (m_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await m_listener.GetContextAsync(); } catch { return; }
+                _ = Task.Run(() => Answer(context));
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            var request = new ReceivedRequest
+            {
+                Method = context.Request.HttpMethod,
+                Path = context.Request.Url.AbsolutePath.TrimEnd('/'),
+                AppId = context.Request.Headers["X-Zenteza-App-Id"],
+                Body = new StreamReader(context.Request.InputStream).ReadToEnd(),
+            };
+            lock (m_requests) m_requests.Add(request);
+            int status = 200;
+            byte[] reply;
+            try
+            {
+                JsonNode body = string.IsNullOrWhiteSpace(request.Body) ? null : JsonNode.Parse(request.Body);
+                request.AppId ??= body?["app"]?["id"]?.GetValue<string>();
+                reply = Reply(request, body, context.Response, ref status);
+            }
+            catch (Exception e)
+            {
+                status = 500;
+                reply = Encoding.UTF8.GetBytes(e.Message);
+            }
+            context.Response.StatusCode = status;
+            context.Response.ContentLength64 = reply.Length;
+            context.Response.OutputStream.Write(reply, 0, reply.Length);
+            context.Response.Close();
+        }
+
+        private byte[] Reply(ReceivedRequest request, JsonNode body, HttpListenerResponse response, ref int status)
+        {
+            response.ContentType = "application/json";
+            PlacementInfo[] placements = null;
+            lock (m_apps) if (request.AppId != null) m_apps.TryGetValue(request.AppId, out placements);
+            string path = request.Path.TrimStart('/');
+            if (placements == null && path != "log" && !path.StartsWith("bundles"))
+            {
+                status = 400;
+                return Json(new JsonObject { ["error"] = $"unknown app id '{request.AppId}'" });
+            }
+            switch (path)
+            {
+                case "config":
+                    return Json(Config(placements));
+                default:
+                    // new, report_ad, log, cache_bust: accepted and kept in Requests.
+                    return Json(new JsonObject());
+            }
+        }
+
+        private JsonObject Config(PlacementInfo[] placements)
+        {
+            var endpoints = new JsonObject();
+            foreach (var name in new[] { "new", "ads", "will_play_ad", "report_ad", "ri", "log", "cache_bust", "sdk_bi" })
+                endpoints[name] = new Uri(BaseUri, name).ToString();
+            var list = new JsonArray();
+            foreach (var p in placements)
+            {
+                list.Add(new JsonObject
+                {
+                    ["id"] = "id_" + p.ReferenceId,
+                    ["reference_id"] = p.ReferenceId,
+                    ["is_auto_cached"] = p.AutoCached,
+                    ["is_incentivized"] = p.Incentivized,
+                    ["header_bidding"] = p.HeaderBidding,
+                    ["supported_template_types"] = new JsonArray(p.Format == null ? new JsonNode[] { "flexview", "mraid" } : new JsonNode[] { p.Format }),
+                    ["supported_ad_formats"] = new JsonArray(p.Format == null ? new JsonNode[] { "zenteza_mraid", "vungle_local" } : new JsonNode[] { p.Format }),
+                });
+            }
+            return new JsonObject
+            {
+                ["endpoints"] = endpoints,
+                ["placements"] = list,
+                ["config"] = new JsonObject { ["refresh_time"] = 3600000 },
+                ["playback"] = new JsonObject { ["buffer_timeout"] = 3000 },
+                ["will_play_ad"] = new JsonObject { ["enabled"] = true, ["request_timeout"] = 3000 },
+                ["gdpr"] = new JsonObject
+                {
+                    ["is_country_data_protected"] = false,
+                    ["consent_title"] = "Privacy",
+                    ["consent_message"] = "Ads may use data about this device.",
+                    ["consent_message_version"] = "1",
+                    ["button_accept"] = "Accept",
+                    ["button_deny"] = "Deny",
+                },
+                ["logging"] = new JsonObject { ["enabled"] = true },
+                ["crash_report"] = new JsonObject { ["enabled"] = true, ["max_send_amount"] = 5 },
+                ["clever_cache"] = new JsonObject { ["enabled"] = true },
+                ["cache_bust"] = new JsonObject { ["enabled"] = true, ["interval"] = 3600000 },
+                ["session"] = new JsonObject { ["enabled"] = true, ["limit"] = 40 },
+                ["disable_ad_id"] = false,
+            };
+        }
+
+        private static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
+
+        public void Dispose() { m_listener.Close(); }
+    }
+}

@@ -1,0 +1,28 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class InitTests
+    {
+        [Fact]
+        public async Task KnownAppIdInitialisesWithTheServersPlacements()
+        {
+            var (_, init) = await SdkHost.StartAsync();
+            Assert.True(init.Initialized, init.ErrorMessage);
+            Assert.Equal(new[] { "DEFAULT-0001", "REWARDED-0002" }, init.Placements.Select(p => p.ReferenceId).OrderBy(r => r));
+            Assert.True(init.Placements.Single(p => p.ReferenceId == "REWARDED-0002").IsIncentivized);
+            Assert.True(AdFactory.IsInitialized());
+            Assert.Contains(SdkHost.Server.Requests, r => r.Path == "/config" && r.AppId == SdkHost.AppId);
+        }
+
+        [Fact]
+        public async Task UnknownAppIdTakesTheErrorPath()
+        {
+            var (_, init) = await SdkHost.StartAsync("no_such_app");
+            Assert.False(init.Initialized);
+            Assert.False(string.IsNullOrEmpty(init.ErrorMessage));
+        }
+    }
+}
