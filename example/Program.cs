@@ -17,7 +17,7 @@ internal static class Program
         Window.Current.Activate();
         using var server = new AdServer.LocalAdServer();
         server.AddApp("example_app", new AdServer.PlacementInfo("DEFAULT-0001"), new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true });
-        Uri endpoint = server.Start();
+        Uri endpoint = server.Start(38555);
         var done = new ManualResetEventSlim();
         ZentezaAd ad = AdFactory.GetInstance(args.Length > 0 ? args[0] : "example_app", new DraleRelConfig { ApiEndpoint = endpoint });
         ad.Diagnostic += (s, e) => Console.WriteLine($"[{e.Type}] {e.Message} {e.Exception}");
@@ -28,5 +28,9 @@ internal static class Program
             done.Set();
         };;
         done.Wait(TimeSpan.FromSeconds(30));
+        ad.OnAdPlayableChanged += (s, e) => Console.WriteLine($"OnAdPlayableChanged: {e.Placement} playable={e.AdPlayable}");
+        ad.LoadAd("DEFAULT-0001");
+        Thread.Sleep(8000);
+        foreach (var r in server.Requests) Console.WriteLine("SERVER GOT " + r);
     }
 }

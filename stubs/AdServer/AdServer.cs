@@ -7,12 +7,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace AdServer
@@ -27,6 +29,10 @@ namespace AdServer
         public bool AutoCached { get; set; }
         /// <summary>"banner" or "mrec" for banner placements; null for full-screen ones.</summary>
         public string Format { get; set; }
+        /// <summary>The ad type served: zenteza_mraid (a zip template), zenteza_local (a video
+        /// and a zip end card), zenteza_streaming (a remote video) or third_party_mraid (inline
+        /// HTML).</summary>
+        public string AdType { get; set; } = "zenteza_mraid";
     }
 
     public sealed class ReceivedRequest
@@ -43,6 +49,7 @@ namespace AdServer
         private readonly HttpListener m_listener = new HttpListener();
         private readonly Dictionary<string, PlacementInfo[]> m_apps = new Dictionary<string, PlacementInfo[]>();
         private readonly List<ReceivedRequest> m_requests = new List<ReceivedRequest>();
+        private int m_adCount;
 
         public Uri BaseUri { get; private set; }
 
@@ -50,10 +57,14 @@ namespace AdServer
 
         public void AddApp(string appId, params PlacementInfo[] placements) { lock (m_apps) m_apps[appId] = placements; }
 
-        public Uri Start()
+        /// <summary>
+        /// Listens on preferredPort when it is free (so endpoints stored by an earlier run still
+        /// reach it), else on any free port.
+        /// </summary>
+        public Uri Start(int preferredPort = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
+            var probe = new TcpListener(IPAddress.Loopback, preferredPort);
+            try { probe.Start(); } catch (SocketException) { probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); }
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             BaseUri = new Uri($"http://127.0.0.1:{port}/");
@@ -80,7 +91,8 @@ namespace AdServer
                 Method = context.Request.HttpMethod,
                 Path = context.Request.Url.AbsolutePath.TrimEnd('/'),
                 AppId = context.Request.Headers["X-Zenteza-App-Id"],
-                Body = new StreamReader(context.Request.InputStream).ReadToEnd(),
+                Body = new StreamReader(context.Request.Headers["Content-Encoding"] == "gzip"
+                    ? new GZipStream(context.Request.InputStream, CompressionMode.Decompress) : context.Request.InputStream).ReadToEnd(),
             };
             lock (m_requests) m_requests.Add(request);
             int status = 200;
@@ -94,7 +106,7 @@ namespace AdServer
             catch (Exception e)
             {
                 status = 500;
-                reply = Encoding.UTF8.GetBytes(e.Message);
+                reply = Encoding.UTF8.GetBytes(e.ToString());
             }
             context.Response.StatusCode = status;
             context.Response.ContentLength64 = reply.Length;
@@ -108,7 +120,12 @@ namespace AdServer
             PlacementInfo[] placements = null;
             lock (m_apps) if (request.AppId != null) m_apps.TryGetValue(request.AppId, out placements);
             string path = request.Path.TrimStart('/');
-            if (placements == null && path != "log" && !path.StartsWith("bundles"))
+            if (path.StartsWith("files/"))
+            {
+                response.ContentType = "application/octet-stream";
+                return File(path.Substring(6));
+            }
+            if (placements == null && path != "log")
             {
                 status = 400;
                 return Json(new JsonObject { ["error"] = $"unknown app id '{request.AppId}'" });
@@ -117,6 +134,8 @@ namespace AdServer
             {
                 case "config":
                     return Json(Config(placements));
+                case "ads":
+                    return Json(Ads(placements, body));
                 default:
                     // new, report_ad, log, cache_bust: accepted and kept in Requests.
                     return Json(new JsonObject());
@@ -165,6 +184,75 @@ namespace AdServer
                 ["session"] = new JsonObject { ["enabled"] = true, ["limit"] = 40 },
                 ["disable_ad_id"] = false,
             };
+        }
+
+        /// <summary>
+        /// One ad for the first requested placement that this app has; a placement it lacks gets
+        /// the "sleep" reply the SDK treats as no fill.
+        /// </summary>
+        private JsonObject Ads(PlacementInfo[] placements, JsonNode body)
+        {
+            string requested = body?["request"]?["placements"]?[0]?.GetValue<string>();
+            PlacementInfo placement = placements.FirstOrDefault(p => p.ReferenceId == requested);
+            string adId = $"{requested}-{Interlocked.Increment(ref m_adCount)}";
+            var markup = new JsonObject();
+            if (placement == null)
+            {
+                markup["sleep"] = 3600;
+            }
+            else
+            {
+                string campaign = "campaign-" + requested;
+                markup["id"] = adId;
+                markup["adType"] = placement.AdType;
+                markup["ad_token"] = "token-" + adId;
+                markup["campaign"] = campaign;
+                markup["expiry"] = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
+                markup["timestamp_delivered"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+                markup["template_type"] = placement.Format ?? "fullscreen";
+                if (placement.HeaderBidding) markup["bid_token"] = "bid-" + adId;
+                string page = $"<html><body><h1>{campaign}</h1><button onclick=\"mraid.close()\">close</button></body></html>";
+                switch (placement.AdType)
+                {
+                    case "zenteza_local":
+                        markup["url"] = FileUri(adId + ".mp4");
+                        markup["postBundle"] = FileUri(adId + ".zip");
+                        break;
+                    case "zenteza_streaming":
+                        markup["url"] = FileUri(adId + ".mp4");
+                        break;
+                    case "third_party_mraid":
+                        markup["mraidContent"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(page));
+                        break;
+                    default:
+                        markup["templateURL"] = FileUri(adId + ".zip");
+                        markup["templateSettings"] = new JsonObject
+                        {
+                            ["normal_replacements"] = new JsonObject { ["APP_NAME"] = placement.ReferenceId, ["CTA_BUTTON_URL"] = new Uri(BaseUri, "store").ToString() },
+                            ["cacheable_replacements"] = new JsonObject(),
+                        };
+                        break;
+                }
+            }
+            return new JsonObject { ["ads"] = new JsonArray(new JsonObject { ["placement_reference_id"] = requested, ["ad_markup"] = markup }) };
+        }
+
+        private string FileUri(string name) => new Uri(BaseUri, "files/" + name).ToString();
+
+        /// <summary>
+        /// An ad's files: "ID.zip" is a bundle built here with an index.html naming the ad, and
+        /// "ID.mp4" stands for the video (the media player stand-in does not decode it).
+        /// </summary>
+        private static byte[] File(string name)
+        {
+            string adId = Path.GetFileNameWithoutExtension(name);
+            if (Path.GetExtension(name) != ".zip")
+                return Encoding.UTF8.GetBytes("video " + adId);
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("index.html").Open()))
+                writer.Write($"<html><body><h1>{adId}</h1><button onclick=\"mraid.close()\">close</button></body></html>");
+            return zip.ToArray();
         }
 
         private static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
