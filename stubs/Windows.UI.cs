@@ -15,6 +15,7 @@ using Windows.Storage.Streams;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Media;
 
 namespace Windows.UI
@@ -530,6 +531,9 @@ namespace Windows.UI.Xaml.Media
     public static class VisualTreeHelper
     {
         public static DependencyObject GetParent(DependencyObject reference) => (reference as FrameworkElement)?.Parent is FrameworkElement p ? p : null;
+        public static int GetChildrenCount(DependencyObject reference) => (reference as FrameworkElement)?.LogicalChildren().Count() ?? 0;
+        public static DependencyObject GetChild(DependencyObject reference, int childIndex) => ((FrameworkElement)reference).LogicalChildren().ElementAt(childIndex);
+        public static IReadOnlyList<Popup> GetOpenPopups(Window window) { lock (Popup.s_open) return Popup.s_open.ToList(); }
 
         // Every element under the point in the subtree, topmost first; elements are laid out at their parent's origin.
         public static IEnumerable<UIElement> FindElementsInHostCoordinates(Point intersectingPoint, UIElement subtree)
@@ -914,6 +918,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
 {
     public sealed class Popup : FrameworkElement
     {
+        internal static readonly List<Popup> s_open = new List<Popup>();
         private UIElement m_child;
         private bool m_open;
         public double HorizontalOffset { get; set; }
@@ -937,6 +942,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
                 m_open = value;
                 Arrange();
                 if (value) (m_child as FrameworkElement)?.Attach(this); else (m_child as FrameworkElement)?.Detach();
+                lock (s_open) { if (value) s_open.Add(this); else s_open.Remove(this); }
                 if (value) Opened?.Invoke(this, null); else Closed?.Invoke(this, null);
             }
         }

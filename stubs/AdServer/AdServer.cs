@@ -135,7 +135,7 @@ namespace AdServer
                 case "config":
                     return Json(Config(placements));
                 case "ads":
-                    return Json(Ads(placements, body));
+                    return Json(Ads(request.AppId, placements, body));
                 default:
                     // new, report_ad, log, cache_bust: accepted and kept in Requests.
                     return Json(new JsonObject());
@@ -190,7 +190,7 @@ namespace AdServer
         /// One ad for the first requested placement that this app has; a placement it lacks gets
         /// the "sleep" reply the SDK treats as no fill.
         /// </summary>
-        private JsonObject Ads(PlacementInfo[] placements, JsonNode body)
+        private JsonObject Ads(string appId, PlacementInfo[] placements, JsonNode body)
         {
             string requested = body?["request"]?["placements"]?[0]?.GetValue<string>();
             PlacementInfo placement = placements.FirstOrDefault(p => p.ReferenceId == requested);
@@ -206,6 +206,7 @@ namespace AdServer
                 markup["id"] = adId;
                 markup["adType"] = placement.AdType;
                 markup["ad_token"] = "token-" + adId;
+                markup["app_id"] = appId;
                 markup["campaign"] = campaign;
                 markup["expiry"] = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
                 markup["timestamp_delivered"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
