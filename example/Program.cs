@@ -1,11 +1,12 @@
 /*
- * Example host: does a UWP app's part (application, window) and calls the SDK's public entry
- * points against the local ad-server stand-in.
+ * Example host: does a UWP app's part (application object, window, the user's tap on the ad's
+ * close button) and calls the SDK's public entry points against the local ad-server stand-in.
+ *   dotnet run --project example [-- APP_ID] [--verbose]
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using DraleRel;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -15,35 +16,58 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
+        bool verbose = args.Contains("--verbose");
+        string appId = args.FirstOrDefault(a => !a.StartsWith("--")) ?? "example_app";
         Application.Current = new Application();
         Window.Current.Content = new Grid();
         Window.Current.Activate();
+
         using var server = new AdServer.LocalAdServer();
-        server.AddApp("example_app", new AdServer.PlacementInfo("DEFAULT-0001"), new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" });
+        server.AddApp("example_app",
+            new AdServer.PlacementInfo("DEFAULT-0001"),
+            new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" });
+        // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
         Uri endpoint = server.Start(38555);
-        var done = new ManualResetEventSlim();
-        ZentezaAd ad = AdFactory.GetInstance(args.Length > 0 ? args[0] : "example_app", new DraleRelConfig { ApiEndpoint = endpoint });
-        ad.Diagnostic += (s, e) => Console.WriteLine($"[{e.Type}] {e.Message} {e.Exception}");
-        ad.OnInitCompleted += (s, e) => 
+
+        int diagnostics = 0;
+        var initialised = new ManualResetEventSlim();
+        ZentezaAd ad = AdFactory.GetInstance(appId, new DraleRelConfig { ApiEndpoint = endpoint });
+        ad.Diagnostic += (s, e) => { Interlocked.Increment(ref diagnostics); if (verbose) Console.WriteLine($"  [{e.Type?.Name}] {e.Message}"); };
+        ad.OnInitCompleted += (s, e) =>
         {
             Console.WriteLine($"OnInitCompleted: initialized={e.Initialized} error={e.ErrorMessage}");
-            foreach (var p in e.Placements ?? new AdPlacementConfig[0]) Console.WriteLine($"  placement {p.ReferenceId}");
-            done.Set();
-        };;
-        done.Wait(TimeSpan.FromSeconds(30));
-        ad.OnAdPlayableChanged += (s, e) => Console.WriteLine($"OnAdPlayableChanged: {e.Placement} playable={e.AdPlayable}");
-        ad.OnAdStart += (s, e) => Console.WriteLine($"OnAdStart: {e.Placement}");
-        ad.OnAdEnd += (s, e) => Console.WriteLine($"OnAdEnd: {e.Placement} watched={e.WatchedDuration} clicked={e.CallToActionClicked}");
-        ad.LoadAd("DEFAULT-0001");
-        ad.LoadAd("REWARDED-0002");
-        Thread.Sleep(5000);
-        Console.WriteLine("Play: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
-        // The user taps the page's close button: the page sends "mraid://close".
-        WebView page = FindAdPage(TimeSpan.FromSeconds(10));
-        Console.WriteLine("Ad page: " + page?.Source);
-        page?.RaiseScriptNotify("mraid://close");
-        Thread.Sleep(3000);
-        foreach (var r in server.Requests) Console.WriteLine("SERVER GOT " + r);
+            foreach (var p in e.Placements ?? new AdPlacementConfig[0])
+                Console.WriteLine($"  placement {p.ReferenceId} incentivized={p.IsIncentivized}");
+            initialised.Set();
+        };
+        initialised.Wait(TimeSpan.FromSeconds(30));
+        Console.WriteLine($"SDK {AdFactory.GetSdkVersion()}, IsInitialized={AdFactory.IsInitialized()}, placements: {string.Join(", ", ad.Controller.GetPlacements())}");
+
+        if (AdFactory.IsInitialized())
+        {
+            ad.OnAdPlayableChanged += (s, e) => Console.WriteLine($"OnAdPlayableChanged: {e.Placement} playable={e.AdPlayable}");
+            ad.OnAdStart += (s, e) => Console.WriteLine($"OnAdStart: {e.Placement}");
+            ad.OnAdEnd += (s, e) => Console.WriteLine($"OnAdEnd: {e.Placement} watched={e.WatchedDuration} clicked={e.CallToActionClicked}");
+            ad.LoadAd("DEFAULT-0001");
+            ad.LoadAd("REWARDED-0002");
+            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !(ad.IsAdPlayable("DEFAULT-0001") && ad.IsAdPlayable("REWARDED-0002"));)
+                Thread.Sleep(200);
+
+            Console.WriteLine("PlayAdAsync: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
+            // The user taps the page's close button, and the page sends "mraid://close".
+            WebView page = FindAdPage(TimeSpan.FromSeconds(10));
+            Console.WriteLine("Ad page: " + page?.Source);
+            page?.RaiseScriptNotify("mraid://close");
+            Thread.Sleep(2000);
+            Console.WriteLine("Second play of the played ad: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
+            Console.WriteLine("Play of an unknown placement: " + ad.PlayAdAsync(new AdConfig(), "UNKNOWN-9999").AsTask().Result);
+            Thread.Sleep(2000);
+        }
+
+        Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got:");
+        foreach (var r in server.Requests) Console.WriteLine($"  {r.Method} {r.Path}");
+        AdFactory2.DisposeInstance();
+        Console.WriteLine($"After DisposeInstance: IsInitialized={AdFactory.IsInitialized()}");
     }
 
     private static WebView FindAdPage(TimeSpan timeout)

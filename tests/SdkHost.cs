@@ -1,12 +1,14 @@
 // Test helper: the host's part (XAML application, window, app-data folder) and one ad-server
 // stand-in shared by the tests, which run one at a time because the SDK is a process singleton.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using AdServer;
 using DraleRel;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Media;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,7 +27,7 @@ namespace DraleRel.Tests
             Application.Current = new Application();
             Window.Current.Content = new Grid();
             Window.Current.Activate();
-            Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true });
+            Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" });
             Endpoint = Server.Start();
         }
 
@@ -39,6 +41,31 @@ namespace DraleRel.Tests
             var first = await Task.WhenAny(completed.Task, Task.Delay(TimeSpan.FromSeconds(60)));
             Assert.True(first == completed.Task, "OnInitCompleted was not raised");
             return (ad, completed.Task.Result);
+        }
+
+        /// <summary>Loads a placement and waits until the SDK reports it playable.</summary>
+        internal static async Task LoadAsync(ZentezaAd ad, string placement)
+        {
+            ad.LoadAd(placement);
+            for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && !ad.IsAdPlayable(placement);)
+                await Task.Delay(100);
+            Assert.True(ad.IsAdPlayable(placement), placement + " did not become playable");
+        }
+
+        /// <summary>The web view showing the ad page, once it has navigated (the user's view of the ad).</summary>
+        internal static async Task<WebView> FindAdPageAsync()
+        {
+            WebView Find(DependencyObject e)
+            {
+                if (e is WebView w && w.Source != null) return w;
+                for (int i = 0; i < VisualTreeHelper.GetChildrenCount(e); i++)
+                    if (Find(VisualTreeHelper.GetChild(e, i)) is WebView found) return found;
+                return null;
+            }
+            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; await Task.Delay(100))
+                foreach (var root in new List<DependencyObject>(VisualTreeHelper.GetOpenPopups(Window.Current)) { Window.Current.Content })
+                    if (Find(root) is WebView page) return page;
+            return null;
         }
     }
 }
