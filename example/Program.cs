@@ -25,7 +25,8 @@ internal static class Program
         using var server = new AdServer.LocalAdServer();
         server.AddApp("example_app",
             new AdServer.PlacementInfo("DEFAULT-0001"),
-            new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" });
+            new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
+            new AdServer.PlacementInfo("FLEX-0003") { Format = "flexview" });
         // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
         Uri endpoint = server.Start(38555);
 
@@ -59,6 +60,19 @@ internal static class Program
             Console.WriteLine("Ad page: " + page?.Source);
             page?.RaiseScriptNotify("mraid://close");
             Thread.Sleep(2000);
+            Console.WriteLine("PlayAdAsync (video): " + ad.PlayAdAsync(new AdConfig(), "REWARDED-0002").AsTask().Result);
+            // The video ends by itself; the user then closes its end card once it shows.
+            Thread.Sleep(1500);
+            page = FindAdPage(TimeSpan.FromSeconds(10));
+            Console.WriteLine("End card: " + page?.Source);
+            page?.RaiseScriptNotify("close");
+            Thread.Sleep(2000);
+            ad.LoadAd("FLEX-0003");
+            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsAdPlayable("FLEX-0003");) Thread.Sleep(200);
+            Console.WriteLine("DumpContent: " + ad.DumpContent().Length + " chars, FLEX-0003 stored: " + ad.DumpContent().Contains("FLEX-0003"));
+            Console.WriteLine("PlayAdAsync (flex view): " + ad.PlayAdAsync(new AdConfig(), "FLEX-0003").AsTask().Result);
+            ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1);
+            Thread.Sleep(3000);
             Console.WriteLine("Second play of the played ad: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
             Console.WriteLine("Play of an unknown placement: " + ad.PlayAdAsync(new AdConfig(), "UNKNOWN-9999").AsTask().Result);
             Thread.Sleep(2000);

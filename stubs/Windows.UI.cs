@@ -867,7 +867,7 @@ namespace Windows.UI.Xaml.Controls
     public delegate void LoadCompletedEventHandler(object sender, Windows.UI.Xaml.Navigation.NavigationEventArgs e);
 
     // A media element with no decoder: Play opens the source, plays it and ends it after its duration
-    // (NaturalDurationOverride, zero by default), raising MediaOpened, CurrentStateChanged and MediaEnded.
+    // (NaturalDurationOverride, one second by default), raising MediaOpened, CurrentStateChanged and MediaEnded.
     public sealed class MediaElement : FrameworkElement
     {
         private CancellationTokenSource m_playing;
@@ -878,7 +878,7 @@ namespace Windows.UI.Xaml.Controls
         public TimeSpan Position { get; set; }
         public Stretch Stretch { get; set; }
         public MediaElementState CurrentState { get; private set; }
-        public TimeSpan NaturalDurationOverride { get; set; }
+        public TimeSpan NaturalDurationOverride { get; set; } = TimeSpan.FromSeconds(1);
         public Duration NaturalDuration => new Duration(NaturalDurationOverride);
 
         public event RoutedEventHandler MediaOpened;

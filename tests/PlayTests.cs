@@ -15,24 +15,69 @@ namespace DraleRel.Tests
             await SdkHost.LoadAsync(ad, "DEFAULT-0001");
             Assert.Contains(SdkHost.Server.Requests, r => r.Path.StartsWith("/files/DEFAULT-0001") && r.Path.EndsWith(".zip"));
 
-            var ended = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-            bool started = false;
-            ad.OnAdStart += (s, e) => started = true;
-            ad.OnAdEnd += (s, e) => ended.TrySetResult(e);
-            string played = await ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001");
-            Assert.StartsWith("DEFAULT-0001", played);
-            Assert.True(started);
+            var started = new TaskCompletionSource<AdEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ad.OnAdStart += (s, e) => started.TrySetResult(e);
+            var ended = await PlayAsync(ad, "DEFAULT-0001", async () =>
+            {
+                WebView page = await SdkHost.FindAdPageAsync();
+                Assert.Equal("ms-local-stream://tag/index.html", page?.Source?.ToString());
+                page.RaiseScriptNotify("mraid://close");
+            });
+            Assert.Equal("DEFAULT-0001", (await started.Task).Placement);
+            Assert.False(ended.CallToActionClicked);
 
-            WebView page = await SdkHost.FindAdPageAsync();
-            Assert.Equal("ms-local-stream://tag/index.html", page?.Source?.ToString());
-            page.RaiseScriptNotify("mraid://close");
-            Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(10))));
-            Assert.Equal("DEFAULT-0001", ended.Task.Result.Placement);
-            Assert.False(ended.Task.Result.CallToActionClicked);
-
-            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !SdkHost.Server.Requests.Any(r => r.Path == "/report_ad"); )
+            Func<bool> reported = () => SdkHost.Server.Requests.Any(r => r.Path == "/report_ad" && r.Body.Contains(ended.Id));
+            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !reported();)
                 await Task.Delay(100);
-            Assert.Contains(SdkHost.Server.Requests, r => r.Path == "/report_ad" && r.Body.Contains("campaign-DEFAULT-0001"));
+            Assert.True(reported());
+        }
+
+        private static async Task<AdEndEventArgs> PlayAsync(ZentezaAd ad, string placement, Func<Task> whilePlaying)
+        {
+            var ended = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ad.OnAdEnd += (s, e) => { if (e.Placement == placement) ended.TrySetResult(e); };
+            Assert.StartsWith(placement, await ad.PlayAdAsync(new AdConfig(), placement));
+            await whilePlaying();
+            Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(10))));
+            return ended.Task.Result;
+        }
+
+        [Fact]
+        public async Task VideoAdPlaysAndItsEndCardCloses()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            await SdkHost.LoadAsync(ad, "REWARDED-0002");
+            Assert.Contains(SdkHost.Server.Requests, r => r.Path.StartsWith("/files/REWARDED-0002") && r.Path.EndsWith(".mp4"));
+            // The stand-in video lasts a second; the end card then waits for its close button.
+            var end = await PlayAsync(ad, "REWARDED-0002", async () =>
+            {
+                await Task.Delay(1500);
+                (await SdkHost.FindAdPageAsync()).RaiseScriptNotify("close");
+            });
+            Assert.False(end.CallToActionClicked);
+        }
+
+        [Fact]
+        public async Task OnlyFlexViewAdsClosedByThePublisher()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            await SdkHost.LoadAsync(ad, "FLEX-0003");
+            await SdkHost.LoadAsync(ad, "DEFAULT-0001");
+            Assert.Contains("adManager_FLEX-0003", ad.DumpContent());
+
+            var flexEnd = await PlayAsync(ad, "FLEX-0003", async () => ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1));
+            Assert.True(flexEnd.WatchedDuration >= TimeSpan.FromSeconds(0.9));
+
+            // A full-screen ad is not a flex view: CloseFlexViewAd leaves it playing until its page closes it.
+            bool endedEarly = false;
+            await PlayAsync(ad, "DEFAULT-0001", async () =>
+            {
+                ad.OnAdEnd += (s, e) => endedEarly = true;
+                ad.CloseFlexViewAd("DEFAULT-0001");
+                await Task.Delay(1000);
+                Assert.False(endedEarly);
+                (await SdkHost.FindAdPageAsync()).RaiseScriptNotify("mraid://close");
+            });
         }
 
         [Fact]

@@ -27,7 +27,8 @@ namespace DraleRel.Tests
             Application.Current = new Application();
             Window.Current.Content = new Grid();
             Window.Current.Activate();
-            Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" });
+            Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
+                new PlacementInfo("FLEX-0003") { Format = "flexview" });
             Endpoint = Server.Start();
         }
 

@@ -27,7 +27,7 @@ namespace AdServer
         public bool Incentivized { get; set; }
         public bool HeaderBidding { get; set; }
         public bool AutoCached { get; set; }
-        /// <summary>"banner" or "mrec" for banner placements; null for full-screen ones.</summary>
+        /// <summary>The template type: "banner", "mrec" or "flexview"; null for full-screen ads.</summary>
         public string Format { get; set; }
         /// <summary>The ad type served: zenteza_mraid (a zip template), zenteza_local (a video
         /// and a zip end card), zenteza_streaming (a remote video) or third_party_mraid (inline
@@ -217,7 +217,7 @@ namespace AdServer
                 {
                     case "zenteza_local":
                         markup["url"] = FileUri(adId + ".mp4");
-                        markup["postBundle"] = FileUri(adId + ".zip");
+                        markup["postBundle"] = FileUri(adId + "-endcard.zip");
                         break;
                     case "zenteza_streaming":
                         markup["url"] = FileUri(adId + ".mp4");
@@ -241,7 +241,8 @@ namespace AdServer
         private string FileUri(string name) => new Uri(BaseUri, "files/" + name).ToString();
 
         /// <summary>
-        /// An ad's files: "ID.zip" is a bundle built here with an index.html naming the ad, and
+        /// An ad's files: "ID.zip" is a bundle built here with an index.html naming the ad (an MRAID
+        /// page, or for "ID-endcard.zip" a video end card whose buttons call actionClicked), and
         /// "ID.mp4" stands for the video (the media player stand-in does not decode it).
         /// </summary>
         private static byte[] File(string name)
@@ -252,7 +253,7 @@ namespace AdServer
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("index.html").Open()))
-                writer.Write($"<html><body><h1>{adId}</h1><button onclick=\"mraid.close()\">close</button></body></html>");
+                writer.Write($"<html><body><h1>{adId}</h1><button onclick=\"{(adId.EndsWith("-endcard") ? "actionClicked('close')" : "mraid.close()")}\">close</button></body></html>");
             return zip.ToArray();
         }
 
