@@ -12,7 +12,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 
-internal static class Program
+internal static partial class Program
 {
     private static void Main(string[] args)
     {
@@ -26,7 +26,9 @@ internal static class Program
         server.AddApp("example_app",
             new AdServer.PlacementInfo("DEFAULT-0001"),
             new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
-            new AdServer.PlacementInfo("FLEX-0003") { Format = "flexview" });
+            new AdServer.PlacementInfo("FLEX-0003") { Format = "flexview" },
+            new AdServer.PlacementInfo("BANNER-0004") { Format = "banner", RefreshSeconds = 2 },
+            new AdServer.PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 2 });
         // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
         Uri endpoint = server.Start(38555);
 
@@ -76,6 +78,7 @@ internal static class Program
             Console.WriteLine("Second play of the played ad: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
             Console.WriteLine("Play of an unknown placement: " + ad.PlayAdAsync(new AdConfig(), "UNKNOWN-9999").AsTask().Result);
             Thread.Sleep(2000);
+            ShowBanners(appId, endpoint);
         }
 
         Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got:");

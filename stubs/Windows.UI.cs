@@ -355,7 +355,8 @@ namespace Windows.UI.Xaml
         {
             Parent = parent;
             Arrange();
-            Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            // As in XAML, Loaded comes later, from the UI thread, once the element is in the live tree.
+            CoreDispatcher.Main.RunAsync(CoreDispatcherPriority.Low, () => { if (Parent == parent) Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this }); });
         }
 
         public object FindName(string name)

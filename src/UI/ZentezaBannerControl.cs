@@ -85,6 +85,24 @@ namespace DraleRel.UI
         private object m_syncObject;
 
         /// <summary>
+        /// The host creates the control (in its page, as XAML would) with an empty ad config, in
+        /// the SDK's namespace; placing it in the page raises Loaded, which starts initialisation.
+        /// </summary>
+        public ZentezaBannerControl()
+        {
+            m_config = new AdConfig2();
+            m_stopBannerLock = new object();
+            m_syncObject = new object();
+            initCompleted = new TaskCompletionSource<bool>();
+            adEnded = new TaskCompletionSource<bool>();
+            // The start and end handlers lock on these, so they start empty rather than null.
+            targetPlacement = "";
+            playingPlacement = "";
+            NameSpace = AdFactory2.k_sdkNamespace;
+            Loaded += ZentezaAdControl_Loaded;
+        }
+
+        /// <summary>
         /// Unsubscribes itself first so the handler runs once even if the control is loaded again,
         /// then starts initialisation. Because the method is async void, errors are logged here
         /// rather than thrown.
@@ -809,6 +827,13 @@ namespace DraleRel.UI
                 await Windows.ApplicationModel.Core.CoreApplication.
                 MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                 {
+                    // Another caller's queued run may have set it up already; subscribing twice
+                    // would raise every event twice.
+                    if (m_zenteza_ad != null)
+                    {
+                        return;
+                    }
+
                     AdInitConfig webRequestParams = new AdInitConfig()
                     {
                         CleanStart = CleanStart

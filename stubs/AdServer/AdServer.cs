@@ -29,6 +29,8 @@ namespace AdServer
         public bool AutoCached { get; set; }
         /// <summary>The template type: "banner", "mrec" or "flexview"; null for full-screen ads.</summary>
         public string Format { get; set; }
+        /// <summary>Seconds between banner refreshes (ad_refresh_duration); null for none.</summary>
+        public int? RefreshSeconds { get; set; }
         /// <summary>The ad type served: zenteza_mraid (a zip template), zenteza_local (a video
         /// and a zip end card), zenteza_streaming (a remote video) or third_party_mraid (inline
         /// HTML).</summary>
@@ -157,8 +159,9 @@ namespace AdServer
                     ["is_auto_cached"] = p.AutoCached,
                     ["is_incentivized"] = p.Incentivized,
                     ["header_bidding"] = p.HeaderBidding,
-                    ["supported_template_types"] = new JsonArray(p.Format == null ? new JsonNode[] { "flexview", "mraid" } : new JsonNode[] { p.Format }),
-                    ["supported_ad_formats"] = new JsonArray(p.Format == null ? new JsonNode[] { "zenteza_mraid", "vungle_local" } : new JsonNode[] { p.Format }),
+                    ["ad_refresh_duration"] = p.RefreshSeconds,
+                    ["supported_template_types"] = new JsonArray(p.Format ?? "fullscreen"),
+                    ["supported_ad_formats"] = new JsonArray(p.AdType),
                 });
             }
             return new JsonObject
