@@ -4,6 +4,7 @@
  */
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using DraleRel;
 using DraleRel.UI;
 using Windows.UI.Xaml;
@@ -30,5 +31,16 @@ internal static partial class Program
             Thread.Sleep(1000);
             page.Children.Remove(control);
         }
+
+        // The same control showing a full-screen placement in place: LoadAd, IsAdPlayable, PlayAdAsync.
+        var inPlace = new ZentezaBannerControl { AppID = appId, ApiEndpoint = endpoint.ToString(), Placement = "DEFAULT-0001", Width = 640, Height = 360 };
+        inPlace.OnAdEnd += (s, e) => Console.WriteLine($"Ad control OnAdEnd: {e.Placement}");
+        page.Children.Add(inPlace);
+        inPlace.LoadAd();
+        for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !inPlace.IsAdPlayable();) Thread.Sleep(200);
+        Console.WriteLine("Ad control PlayAdAsync: " + inPlace.PlayAdAsync().AsTask().Result);
+        FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");
+        Thread.Sleep(2000);
+        page.Children.Remove(inPlace);
     }
 }

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DraleRel;
+using DraleRel.UI;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
@@ -31,6 +32,12 @@ internal static partial class Program
             new AdServer.PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 2 });
         // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
         Uri endpoint = server.Start(38555);
+
+        // A banner played before anything started the SDK: the control has no app id yet, so it
+        // refuses ("a banner Ad has not been loaded") and shows nothing.
+        var early = new ZentezaBannerControl { Placement = "BANNER-0004", IsBannerAd = true };
+        early.PlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+        Console.WriteLine($"Banner before init: playable={early.IsAdPlayable()}, SDK initialised={AdFactory.IsInitialized()}");
 
         int diagnostics = 0;
         var initialised = new ManualResetEventSlim();

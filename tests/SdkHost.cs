@@ -28,16 +28,20 @@ namespace DraleRel.Tests
             Window.Current.Content = new Grid();
             Window.Current.Activate();
             Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
-                new PlacementInfo("FLEX-0003") { Format = "flexview" });
+                new PlacementInfo("FLEX-0003") { Format = "flexview" },
+                new PlacementInfo("BANNER-0004") { Format = "banner", RefreshSeconds = 1 },
+                new PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 1 });
             Endpoint = Server.Start();
         }
 
         /// <summary>Starts the SDK for appId against the stand-in and waits for OnInitCompleted.</summary>
-        internal static async Task<(ZentezaAd ad, ConfigEventArgs init)> StartAsync(string appId = AppId)
+        internal static async Task<(ZentezaAd ad, ConfigEventArgs init)> StartAsync(string appId = AppId, DraleRelConfig config = null)
         {
             AdFactory2.DisposeInstance();
             var completed = new TaskCompletionSource<ConfigEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-            ZentezaAd ad = AdFactory.GetInstance(appId, new DraleRelConfig { ApiEndpoint = Endpoint });
+            config ??= new DraleRelConfig();
+            config.ApiEndpoint = Endpoint;
+            ZentezaAd ad = AdFactory.GetInstance(appId, config);
             ad.OnInitCompleted += (s, e) => completed.TrySetResult(e);
             var first = await Task.WhenAny(completed.Task, Task.Delay(TimeSpan.FromSeconds(60)));
             Assert.True(first == completed.Task, "OnInitCompleted was not raised");

@@ -1,0 +1,89 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using DraleRel.shared.Models.SkinnyBanners;
+using DraleRel.UI;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class BannerTests
+    {
+        /// <summary>Places a banner control in the page, as the app's XAML would, and counts its ad starts and ends.</summary>
+        private static (ZentezaBannerControl control, Func<int> starts, Func<int> ends) PlaceControl(string placement, double width, double height)
+        {
+            var control = new ZentezaBannerControl
+            {
+                AppID = SdkHost.AppId, ApiEndpoint = SdkHost.Endpoint.ToString(), Placement = placement, IsBannerAd = true, Width = width, Height = height,
+            };
+            int starts = 0, ends = 0;
+            control.OnAdStart += (s, e) => Interlocked.Increment(ref starts);
+            control.OnAdEnd += (s, e) => Interlocked.Increment(ref ends);
+            ((Grid)Window.Current.Content).Children.Add(control);
+            return (control, () => starts, () => ends);
+        }
+
+        private static async Task WaitFor(Func<bool> condition, double seconds = 10)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !condition();)
+                await Task.Delay(100);
+        }
+
+        [Fact]
+        public async Task BannerPlaysRefreshesAndStops()
+        {
+            await SdkHost.StartAsync();
+            var (control, starts, ends) = PlaceControl("BANNER-0004", 320, 50);
+            control.LoadAndPlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+            await WaitFor(() => starts() >= 2);
+            Assert.Equal(2, starts());
+
+            control.StopBannerAd();
+            await WaitFor(() => ends() >= 2);
+            int shown = starts();
+            await Task.Delay(1500);
+            Assert.Equal(shown, starts());
+            ((Grid)Window.Current.Content).Children.Remove(control);
+        }
+
+        [Fact]
+        public async Task MrecLoadsThenPlaysOnceWhenRefreshIsDisabled()
+        {
+            await SdkHost.StartAsync(config: new DraleRelConfig { DisableBannerRefresh = true });
+            try
+            {
+                var (control, starts, _) = PlaceControl("MREC-0005", 300, 250);
+                control.LoadMrecAd("MREC-0005");
+                await WaitFor(() => control.IsAdPlayable());
+                Assert.Equal(0, starts());
+                control.PlayMrecAd("MREC-0005");
+                await WaitFor(() => starts() >= 1);
+                await Task.Delay(2500);
+                Assert.Equal(1, starts());
+                control.StopBannerAd();
+                ((Grid)Window.Current.Content).Children.Remove(control);
+            }
+            finally
+            {
+                SkinnyBannerStateMachine.PublisherDisabledRefresh = false;
+            }
+        }
+
+        [Fact]
+        public async Task BannerWithoutTheSdkDoesNotPlay()
+        {
+            AdFactory2.DisposeInstance();
+            var control = new ZentezaBannerControl { Placement = "BANNER-0004", IsBannerAd = true };
+            bool started = false;
+            control.OnAdStart += (s, e) => started = true;
+            control.LoadBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+            control.PlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+            await Task.Delay(500);
+            Assert.False(control.IsAdPlayable());
+            Assert.False(started);
+            Assert.False(AdFactory.IsInitialized());
+        }
+    }
+}
