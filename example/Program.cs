@@ -29,7 +29,8 @@ internal static partial class Program
             new AdServer.PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
             new AdServer.PlacementInfo("FLEX-0003") { Format = "flexview" },
             new AdServer.PlacementInfo("BANNER-0004") { Format = "banner", RefreshSeconds = 2 },
-            new AdServer.PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 2 });
+            new AdServer.PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 2 },
+            new AdServer.PlacementInfo("HB-0006") { HeaderBidding = true });
         // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
         Uri endpoint = server.Start(38555);
 
@@ -38,6 +39,9 @@ internal static partial class Program
         var early = new ZentezaBannerControl { Placement = "BANNER-0004", IsBannerAd = true };
         early.PlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
         Console.WriteLine($"Banner before init: playable={early.IsAdPlayable()}, SDK initialised={AdFactory.IsInitialized()}");
+
+        string earlyToken = ZentezaAd.GetMediationSuperTokenBeforeInitialization(10240).AsTask().Result;
+        Console.WriteLine($"Super token before init: {earlyToken?.Length ?? 0} chars");
 
         int diagnostics = 0;
         var initialised = new ManualResetEventSlim();
@@ -86,6 +90,7 @@ internal static partial class Program
             Console.WriteLine("Play of an unknown placement: " + ad.PlayAdAsync(new AdConfig(), "UNKNOWN-9999").AsTask().Result);
             Thread.Sleep(2000);
             ShowBanners(appId, endpoint);
+            PlayMediatedAd(ad, server, appId);
         }
 
         Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got:");

@@ -11,7 +11,7 @@ namespace DraleRel.Tests
         {
             var (_, init) = await SdkHost.StartAsync();
             Assert.True(init.Initialized, init.ErrorMessage);
-            Assert.Equal(new[] { "BANNER-0004", "DEFAULT-0001", "FLEX-0003", "MREC-0005", "REWARDED-0002" }, init.Placements.Select(p => p.ReferenceId).OrderBy(r => r));
+            Assert.Equal(new[] { "BANNER-0004", "DEFAULT-0001", "FLEX-0003", "HB-0006", "MREC-0005", "REWARDED-0002" }, init.Placements.Select(p => p.ReferenceId).OrderBy(r => r));
             Assert.True(init.Placements.Single(p => p.ReferenceId == "REWARDED-0002").IsIncentivized);
             Assert.True(AdFactory.IsInitialized());
             Assert.Contains(SdkHost.Server.Requests, r => r.Path == "/config" && r.AppId == SdkHost.AppId);

@@ -30,7 +30,8 @@ namespace DraleRel.Tests
             Server.AddApp(AppId, new PlacementInfo("DEFAULT-0001"), new PlacementInfo("REWARDED-0002") { Incentivized = true, AdType = "zenteza_local" },
                 new PlacementInfo("FLEX-0003") { Format = "flexview" },
                 new PlacementInfo("BANNER-0004") { Format = "banner", RefreshSeconds = 1 },
-                new PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 1 });
+                new PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 1 },
+                new PlacementInfo("HB-0006") { HeaderBidding = true });
             Endpoint = Server.Start();
         }
 

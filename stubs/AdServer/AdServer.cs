@@ -241,6 +241,27 @@ namespace AdServer
             return new JsonObject { ["ads"] = new JsonArray(new JsonObject { ["placement_reference_id"] = requested, ["ad_markup"] = markup }) };
         }
 
+        /// <summary>
+        /// What a mediation partner hands the app after it wins a bid with the SDK's super token:
+        /// version 2 markup whose "adunit" is an /ads reply for the placement, gzipped and base64
+        /// encoded, plus an impression URL back here. An empty token wins nothing (null).
+        /// </summary>
+        public string MediationMarkup(string appId, string placement, string superToken)
+        {
+            lock (m_requests) m_requests.Add(new ReceivedRequest { Method = "BID", Path = "/bid", AppId = appId, Body = superToken });
+            PlacementInfo[] placements;
+            lock (m_apps) if (string.IsNullOrEmpty(superToken) || !m_apps.TryGetValue(appId, out placements)) return null;
+            var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionMode.Compress))
+                gzip.Write(Json(Ads(appId, placements, new JsonObject { ["request"] = new JsonObject { ["placements"] = new JsonArray(placement) } })));
+            return new JsonObject
+            {
+                ["version"] = 2,
+                ["adunit"] = Convert.ToBase64String(packed.ToArray()),
+                ["impression"] = new JsonArray(new Uri(BaseUri, "impression?placement=" + placement).ToString()),
+            }.ToJsonString();
+        }
+
         private string FileUri(string name) => new Uri(BaseUri, "files/" + name).ToString();
 
         /// <summary>
