@@ -14,7 +14,7 @@ internal static partial class Program
 {
     private static void ShowBanners(string appId, Uri endpoint)
     {
-        var page = (Grid)Window.Current.Content;
+        var page = s_page;
         foreach (var (placement, size, width, height) in new[] { ("BANNER-0004", BannerSize.Banner_320x50, 320, 50), ("MREC-0005", BannerSize.MREC_Banner_Medium, 300, 250) })
         {
             var control = new ZentezaBannerControl { AppID = appId, ApiEndpoint = endpoint.ToString(), Placement = placement, IsBannerAd = true, Width = width, Height = height };

@@ -15,12 +15,15 @@ using Windows.UI.Xaml.Media;
 
 internal static partial class Program
 {
+    // The app's own page, where it places its banner controls.
+    private static readonly Grid s_page = new Grid();
+
     private static void Main(string[] args)
     {
         bool verbose = args.Contains("--verbose");
         string appId = args.FirstOrDefault(a => !a.StartsWith("--")) ?? "example_app";
         Application.Current = new Application();
-        Window.Current.Content = new Grid();
+        Window.Current.Content = s_page;
         Window.Current.Activate();
 
         using var server = new AdServer.LocalAdServer();
@@ -86,11 +89,15 @@ internal static partial class Program
             Console.WriteLine("PlayAdAsync (flex view): " + ad.PlayAdAsync(new AdConfig(), "FLEX-0003").AsTask().Result);
             ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1);
             Thread.Sleep(3000);
-            Console.WriteLine("Second play of the played ad: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
+            // Refused unless an earlier run left another ad of this placement in the cache.
+            string second = ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result;
+            Console.WriteLine("Second play of the played ad: " + second);
+            if (!string.IsNullOrEmpty(second)) { FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close"); Thread.Sleep(1000); }
             Console.WriteLine("Play of an unknown placement: " + ad.PlayAdAsync(new AdConfig(), "UNKNOWN-9999").AsTask().Result);
             Thread.Sleep(2000);
             ShowBanners(appId, endpoint);
             PlayMediatedAd(ad, server, appId);
+            ShowConsent(ad, server);
         }
 
         Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got:");
