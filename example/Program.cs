@@ -35,7 +35,14 @@ internal static partial class Program
             new AdServer.PlacementInfo("MREC-0005") { Format = "mrec", RefreshSeconds = 2 },
             new AdServer.PlacementInfo("HB-0006") { HeaderBidding = true });
         // A fixed port when free, so the endpoints a previous run stored still reach the stand-in.
+        server.DataProtectedCountry = true;
         Uri endpoint = server.Start(38555);
+        // The user's part: when the SDK asks for consent (GDPR), the user taps the first button.
+        ContentDialog.Shown += (s, dialog) =>
+        {
+            Console.WriteLine($"Consent dialog: '{dialog.Title}' [{dialog.PrimaryButtonText}] [{dialog.SecondaryButtonText}]; the user taps the first");
+            dialog.Answer(ContentDialogResult.Primary);
+        };
 
         // A banner played before anything started the SDK: the control has no app id yet, so it
         // refuses ("a banner Ad has not been loaded") and shows nothing.
@@ -70,18 +77,18 @@ internal static partial class Program
             for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !(ad.IsAdPlayable("DEFAULT-0001") && ad.IsAdPlayable("REWARDED-0002"));)
                 Thread.Sleep(200);
 
-            Console.WriteLine("PlayAdAsync: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
-            // The user taps the page's close button, and the page sends "mraid://close".
-            WebView page = FindAdPage(TimeSpan.FromSeconds(10));
-            Console.WriteLine("Ad page: " + page?.Source);
-            page?.RaiseScriptNotify("mraid://close");
-            Thread.Sleep(2000);
             Console.WriteLine("PlayAdAsync (video): " + ad.PlayAdAsync(new AdConfig(), "REWARDED-0002").AsTask().Result);
             // The video ends by itself; the user then closes its end card once it shows.
             Thread.Sleep(1500);
-            page = FindAdPage(TimeSpan.FromSeconds(10));
+            WebView page = FindAdPage(TimeSpan.FromSeconds(10));
             Console.WriteLine("End card: " + page?.Source);
             page?.RaiseScriptNotify("close");
+            Thread.Sleep(2000);
+            Console.WriteLine("PlayAdAsync: " + ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result);
+            // The user taps the page's close button, and the page sends "mraid://close".
+            page = FindAdPage(TimeSpan.FromSeconds(10));
+            Console.WriteLine("Ad page: " + page?.Source);
+            page?.RaiseScriptNotify("mraid://close");
             Thread.Sleep(2000);
             ad.LoadAd("FLEX-0003");
             for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsAdPlayable("FLEX-0003");) Thread.Sleep(200);

@@ -55,6 +55,9 @@ namespace AdServer
 
         public Uri BaseUri { get; private set; }
 
+        /// <summary>Whether /config tells the SDK that the device is in a country whose law asks for GDPR consent.</summary>
+        public bool DataProtectedCountry { get; set; }
+
         public ReceivedRequest[] Requests { get { lock (m_requests) return m_requests.ToArray(); } }
 
         public void AddApp(string appId, params PlacementInfo[] placements) { lock (m_apps) m_apps[appId] = placements; }
@@ -173,7 +176,7 @@ namespace AdServer
                 ["will_play_ad"] = new JsonObject { ["enabled"] = true, ["request_timeout"] = 3000 },
                 ["gdpr"] = new JsonObject
                 {
-                    ["is_country_data_protected"] = false,
+                    ["is_country_data_protected"] = DataProtectedCountry,
                     ["consent_title"] = "Privacy",
                     ["consent_message"] = "Ads may use data about this device.",
                     ["consent_message_version"] = "1",

@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class ConsentTests
+    {
+        /// <summary>The body of the first /ads request sent after loading the placement.</summary>
+        private static async Task<string> NextAdsRequestAsync(ZentezaAd ad)
+        {
+            int seen = SdkHost.Server.Requests.Length;
+            ad.LoadAd("DEFAULT-0001");
+            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; await Task.Delay(100))
+                if (SdkHost.Server.Requests.Skip(seen).FirstOrDefault(r => r.Path == "/ads") is AdServer.ReceivedRequest r) return r.Body;
+            return null;
+        }
+
+        [Fact]
+        public async Task ConsentSurvivesARestartAndGoesOutWithRequests()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            ad.Controller.UpdateConsentStatus(ConsentDecision.ZentezaConsentDenied, "5");
+            AdFactory.UpdateCcpaStatus(CcpaConsentStatus.OptedOut);
+            AdFactory.UpdateCoppaStatus(true);
+
+            (ad, _) = await SdkHost.StartAsync();
+            Assert.Equal(ConsentDecision.ZentezaConsentDenied, ad.Controller.GetCurrentConsentStatus());
+            Assert.Equal("5", ad.Controller.GetConsentMessageVersion());
+            Assert.Equal(CcpaConsentStatus.OptedOut, AdFactory.GetCcpaStatus());
+            Assert.True(AdFactory.GetCoppaStatus());
+
+            string body = await NextAdsRequestAsync(ad);
+            Assert.Contains("\"consent_status\":\"opted_out\"", body);
+            Assert.Contains("\"consent_message_version\":\"5\"", body);
+            Assert.Contains("\"ccpa\":{\"status\":\"opted_out\"}", body);
+            Assert.Contains("\"is_coppa\":true", body);
+
+            ad.Controller.UpdateConsentStatus(ConsentDecision.ZentezaConsentAccepted, "6");
+            AdFactory.UpdateCcpaStatus(CcpaConsentStatus.OptedIn);
+            AdFactory.UpdateCoppaStatus(false);
+            Assert.Equal(ConsentDecision.ZentezaConsentAccepted, ad.Controller.GetCurrentConsentStatus());
+            Assert.Equal(CcpaConsentStatus.OptedIn, AdFactory.GetCcpaStatus());
+        }
+
+        [Fact]
+        public async Task UnknownOrTimedOutDecisions()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            ad.Controller.UpdateConsentStatus(ConsentDecision.ZentezaDeniedByTimeout, "7");
+            Assert.Equal(ConsentDecision.ZentezaConsentDenied, ad.Controller.GetCurrentConsentStatus());
+            ad.Controller.UpdateConsentStatus((ConsentDecision)99, "8");
+            Assert.Null(ad.Controller.GetCurrentConsentStatus());
+        }
+    }
+}
