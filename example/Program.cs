@@ -53,6 +53,9 @@ internal static partial class Program
         string earlyToken = ZentezaAd.GetMediationSuperTokenBeforeInitialization(10240).AsTask().Result;
         Console.WriteLine($"Super token before init: {earlyToken?.Length ?? 0} chars");
 
+        // All of the SDK's HTTP goes through a proxy; the stand-in also answers proxy-form requests.
+        AdFactory.ForceUnityProxy(endpoint.ToString());
+
         int diagnostics = 0;
         var initialised = new ManualResetEventSlim();
         ZentezaAd ad = AdFactory.GetInstance(appId, new DraleRelConfig { ApiEndpoint = endpoint });
@@ -105,10 +108,18 @@ internal static partial class Program
             ShowBanners(appId, endpoint);
             PlayMediatedAd(ad, server, appId);
             ShowConsent(ad, server);
+
+            AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.ShowInPopup);
+            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsAdPlayable("DEFAULT-0001");) Thread.Sleep(200);
+            Console.WriteLine($"Display method {AdFactory.GetMethodOfDisplayingAds()}: PlayAdAsync: {ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result}, open popups: {VisualTreeHelper.GetOpenPopups(Window.Current).Count}");
+            FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");
+            Thread.Sleep(2000);
+            AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.Legacy);
         }
 
-        Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got:");
-        foreach (var r in server.Requests) Console.WriteLine($"  {r.Method} {r.Path}");
+        Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got ({server.Requests.Count(r => r.ViaProxy)} through the proxy):");
+        foreach (var g in server.Requests.GroupBy(r => r.Path.StartsWith("/files/") ? "GET /files/..." : $"{r.Method} {r.Path}"))
+            Console.WriteLine($"  {g.Key} x{g.Count()}");
         AdFactory2.DisposeInstance();
         Console.WriteLine($"After DisposeInstance: IsInitialized={AdFactory.IsInitialized()}");
     }

@@ -45,6 +45,36 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task ConsentDialogAsksBeforeAVideoAndKeepsTheAnswer()
+        {
+            SdkHost.Server.DataProtectedCountry = true;
+            string asked = null;
+            EventHandler<Windows.UI.Xaml.Controls.ContentDialog> user = (s, dialog) =>
+            {
+                asked = dialog.SecondaryButtonText;
+                dialog.Answer(Windows.UI.Xaml.Controls.ContentDialogResult.Secondary);
+            };
+            Windows.UI.Xaml.Controls.ContentDialog.Shown += user;
+            try
+            {
+                var (ad, _) = await SdkHost.StartAsync();
+                ad.Controller.UpdateConsentStatus((ConsentDecision)99, "1");
+                await SdkHost.LoadAsync(ad, "REWARDED-0002");
+                Assert.StartsWith("REWARDED-0002", await ad.PlayAdAsync(new AdConfig(), "REWARDED-0002"));
+                Assert.Equal("Deny", asked);
+                Assert.Equal(ConsentDecision.ZentezaConsentDenied, ad.Controller.GetCurrentConsentStatus());
+                await Task.Delay(1500);
+                (await SdkHost.FindAdPageAsync())?.RaiseScriptNotify("close");
+                await Task.Delay(1000);
+            }
+            finally
+            {
+                Windows.UI.Xaml.Controls.ContentDialog.Shown -= user;
+                SdkHost.Server.DataProtectedCountry = false;
+            }
+        }
+
+        [Fact]
         public async Task UnknownOrTimedOutDecisions()
         {
             var (ad, _) = await SdkHost.StartAsync();

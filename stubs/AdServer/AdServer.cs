@@ -43,6 +43,8 @@ namespace AdServer
         public string Path { get; set; }
         public string AppId { get; set; }
         public string Body { get; set; }
+        /// <summary>True when the request came in proxy form (an absolute URL), i.e. through a proxy setting.</summary>
+        public bool ViaProxy { get; set; }
         public override string ToString() => $"{Method} {Path} {Body}";
     }
 
@@ -96,6 +98,7 @@ namespace AdServer
                 Method = context.Request.HttpMethod,
                 Path = context.Request.Url.AbsolutePath.TrimEnd('/'),
                 AppId = context.Request.Headers["X-Zenteza-App-Id"],
+                ViaProxy = context.Request.RawUrl.StartsWith("http"),
                 Body = new StreamReader(context.Request.Headers["Content-Encoding"] == "gzip"
                     ? new GZipStream(context.Request.InputStream, CompressionMode.Decompress) : context.Request.InputStream).ReadToEnd(),
             };
