@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -23,6 +24,28 @@ namespace DraleRel.Tests
             var (_, init) = await SdkHost.StartAsync("no_such_app");
             Assert.False(init.Initialized);
             Assert.False(string.IsNullOrEmpty(init.ErrorMessage));
+        }
+
+        [Fact]
+        public async Task ConfigStartsCacheBustingAndSessionReports()
+        {
+            SdkHost.Server.SessionLimit = 3;
+            try
+            {
+                int seen = SdkHost.Server.Requests.Length;
+                var (ad, _) = await SdkHost.StartAsync();
+                ad.LoadAd("DEFAULT-0001");
+                ad.LoadAd("UNKNOWN-9999");
+                for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !SdkHost.Server.Requests.Skip(seen).Any(r => r.Path == "/sdk_bi"); )
+                    await Task.Delay(100);
+                var sent = SdkHost.Server.Requests.Skip(seen).ToList();
+                Assert.Contains(sent, r => r.Path == "/cache_bust" && r.Body.Contains("last_cache_bust"));
+                Assert.Contains(sent, r => r.Path == "/sdk_bi" && r.Body.Contains("\"session_events\":[{"));
+            }
+            finally
+            {
+                SdkHost.Server.SessionLimit = 40;
+            }
         }
     }
 }

@@ -81,6 +81,29 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task PopupDisplayMethodShowsTheAdInAPopup()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            await SdkHost.LoadAsync(ad, "DEFAULT-0001");
+            AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.ShowInPopup);
+            try
+            {
+                Assert.Equal(DisplayAdMethod.ShowInPopup, AdFactory.GetMethodOfDisplayingAds());
+                await PlayAsync(ad, "DEFAULT-0001", async () =>
+                {
+                    Assert.Single(Windows.UI.Xaml.Media.VisualTreeHelper.GetOpenPopups(Windows.UI.Xaml.Window.Current));
+                    (await SdkHost.FindAdPageAsync()).RaiseScriptNotify("mraid://close");
+                });
+                await Task.Delay(500);
+                Assert.Empty(Windows.UI.Xaml.Media.VisualTreeHelper.GetOpenPopups(Windows.UI.Xaml.Window.Current));
+            }
+            finally
+            {
+                AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.Legacy);
+            }
+        }
+
+        [Fact]
         public async Task UnlistedOrUnloadedPlacementsDoNotPlay()
         {
             var (ad, _) = await SdkHost.StartAsync();

@@ -60,6 +60,9 @@ namespace AdServer
         /// <summary>Whether /config tells the SDK that the device is in a country whose law asks for GDPR consent.</summary>
         public bool DataProtectedCountry { get; set; }
 
+        /// <summary>How many session events the SDK gathers before it sends them (session.limit).</summary>
+        public int SessionLimit { get; set; } = 40;
+
         public ReceivedRequest[] Requests { get { lock (m_requests) return m_requests.ToArray(); } }
 
         public void AddApp(string appId, params PlacementInfo[] placements) { lock (m_apps) m_apps[appId] = placements; }
@@ -190,7 +193,7 @@ namespace AdServer
                 ["crash_report"] = new JsonObject { ["enabled"] = true, ["max_send_amount"] = 5 },
                 ["clever_cache"] = new JsonObject { ["enabled"] = true },
                 ["cache_bust"] = new JsonObject { ["enabled"] = true, ["interval"] = 3600000 },
-                ["session"] = new JsonObject { ["enabled"] = true, ["limit"] = 40 },
+                ["session"] = new JsonObject { ["enabled"] = true, ["limit"] = SessionLimit },
                 ["disable_ad_id"] = false,
             };
         }
