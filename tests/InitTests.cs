@@ -34,8 +34,9 @@ namespace DraleRel.Tests
             {
                 int seen = SdkHost.Server.Requests.Length;
                 var (ad, _) = await SdkHost.StartAsync();
-                ad.LoadAd("DEFAULT-0001");
+                await SdkHost.LoadAsync(ad, "DEFAULT-0001");
                 ad.LoadAd("UNKNOWN-9999");
+                ad.LoadAd("DEFAULT-0001");
                 for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !SdkHost.Server.Requests.Skip(seen).Any(r => r.Path == "/sdk_bi"); )
                     await Task.Delay(100);
                 var sent = SdkHost.Server.Requests.Skip(seen).ToList();
