@@ -27,8 +27,10 @@ internal static partial class Program
         for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !server.Requests.Skip(seen).Any(r => r.Path == "/ads");) Thread.Sleep(100);
         var request = server.Requests.Skip(seen).FirstOrDefault(r => r.Path == "/ads");
         var user = request == null ? null : System.Text.Json.Nodes.JsonNode.Parse(request.Body)?["user"];
-        Console.WriteLine($"Next /ads request carries: {user?.ToJsonString() ?? "(none)"}");
-        Console.WriteLine($"  with COPPA: {request?.Body.Contains("coppa")}");
+        foreach (var part in new[] { "gdpr", "ccpa", "coppa" })
+            Console.WriteLine($"Next /ads request carries {part}: {user?[part]?.ToJsonString()}");
+        // SDK vision, which the config turned on, reports the views counted so far.
+        Console.WriteLine($"  and views counted by SDK vision: {user?["vision"]?["aggregate"]?[0]?["total_view_count"]}");
 
         // A decision the SDK does not know is stored as unknown.
         sdk.UpdateConsentStatus((ConsentDecision)99, "4");

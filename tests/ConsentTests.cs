@@ -83,5 +83,20 @@ namespace DraleRel.Tests
             ad.Controller.UpdateConsentStatus((ConsentDecision)99, "8");
             Assert.Null(ad.Controller.GetCurrentConsentStatus());
         }
+
+        [Fact]
+        public async Task ViewsCountedBySdkVisionGoOutWithRequests()
+        {
+            var (ad, _) = await SdkHost.StartAsync();
+            await SdkHost.LoadAsync(ad, "FLEX-0003");
+            var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ad.OnAdEnd += (s, e) => ended.TrySetResult(true);
+            await ad.PlayAdAsync(new AdConfig(), "FLEX-0003");
+            ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1);
+            await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+            string body = await NextAdsRequestAsync(ad);
+            Assert.Contains("\"vision\":{\"aggregate\":[{\"window\":1", body);
+            Assert.Contains("\"campaign_id\":\"campaign-FLEX-0003\"", body);
+        }
     }
 }

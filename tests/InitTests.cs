@@ -48,5 +48,21 @@ namespace DraleRel.Tests
                 SdkHost.Server.SessionLimit = 40;
             }
         }
+
+        [Fact]
+        public async Task TooLittleDiskSpaceStopsInitialisation()
+        {
+            var before = DraleRel.shared.Controllers.LowDiskSpaceController.MinimumDiskSpaceForInit;
+            try
+            {
+                var (_, init) = await SdkHost.StartAsync(config: new DraleRelConfig { MinimumDiskSpaceForInit = ulong.MaxValue });
+                Assert.False(init.Initialized);
+                Assert.Contains("not enough file system space", init.ErrorMessage);
+            }
+            finally
+            {
+                DraleRel.shared.Controllers.LowDiskSpaceController.MinimumDiskSpaceForInit = before;
+            }
+        }
     }
 }

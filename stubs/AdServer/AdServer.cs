@@ -192,6 +192,13 @@ namespace AdServer
                 ["logging"] = new JsonObject { ["enabled"] = true },
                 ["crash_report"] = new JsonObject { ["enabled"] = true, ["max_send_amount"] = 5 },
                 ["clever_cache"] = new JsonObject { ["enabled"] = true },
+                ["vision"] = new JsonObject
+                {
+                    ["enabled"] = true,
+                    ["aggregation_filters"] = new JsonArray("campaign_details", "creative_details"),
+                    ["aggregation_time_windows"] = new JsonArray(1, 7),
+                    ["view_limit"] = new JsonObject { ["device"] = 100, ["wifi"] = 100, ["mobile"] = 50 },
+                },
                 ["cache_bust"] = new JsonObject { ["enabled"] = true, ["interval"] = 3600000 },
                 ["session"] = new JsonObject { ["enabled"] = true, ["limit"] = SessionLimit },
                 ["disable_ad_id"] = false,
