@@ -257,7 +257,7 @@ namespace DraleRel
 
             if (InstanceManager.Environemnt.ContainsKey(nameSpace))
             {
-                InstanceManager.Environemnt[nameSpace].DbInstance.Dispose();
+                InstanceManager.Environemnt[nameSpace].DbInstance?.Dispose();
             }
 
             InstanceManager.Environemnt.Clear();
