@@ -35,18 +35,24 @@ namespace DraleRel.Tests
             Endpoint = Server.Start();
         }
 
-        /// <summary>Starts the SDK for appId against the stand-in and waits for OnInitCompleted.</summary>
+        /// <summary>
+        /// Starts the SDK for appId against the stand-in and waits for OnInitCompleted. The SDK can
+        /// raise it before a handler added after GetInstance is in place; then it starts again.
+        /// </summary>
         internal static async Task<(ZentezaAd ad, ConfigEventArgs init)> StartAsync(string appId = AppId, DraleRelConfig config = null)
         {
-            AdFactory2.DisposeInstance();
-            var completed = new TaskCompletionSource<ConfigEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-            config ??= new DraleRelConfig();
-            config.ApiEndpoint = Endpoint;
-            ZentezaAd ad = AdFactory.GetInstance(appId, config);
-            ad.OnInitCompleted += (s, e) => completed.TrySetResult(e);
-            var first = await Task.WhenAny(completed.Task, Task.Delay(TimeSpan.FromSeconds(60)));
-            Assert.True(first == completed.Task, "OnInitCompleted was not raised");
-            return (ad, completed.Task.Result);
+            for (int attempt = 0; ; attempt++)
+            {
+                AdFactory2.DisposeInstance();
+                var completed = new TaskCompletionSource<ConfigEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+                config ??= new DraleRelConfig();
+                config.ApiEndpoint = Endpoint;
+                ZentezaAd ad = AdFactory.GetInstance(appId, config);
+                ad.OnInitCompleted += (s, e) => completed.TrySetResult(e);
+                var first = await Task.WhenAny(completed.Task, Task.Delay(TimeSpan.FromSeconds(15)));
+                if (first == completed.Task) return (ad, completed.Task.Result);
+                Assert.True(attempt < 2, "OnInitCompleted was not raised");
+            }
         }
 
         /// <summary>Loads a placement and waits until the SDK reports it playable.</summary>
