@@ -15,7 +15,9 @@ internal static partial class Program
     private static void ShowBanners(string appId, Uri endpoint)
     {
         var page = s_page;
-        foreach (var (placement, size, width, height) in new[] { ("BANNER-0004", BannerSize.Banner_320x50, 320, 50), ("MREC-0005", BannerSize.MREC_Banner_Medium, 300, 250) })
+        foreach (var (placement, size, width, height) in new[] {
+            ("BANNER-0004", BannerSize.Banner_320x50, 320, 50), ("BANNER-0004", BannerSize.BannerShort_300x50, 300, 50),
+            ("BANNER-0004", BannerSize.BannerLeaderboard_728x90, 728, 90), ("MREC-0005", BannerSize.MREC_Banner_Medium, 300, 250) })
         {
             var control = new ZentezaBannerControl { AppID = appId, ApiEndpoint = endpoint.ToString(), Placement = placement, IsBannerAd = true, Width = width, Height = height };
             int starts = 0;
@@ -26,7 +28,7 @@ internal static partial class Program
             else control.LoadAndPlayBannerAd(placement, size);
             // The config asks for a refresh every 2 seconds: wait for the second ad.
             for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && starts < 2;) Thread.Sleep(200);
-            Console.WriteLine($"{placement}: {starts} ads shown, control content: {control.Content?.GetType().Name}");
+            Console.WriteLine($"{placement} {size}: {starts} ads shown, control content: {control.Content?.GetType().Name}");
             control.StopBannerAd();
             Thread.Sleep(1000);
             page.Children.Remove(control);
