@@ -27,7 +27,7 @@ internal static partial class Program
             if (size == BannerSize.MREC_Banner_Medium) control.LoadAndPlayMrecAd(placement);
             else control.LoadAndPlayBannerAd(placement, size);
             // The config asks for a refresh every 2 seconds: wait for the second ad.
-            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && starts < 2;) Thread.Sleep(200);
+            WaitUntil(() => starts >= 2, 20);
             Console.WriteLine($"{placement} {size}: {starts} ads shown, control content: {control.Content?.GetType().Name}");
             control.StopBannerAd();
             Thread.Sleep(1000);
@@ -39,7 +39,7 @@ internal static partial class Program
         inPlace.OnAdEnd += (s, e) => Console.WriteLine($"Ad control OnAdEnd: {e.Placement}");
         page.Children.Add(inPlace);
         inPlace.LoadAd();
-        for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !inPlace.IsAdPlayable();) Thread.Sleep(200);
+        WaitUntil(() => inPlace.IsAdPlayable(), 20);
         Console.WriteLine("Ad control PlayAdAsync: " + inPlace.PlayAdAsync().AsTask().Result);
         FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");
         Thread.Sleep(2000);

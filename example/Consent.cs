@@ -24,7 +24,7 @@ internal static partial class Program
         // The next request carries them: load an ad and look at what the stand-in got.
         int seen = server.Requests.Length;
         ad.LoadAd("DEFAULT-0001");
-        for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !server.Requests.Skip(seen).Any(r => r.Path == "/ads");) Thread.Sleep(100);
+        WaitUntil(() => server.Requests.Skip(seen).Any(r => r.Path == "/ads"), 10);
         var request = server.Requests.Skip(seen).FirstOrDefault(r => r.Path == "/ads");
         var user = request == null ? null : System.Text.Json.Nodes.JsonNode.Parse(request.Body)?["user"];
         foreach (var part in new[] { "gdpr", "ccpa", "coppa" })

@@ -15,7 +15,7 @@ internal static partial class Program
         Console.WriteLine($"Super token: {token.Length} chars");
         string markup = server.MediationMarkup(appId, placement, token);
         Console.WriteLine("LoadMediatedAd: " + ad.LoadMediatedAd(placement, markup));
-        for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsMediatedAdPlayable(placement, markup);) Thread.Sleep(200);
+        WaitUntil(() => ad.IsMediatedAdPlayable(placement, markup), 20);
         Console.WriteLine("IsMediatedAdPlayable: " + ad.IsMediatedAdPlayable(placement, markup));
         Console.WriteLine("PlayMediatedAd: " + ad.PlayMediatedAd(placement, new AdConfig(), markup).AsTask().Result);
         FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");

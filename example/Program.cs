@@ -77,8 +77,7 @@ internal static partial class Program
             ad.OnAdEnd += (s, e) => Console.WriteLine($"OnAdEnd: {e.Placement} watched={e.WatchedDuration} clicked={e.CallToActionClicked}");
             ad.LoadAd("DEFAULT-0001");
             ad.LoadAd("REWARDED-0002");
-            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !(ad.IsAdPlayable("DEFAULT-0001") && ad.IsAdPlayable("REWARDED-0002"));)
-                Thread.Sleep(200);
+            WaitUntil(() => ad.IsAdPlayable("DEFAULT-0001") && ad.IsAdPlayable("REWARDED-0002"), 20);
 
             Console.WriteLine("PlayAdAsync (video): " + ad.PlayAdAsync(new AdConfig(), "REWARDED-0002").AsTask().Result);
             // The video ends by itself; the user then closes its end card once it shows.
@@ -94,7 +93,7 @@ internal static partial class Program
             page?.RaiseScriptNotify("mraid://close");
             Thread.Sleep(2000);
             ad.LoadAd("FLEX-0003");
-            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsAdPlayable("FLEX-0003");) Thread.Sleep(200);
+            WaitUntil(() => ad.IsAdPlayable("FLEX-0003"), 20);
             Console.WriteLine("DumpContent: " + ad.DumpContent().Length + " chars, FLEX-0003 stored: " + ad.DumpContent().Contains("FLEX-0003"));
             Console.WriteLine("PlayAdAsync (flex view): " + ad.PlayAdAsync(new AdConfig(), "FLEX-0003").AsTask().Result);
             ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1);
@@ -110,7 +109,7 @@ internal static partial class Program
             ShowConsent(ad, server);
 
             AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.ShowInPopup);
-            for (var end = DateTime.Now.AddSeconds(20); DateTime.Now < end && !ad.IsAdPlayable("DEFAULT-0001");) Thread.Sleep(200);
+            WaitUntil(() => ad.IsAdPlayable("DEFAULT-0001"), 20);
             Console.WriteLine($"Display method {AdFactory.GetMethodOfDisplayingAds()}: PlayAdAsync: {ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result}, open popups: {VisualTreeHelper.GetOpenPopups(Window.Current).Count}");
             FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");
             Thread.Sleep(2000);
@@ -133,9 +132,15 @@ internal static partial class Program
                 if (Find(VisualTreeHelper.GetChild(e, i)) is WebView found) return found;
             return null;
         }
-        for (var end = DateTime.Now + timeout; DateTime.Now < end; Thread.Sleep(100))
-            foreach (var root in new List<DependencyObject>(VisualTreeHelper.GetOpenPopups(Window.Current)) { Window.Current.Content })
-                if (Find(root) is WebView page) return page;
-        return null;
+        WebView page = null;
+        WaitUntil(() => (page = new List<DependencyObject>(VisualTreeHelper.GetOpenPopups(Window.Current)) { Window.Current.Content }
+            .Select(Find).FirstOrDefault(found => found != null)) != null, timeout.TotalSeconds);
+        return page;
+    }
+
+    /// <summary>Polls condition until it holds or the time runs out, as a host waiting on the SDK would.</summary>
+    private static void WaitUntil(Func<bool> condition, double seconds)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !condition();) Thread.Sleep(100);
     }
 }

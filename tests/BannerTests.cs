@@ -25,23 +25,17 @@ namespace DraleRel.Tests
             return (control, () => starts, () => ends);
         }
 
-        private static async Task WaitFor(Func<bool> condition, double seconds = 10)
-        {
-            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !condition();)
-                await Task.Delay(100);
-        }
-
         [Fact]
         public async Task BannerPlaysRefreshesAndStops()
         {
             await SdkHost.StartAsync();
             var (control, starts, ends) = PlaceControl("BANNER-0004", 320, 50);
             control.LoadAndPlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
-            await WaitFor(() => starts() >= 2);
+            await SdkHost.WaitForAsync(() => starts() >= 2);
             Assert.Equal(2, starts());
 
             control.StopBannerAd();
-            await WaitFor(() => ends() >= 2);
+            await SdkHost.WaitForAsync(() => ends() >= 2);
             int shown = starts();
             await Task.Delay(1500);
             Assert.Equal(shown, starts());
@@ -56,10 +50,10 @@ namespace DraleRel.Tests
             {
                 var (control, starts, _) = PlaceControl("MREC-0005", 300, 250);
                 control.LoadMrecAd("MREC-0005");
-                await WaitFor(() => control.IsAdPlayable());
+                await SdkHost.WaitForAsync(() => control.IsAdPlayable());
                 Assert.Equal(0, starts());
                 control.PlayMrecAd("MREC-0005");
-                await WaitFor(() => starts() >= 1);
+                await SdkHost.WaitForAsync(() => starts() >= 1);
                 await Task.Delay(2500);
                 Assert.Equal(1, starts());
                 control.StopBannerAd();

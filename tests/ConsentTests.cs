@@ -12,9 +12,9 @@ namespace DraleRel.Tests
         {
             int seen = SdkHost.Server.Requests.Length;
             ad.LoadAd("DEFAULT-0001");
-            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; await Task.Delay(100))
-                if (SdkHost.Server.Requests.Skip(seen).FirstOrDefault(r => r.Path == "/ads") is AdServer.ReceivedRequest r) return r.Body;
-            return null;
+            AdServer.ReceivedRequest request = null;
+            await SdkHost.WaitForAsync(() => (request = SdkHost.Server.Requests.Skip(seen).FirstOrDefault(r => r.Path == "/ads")) != null);
+            return request?.Body;
         }
 
         [Fact]

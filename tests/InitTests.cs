@@ -37,8 +37,7 @@ namespace DraleRel.Tests
                 await SdkHost.LoadAsync(ad, "DEFAULT-0001");
                 ad.LoadAd("UNKNOWN-9999");
                 ad.LoadAd("DEFAULT-0001");
-                for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !SdkHost.Server.Requests.Skip(seen).Any(r => r.Path == "/sdk_bi"); )
-                    await Task.Delay(100);
+                await SdkHost.WaitForAsync(() => SdkHost.Server.Requests.Skip(seen).Any(r => r.Path == "/sdk_bi"));
                 var sent = SdkHost.Server.Requests.Skip(seen).ToList();
                 Assert.Contains(sent, r => r.Path == "/cache_bust" && r.Body.Contains("last_cache_bust"));
                 Assert.Contains(sent, r => r.Path == "/sdk_bi" && r.Body.Contains("\"session_events\":[{"));

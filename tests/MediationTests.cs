@@ -23,8 +23,7 @@ namespace DraleRel.Tests
             var (ad, _) = await SdkHost.StartAsync();
             string markup = SdkHost.Server.MediationMarkup(SdkHost.AppId, "HB-0006", ad.Controller.GetMediationSuperToken("HB-0006", 10240));
             Assert.True(ad.LoadMediatedAd("HB-0006", markup));
-            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !ad.IsMediatedAdPlayable("HB-0006", markup);)
-                await Task.Delay(100);
+            await SdkHost.WaitForAsync(() => ad.IsMediatedAdPlayable("HB-0006", markup));
             Assert.True(ad.IsMediatedAdPlayable("HB-0006", markup));
 
             var ended = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);

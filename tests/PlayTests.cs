@@ -27,8 +27,7 @@ namespace DraleRel.Tests
             Assert.False(ended.CallToActionClicked);
 
             Func<bool> reported = () => SdkHost.Server.Requests.Any(r => r.Path == "/report_ad" && r.Body.Contains(ended.Id));
-            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !reported();)
-                await Task.Delay(100);
+            await SdkHost.WaitForAsync(reported);
             Assert.True(reported());
         }
 

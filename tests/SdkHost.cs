@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using AdServer;
 using DraleRel;
@@ -55,12 +56,18 @@ namespace DraleRel.Tests
             }
         }
 
+        /// <summary>Polls condition until it holds or the time runs out.</summary>
+        internal static async Task WaitForAsync(Func<bool> condition, double seconds = 10)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !condition();)
+                await Task.Delay(100);
+        }
+
         /// <summary>Loads a placement and waits until the SDK reports it playable.</summary>
         internal static async Task LoadAsync(ZentezaAd ad, string placement)
         {
             ad.LoadAd(placement);
-            for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && !ad.IsAdPlayable(placement);)
-                await Task.Delay(100);
+            await WaitForAsync(() => ad.IsAdPlayable(placement), 30);
             Assert.True(ad.IsAdPlayable(placement), placement + " did not become playable");
         }
 
@@ -74,10 +81,10 @@ namespace DraleRel.Tests
                     if (Find(VisualTreeHelper.GetChild(e, i)) is WebView found) return found;
                 return null;
             }
-            for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; await Task.Delay(100))
-                foreach (var root in new List<DependencyObject>(VisualTreeHelper.GetOpenPopups(Window.Current)) { Window.Current.Content })
-                    if (Find(root) is WebView page) return page;
-            return null;
+            WebView page = null;
+            await WaitForAsync(() => (page = new List<DependencyObject>(VisualTreeHelper.GetOpenPopups(Window.Current)) { Window.Current.Content }
+                .Select(Find).FirstOrDefault(found => found != null)) != null);
+            return page;
         }
     }
 }

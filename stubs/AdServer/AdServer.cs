@@ -231,7 +231,6 @@ namespace AdServer
                 markup["timestamp_delivered"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
                 markup["template_type"] = placement.Format ?? "fullscreen";
                 if (placement.HeaderBidding) markup["bid_token"] = "bid-" + adId;
-                string page = $"<html><body><h1>{campaign}</h1><button onclick=\"mraid.close()\">close</button></body></html>";
                 switch (placement.AdType)
                 {
                     case "zenteza_local":
@@ -242,7 +241,7 @@ namespace AdServer
                         markup["url"] = FileUri(adId + ".mp4");
                         break;
                     case "third_party_mraid":
-                        markup["mraidContent"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(page));
+                        markup["mraidContent"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(AdPage(campaign, "mraid.close()")));
                         break;
                     default:
                         markup["templateURL"] = FileUri(adId + ".zip");
@@ -293,9 +292,13 @@ namespace AdServer
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("index.html").Open()))
-                writer.Write($"<html><body><h1>{adId}</h1><button onclick=\"{(adId.EndsWith("-endcard") ? "actionClicked('close')" : "mraid.close()")}\">close</button></body></html>");
+                writer.Write(AdPage(adId, adId.EndsWith("-endcard") ? "actionClicked('close')" : "mraid.close()"));
             return zip.ToArray();
         }
+
+        /// <summary>An ad page naming the ad, whose close button runs onClose.</summary>
+        private static string AdPage(string title, string onClose) =>
+            $"<html><body><h1>{title}</h1><button onclick=\"{onClose}\">close</button></body></html>";
 
         private static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
 
