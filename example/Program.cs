@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading;
 using DraleRel;
 using DraleRel.UI;
+using DraleRel.shared.Views.AdDisplays;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
@@ -46,8 +47,8 @@ internal static partial class Program
 
         // A banner played before anything started the SDK: the control has no app id yet, so it
         // refuses ("a banner Ad has not been loaded") and shows nothing.
-        var early = new ZentezaBannerControl { Placement = "BANNER-0004", IsBannerAd = true };
-        early.PlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+        var early = new ZentezaAdControl { Placement = "BANNER-0004", IsBannerAd = true };
+        early.PlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
         Console.WriteLine($"Banner before init: playable={early.IsAdPlayable()}, SDK initialised={AdFactory.IsInitialized()}");
 
         string earlyToken = ZentezaAd.GetMediationSuperTokenBeforeInitialization(10240).AsTask().Result;
@@ -108,9 +109,14 @@ internal static partial class Program
             PlayMediatedAd(ad, server, appId);
             ShowConsent(ad, server);
 
+            // The popup starts at the host's offsets from the window's top left corner.
+            PopupAdDisplaySettings.XOffset = 40;
+            PopupAdDisplaySettings.YOffset = 25;
             AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.ShowInPopup);
             WaitUntil(() => ad.IsAdPlayable("DEFAULT-0001"), 20);
             Console.WriteLine($"Display method {AdFactory.GetMethodOfDisplayingAds()}: PlayAdAsync: {ad.PlayAdAsync(new AdConfig(), "DEFAULT-0001").AsTask().Result}, open popups: {VisualTreeHelper.GetOpenPopups(Window.Current).Count}");
+            var popup = VisualTreeHelper.GetOpenPopups(Window.Current).FirstOrDefault();
+            Console.WriteLine($"Popup at ({popup?.HorizontalOffset}, {popup?.VerticalOffset}), {popup?.Width}x{popup?.Height} in a {Window.Current.Bounds.Width}x{Window.Current.Bounds.Height} window");
             FindAdPage(TimeSpan.FromSeconds(10))?.RaiseScriptNotify("mraid://close");
             Thread.Sleep(2000);
             AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.Legacy);
@@ -119,8 +125,11 @@ internal static partial class Program
         Console.WriteLine($"{diagnostics} Diagnostic events; the stand-in got ({server.Requests.Count(r => r.ViaProxy)} through the proxy):");
         foreach (var g in server.Requests.GroupBy(r => r.Path.StartsWith("/files/") ? "GET /files/..." : $"{r.Method} {r.Path}"))
             Console.WriteLine($"  {g.Key} x{g.Count()}");
+        bool wasInitialised = AdFactory.IsInitialized();
         AdFactory2.DisposeInstance();
         Console.WriteLine($"After DisposeInstance: IsInitialized={AdFactory.IsInitialized()}");
+        if (wasInitialised)
+            ShowXamlBanner(appId, endpoint);
     }
 
     private static WebView FindAdPage(TimeSpan timeout)

@@ -11,3 +11,5 @@ global using AdViewEventArgs2 = DraleRel.AdViewEventArgs;
 global using DiagnosticLogEvent2 = DraleRel.DiagnosticLogEvent;
 global using InitCompletedEventArgs = DraleRel.ConfigEventArgs;
 global using AdInitConfig = DraleRel.DraleRelConfig;
+global using ZentezaBannerControl = DraleRel.UI.ZentezaAdControl;
+global using PopupAdDisplaySettings2 = DraleRel.shared.Views.AdDisplays.PopupAdDisplaySettings;

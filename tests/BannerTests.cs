@@ -12,9 +12,9 @@ namespace DraleRel.Tests
     public class BannerTests
     {
         /// <summary>Places a banner control in the page, as the app's XAML would, and counts its ad starts and ends.</summary>
-        private static (ZentezaBannerControl control, Func<int> starts, Func<int> ends) PlaceControl(string placement, double width, double height)
+        private static (ZentezaAdControl control, Func<int> starts, Func<int> ends) PlaceControl(string placement, double width, double height)
         {
-            var control = new ZentezaBannerControl
+            var control = new ZentezaAdControl
             {
                 AppID = SdkHost.AppId, ApiEndpoint = SdkHost.Endpoint.ToString(), Placement = placement, IsBannerAd = true, Width = width, Height = height,
             };
@@ -26,11 +26,38 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task XamlBannerWithAutoRunStartsTheSdkAndPlays()
+        {
+            AdFactory2.DisposeInstance();
+            ConfigEventArgs init = null;
+            var control = new ZentezaAdControl
+            {
+                AppID = SdkHost.AppId, ApiEndpoint = SdkHost.Endpoint.ToString(), Placement = "BANNER-0004", IsBannerAd = true, AutoRun = true, Width = 320, Height = 50,
+            };
+            int starts = 0, ends = 0;
+            control.OnInitCompleted += (s, e) => init = e;
+            control.OnAdStart += (s, e) => Interlocked.Increment(ref starts);
+            control.OnAdEnd += (s, e) => Interlocked.Increment(ref ends);
+            ((Grid)Window.Current.Content).Children.Add(control);
+            await SdkHost.WaitForAsync(() => starts >= 1, 20);
+            Assert.True(init?.Initialized);
+            Assert.NotNull(control.Content);
+            await SdkHost.WaitForAsync(() => starts >= 2);
+            Assert.Equal(2, starts);
+
+            control.StopBannerAd();
+            await SdkHost.WaitForAsync(() => ends >= 2);
+            Assert.Equal(2, ends);
+            Assert.Null(control.Content);
+            ((Grid)Window.Current.Content).Children.Remove(control);
+        }
+
+        [Fact]
         public async Task BannerPlaysRefreshesAndStops()
         {
             await SdkHost.StartAsync();
             var (control, starts, ends) = PlaceControl("BANNER-0004", 320, 50);
-            control.LoadAndPlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+            control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
             await SdkHost.WaitForAsync(() => starts() >= 2);
             Assert.Equal(2, starts());
 
@@ -69,11 +96,11 @@ namespace DraleRel.Tests
         public async Task BannerWithoutTheSdkDoesNotPlay()
         {
             AdFactory2.DisposeInstance();
-            var control = new ZentezaBannerControl { Placement = "BANNER-0004", IsBannerAd = true };
+            var control = new ZentezaAdControl { Placement = "BANNER-0004", IsBannerAd = true };
             bool started = false;
             control.OnAdStart += (s, e) => started = true;
-            control.LoadBannerAd("BANNER-0004", BannerSize.Banner_320x50);
-            control.PlayBannerAd("BANNER-0004", BannerSize.Banner_320x50);
+            control.LoadBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
+            control.PlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
             await Task.Delay(500);
             Assert.False(control.IsAdPlayable());
             Assert.False(started);

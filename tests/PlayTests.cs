@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using DraleRel.shared.Views.AdDisplays;
 using Windows.UI.Xaml.Controls;
 using Xunit;
 
@@ -80,17 +81,21 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public async Task PopupDisplayMethodShowsTheAdInAPopup()
+        public async Task PopupDisplayMethodShowsTheAdInAPopupAtTheHostsOffsets()
         {
             var (ad, _) = await SdkHost.StartAsync();
             await SdkHost.LoadAsync(ad, "DEFAULT-0001");
             AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.ShowInPopup);
+            PopupAdDisplaySettings.XOffset = 40;
+            PopupAdDisplaySettings.YOffset = 25;
             try
             {
                 Assert.Equal(DisplayAdMethod.ShowInPopup, AdFactory.GetMethodOfDisplayingAds());
                 await PlayAsync(ad, "DEFAULT-0001", async () =>
                 {
-                    Assert.Single(Windows.UI.Xaml.Media.VisualTreeHelper.GetOpenPopups(Windows.UI.Xaml.Window.Current));
+                    var popup = Assert.Single(Windows.UI.Xaml.Media.VisualTreeHelper.GetOpenPopups(Windows.UI.Xaml.Window.Current));
+                    // The window is 1280 by 720; the popup fills what the offsets leave.
+                    Assert.Equal((40d, 25d, 1240d, 695d), (popup.HorizontalOffset, popup.VerticalOffset, popup.Width, popup.Height));
                     (await SdkHost.FindAdPageAsync()).RaiseScriptNotify("mraid://close");
                 });
                 await Task.Delay(500);
@@ -99,6 +104,7 @@ namespace DraleRel.Tests
             finally
             {
                 AdFactory.SetMethodOfDisplayingAds(DisplayAdMethod.Legacy);
+                PopupAdDisplaySettings.XOffset = PopupAdDisplaySettings.YOffset = 0;
             }
         }
 

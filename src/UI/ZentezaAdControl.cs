@@ -3,7 +3,7 @@
  * activity through events. The properties cover the app and user identity, the endpoint, namespace
  * and placements, sound, start-up behaviour, and the text of the incentivized dialog. The events
  * cover diagnostics, the end of initialization, ad start and end, changes to playability, and
- * video views.
+ * video views. The other part of the class, in ZentezaBannerControl.cs, holds its body.
  */
 using System;
 using Windows.UI.Xaml.Controls;
@@ -15,18 +15,11 @@ namespace DraleRel.UI
     /// You should only use this if you are rendering your own ad experience. Most developers
     /// will be using the specific ad formats api's.
     /// </summary>
-    public sealed class ZentezaAdControl : UserControl
+    public sealed partial class ZentezaAdControl : UserControl
     {
-        public AdConfig AdConfig { get; set; }
         public string ApiEndpoint { get; set; }
-        public string AppID { get; set; }
         public bool AutoRun { get; set; }
-        public bool BackButtonImmediatelyEnabled { get; set; }
         public bool CleanStart { get; set; }
-        public string IncentivizedDialogBody { get; set; }
-        public string IncentivizedDialogCloseButton { get; set; }
-        public string IncentivizedDialogContinueButton { get; set; }
-        public string IncentivizedDialogTitle { get; set; }
         /// <summary>
         /// IsBannerAd marks the control as a banner host rather than a full-screen ad.
         /// </summary>
@@ -37,9 +30,6 @@ namespace DraleRel.UI
         /// array.
         /// </summary>
         public string Placement { get; set; }
-        public string Placements { get; set; }
-        public bool SoundEnabled { get; set; }
-        public string UserId { get; set; }
 
         /// <summary>
         /// Diagnostic uses DiagnosticLogEvent, not the DiagnosticLogEvent2 used by the internal

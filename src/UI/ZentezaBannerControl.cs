@@ -23,7 +23,7 @@ using DraleRel.utils;
 
 namespace DraleRel.UI
 {
-    internal sealed partial class ZentezaBannerControl : UserControl, IZentezaAdControlClass
+    public sealed partial class ZentezaAdControl : UserControl, IZentezaAdControlClass
     {
         /// <summary>
         /// Fetched on the first LogError call for this control's namespace. It stays null while
@@ -88,7 +88,7 @@ namespace DraleRel.UI
         /// The host creates the control (in its page, as XAML would) with an empty ad config, in
         /// the SDK's namespace; placing it in the page raises Loaded, which starts initialisation.
         /// </summary>
-        public ZentezaBannerControl()
+        public ZentezaAdControl()
         {
             m_config = new AdConfig2();
             m_stopBannerLock = new object();
@@ -132,18 +132,6 @@ namespace DraleRel.UI
         TaskCompletionSource<bool> initCompleted;
         #region IZentezaAdControlClass Interface
 
-        public event EventHandler<AdPlayableEventArgs2> OnAdPlayableChanged;
-
-        public event EventHandler<AdEventArgs2> OnAdStart;
-
-        public event EventHandler<AdEndEventArgs2> OnAdEnd;
-
-        public event EventHandler<AdViewEventArgs2> OnVideoView;
-
-        public event EventHandler<InitCompletedEventArgs> OnInitCompleted;
-
-        public event EventHandler<DiagnosticLogEvent2> Diagnostic;
-
         public AdConfig2 AdConfig
         {
             get
@@ -181,13 +169,6 @@ namespace DraleRel.UI
                 placements = value;
             }
         }
-
-        public string Placement { get; set; }
-        public string NameSpace { get; set; }
-        public bool IsBannerAd { get; set; }
-        public bool AutoRun { get; set; }
-        public bool CleanStart { get; set; }
-        public string ApiEndpoint { get; set; }
 
         /// <summary>
         /// These accessors pass straight through to m_config, so AdConfig must hold a value first
@@ -330,18 +311,18 @@ namespace DraleRel.UI
         public void LoadAndPlayMrecAd(string placement)
         {
 
-            LoadAndPlayBannerAd(placement, BannerSize.MREC_Banner_Medium);
+            LoadAndPlayBannerAd(placement, ZentezaBannerSizes.MREC_Banner_Medium);
         }
 
         /// <summary>
         /// Passes startBannerAd as true, and the new state machine receives it as its start flag.
         /// Errors raised before setup's first await are logged here.
         /// </summary>
-        public void LoadAndPlayBannerAd(string placement, BannerSize bannerSize)
+        public void LoadAndPlayBannerAd(string placement, ZentezaBannerSizes bannerSize)
         {
             try
             {
-                SetupAndLoadBannerAd(placement, bannerSize, true);
+                SetupAndLoadBannerAd(placement, (BannerSize)bannerSize, true);
             }
             catch (Exception ex)
             {
@@ -351,7 +332,7 @@ namespace DraleRel.UI
 
         public async void LoadMrecAd(string placement)
         {
-            this.LoadBannerAd(placement, BannerSize.MREC_Banner_Medium);
+            this.LoadBannerAd(placement, ZentezaBannerSizes.MREC_Banner_Medium);
         }
 
         /// <summary>
@@ -361,7 +342,7 @@ namespace DraleRel.UI
         /// request runs the cleanup first. A placement with no ad manager makes the indexer throw,
         /// and the catch logs it.
         /// </summary>
-        public async void LoadBannerAd(string placement, BannerSize zentezaBannerSize)
+        public async void LoadBannerAd(string placement, ZentezaBannerSizes zentezaBannerSize)
         {
             try
             {
@@ -372,13 +353,13 @@ namespace DraleRel.UI
 
                 if (adManager.BannerSize != 0)
                 {
-                    if (adManager.BannerSize != zentezaBannerSize)
+                    if (adManager.BannerSize != (BannerSize)zentezaBannerSize)
                     {
                         LogError(string.Format("Placement {0} had size {1} loaded, but now we're asked to load a different size, {2}", this.Placement, adManager.BannerSize, zentezaBannerSize));
                         await TryToCleanUpOldAd(consecutiveFailures, adManager);
                     }
                 }
-                SetupAndLoadBannerAd(placement, zentezaBannerSize, false);
+                SetupAndLoadBannerAd(placement, (BannerSize)zentezaBannerSize, false);
             }
             catch (Exception ex)
             {
@@ -430,7 +411,7 @@ namespace DraleRel.UI
 
         public void PlayMrecAd(string placement)
         {
-            PlayBannerAd(placement, BannerSize.MREC_Banner_Medium);
+            PlayBannerAd(placement, ZentezaBannerSizes.MREC_Banner_Medium);
         }
 
         /// <summary>
@@ -439,7 +420,7 @@ namespace DraleRel.UI
         /// process at the requested size. When every check passes, the ad plays if the state
         /// machine accepts the loaded notice or if a publisher stop is being undone.
         /// </summary>
-        public async void PlayBannerAd(string placement, BannerSize zentezaBannerSize)
+        public async void PlayBannerAd(string placement, ZentezaBannerSizes zentezaBannerSize)
         {
             try
             {
@@ -453,10 +434,10 @@ namespace DraleRel.UI
                     await initSdk();
                     if (this.IsAdPlayable())
                     {
-                        m_loadedBannerSize = zentezaBannerSize;
+                        m_loadedBannerSize = (BannerSize)zentezaBannerSize;
                         this.m_bannerStateMachine =
-                            new SkinnyBannerStateMachine(this.NameSpace, zentezaBannerSize,
-                            GetAdRefreshInSeconds(placement, zentezaBannerSize), this, false, this.m_zenteza_ad, placement);
+                            new SkinnyBannerStateMachine(this.NameSpace, (BannerSize)zentezaBannerSize,
+                            GetAdRefreshInSeconds(placement, (BannerSize)zentezaBannerSize), this, false, this.m_zenteza_ad, placement);
                     }
                     else
                     {
@@ -473,7 +454,7 @@ namespace DraleRel.UI
                     return;
                 }
 
-                if (zentezaBannerSize != m_loadedBannerSize)
+                if ((BannerSize)zentezaBannerSize != m_loadedBannerSize)
                 {
                     // Publisher tried to play a different Size than
                     // they loaded.
@@ -501,7 +482,7 @@ namespace DraleRel.UI
                 {
                     if (!string.IsNullOrWhiteSpace(Placement))
                     {
-                        this.SetupAndLoadBannerAd(placement, zentezaBannerSize, true);
+                        this.SetupAndLoadBannerAd(placement, (BannerSize)zentezaBannerSize, true);
                     }
                     if (string.IsNullOrWhiteSpace(Placement) || !Placement.Equals(placement))
                     {
@@ -1120,7 +1101,7 @@ namespace DraleRel.UI
                             if (AutoRun && !string.IsNullOrWhiteSpace(Placement))
                             {
                                 AutoRun = false;
-                                LoadAndPlayBannerAd(Placement, InferBannerAdSize());
+                                LoadAndPlayBannerAd(Placement, (ZentezaBannerSizes)InferBannerAdSize());
                             }
                         }
                         catch (Exception ex)
@@ -1189,7 +1170,7 @@ namespace DraleRel.UI
         /// Detaches the config from this control and unhooks the SDK event handlers and the window
         /// activation handler. Any exception here is swallowed.
         /// </summary>
-        ~ZentezaBannerControl()
+        ~ZentezaAdControl()
         {
             try
             {

@@ -99,9 +99,9 @@ namespace DraleRel.shared.Controllers.Mraid
             if (curPlayer != null)
             {
                 var parentElement = curPlayer.Page.Parent;
-                if (parentElement is DraleRel.UI.ZentezaBannerControl)
+                if (parentElement is DraleRel.UI.ZentezaAdControl)
                 {
-                    var element = parentElement as DraleRel.UI.ZentezaBannerControl;
+                    var element = parentElement as DraleRel.UI.ZentezaAdControl;
                     // The size is set only when the banner's parent is a Panel, but true is
                     // returned for any banner parent.
                     if (element.Parent is Windows.UI.Xaml.Controls.Panel)
