@@ -34,6 +34,7 @@ namespace DraleRel
         /// and after DisposeInstance.
         /// </summary>
         private static ZentezaAdController s_instance = null;
+        private static readonly object s_instanceLock = new object();
         /// <summary>
         /// When true at first initialization it marks the environment fatal like a clean start,
         /// then is cleared so it applies once.
@@ -119,6 +120,8 @@ namespace DraleRel
 
             // First call, or first after DisposeInstance: builds the environment and the
             // controller.
+            lock (s_instanceLock)
+            {
             if (s_instance == null)
             {
                 InstanceManager.RegisterNameSpace(k_sdkNamespace, new StandardEnvironment());
@@ -182,6 +185,7 @@ namespace DraleRel
                 // the call fails here with both the stored and requested values in the message.
                 throw new System.InvalidOperationException($"DraleRel is already initialized with different AppID and/or EndPoint." +
                     $"  Originally initialized with {InstanceManager.Environemnt[k_sdkNamespace].DeviceId.PublisherId}/{InstanceManager.Environemnt[k_sdkNamespace].EndPoint} but tried to initialize again with {publisherID}/{endPoint}");
+            }
             }
 
             // On a matching repeat call the existing controller is returned, and this call's
