@@ -62,7 +62,7 @@ namespace DraleRel
 
         /// <summary>
         /// Returns the stored map for T, or creates a TypedTypeMap&lt;T&gt;, tries to register it
-        /// and returns it. Indexes added to the stored map are what Table&lt;T&gt; later uses.
+        /// and returns whichever map ended up stored. Indexes added to the stored map are what Table&lt;T&gt; later uses.
         /// </summary>
         public TypedTypeMap<T> Map<T>()
         {
@@ -70,7 +70,7 @@ namespace DraleRel
             if (!maps.TryGetValue(typeof(T), out map))
             {
                 map = new TypedTypeMap<T>();
-                maps.TryAdd(typeof(T), map);
+                map = maps.GetOrAdd(typeof(T), map);
             }
 
             return map as TypedTypeMap<T>;
@@ -91,6 +91,7 @@ namespace DraleRel
             }
 
             DbTable table;
+            lock (tables)
             if (!tables.TryGetValue(name, out table))
             {
                 // Map<T>() must have run first; otherwise typeMap is null and reading its Indexes
@@ -127,7 +128,7 @@ namespace DraleRel
         }
         
         /// <summary>
-        /// Runs reads under the shared lock and m_lock. Unlike BulkWrite, it lets an exception from
+        /// Runs reads under the shared lock and m_lock. Like BulkWrite, it lets an exception from
         /// reads propagate once both locks are released. reads must not call a bulk method, Flush
         /// or Dispose on this instance, because dbLock rejects re-entry from the same thread.
         /// </summary>
@@ -166,9 +167,8 @@ namespace DraleRel
         }
 
         /// <summary>
-        /// Runs writes while no reader or other writer is inside. Any exception from writes is
-        /// caught and discarded, so the method returns normally whether or not the writes
-        /// completed.
+        /// Runs writes while no reader or other writer is inside. Any exception from writes
+        /// propagates once both locks are released.
         /// </summary>
         public void BulkWrite(Action writes)
         {
@@ -180,9 +180,6 @@ namespace DraleRel
                     writes();
                 }
             }
-            catch (Exception)
-            {
-            }
             finally
             {
                 dbLock.ExitWriteLock();
@@ -190,9 +187,8 @@ namespace DraleRel
         }
 
         /// <summary>
-        /// Flushes each open table under the exclusive lock. The catch is outside the loop, so an
-        /// exception from one table stops the loop and the tables after it are not flushed on that
-        /// call.
+        /// Flushes each open table under the exclusive lock. Every table is flushed even when one
+        /// throws; the failures are then rethrown together as an AggregateException.
         /// </summary>
         public void Flush()
         {
@@ -201,14 +197,24 @@ namespace DraleRel
             {
                 lock (m_lock)
                 {
+                    List<Exception> errors = null;
                     foreach (var table in tables)
                     {
-                        table.Value.Flush();
+                        try
+                        {
+                            table.Value.Flush();
+                        }
+                        catch (Exception e)
+                        {
+                            (errors = errors ?? new List<Exception>()).Add(e);
+                        }
+                    }
+
+                    if (errors != null)
+                    {
+                        throw new AggregateException(errors);
                     }
                 }
-            }
-            catch (Exception)
-            {
             }
             finally
             {
@@ -432,8 +438,8 @@ namespace DraleRel
     /// <summary>
     /// Orders (key, container) pairs by one named index. Ties when all components are equal; x is
     /// greater when no component is smaller and less when no component is larger; a mixed result
-    /// falls back to the first component. Example: x [2,5] against y [1,5] gives [1,0], so 1; x
-    /// [2,3] against y [1,7] gives [1,-1], which is mixed, so compare[0] = 1.
+    /// falls back to the first nonzero component. Example: x [2,5] against y [1,5] gives [1,0], so 1; x
+    /// [2,3] against y [1,7] gives [1,-1], which is mixed, so the first nonzero, 1.
     /// </summary>
     internal class IndexComparer : IComparer<KeyValuePair<object, DBObjectContainer>> {
         string index;
@@ -474,7 +480,7 @@ namespace DraleRel
                 return -1;
             }
             
-            return compare[0];
+            return compare.First(v => v != 0);
         }
     }
 
