@@ -96,6 +96,7 @@ namespace DraleRel
                     catch (Exception ex)
                     {
                         m_log?.Error(ex.ToString());
+                        m_doneGettingUserAgentString.TrySetResult(false);
                     }
                     finally
                     {
@@ -334,8 +335,8 @@ namespace DraleRel
             get
             {
                 // The percent is turned into a fraction, so 73 becomes 0.73. It is formatted with
-                // the current culture, so the decimal separator may be a comma.
-                var ret = (PowerManager.RemainingChargePercent / 100.0).ToString();
+                // the invariant culture, so the decimal separator is always a dot.
+                var ret = (PowerManager.RemainingChargePercent / 100.0).ToString(CultureInfo.InvariantCulture);
                 if (string.IsNullOrWhiteSpace(ret))
                 {
                     ret = "-1";
@@ -388,11 +389,11 @@ namespace DraleRel
 
                 // The Android rewrite runs after the whole map is built, so it renames every
                 // Windows-specific key.
-                if (s_simulateAndroidDevice)
-                    SimulateAndroidDeviceInfo(ret);
-
                 if (s_disableAshwidTracking)
                     ret.Remove("device[ext][zenteza][windows][ashwid]");
+
+                if (s_simulateAndroidDevice)
+                    SimulateAndroidDeviceInfo(ret);
 
                 return ret;
             }
