@@ -64,8 +64,12 @@ namespace DraleRel.Models
             try
             {
                 // The count is raised before the test, so events 1 through 999 are buffered and
-                // the 1000th triggers teardown. Once the lock is nulled, the finally's
-                // null-conditional skips the release.
+                // the 1000th triggers teardown. The lock is kept, so handlers still queued on it
+                // acquire it, see the dropped buffer and return.
+                if (this.m_data == null)
+                {
+                    return;
+                }
                 if (++m_logLineCount >= k_maxLogCount)
                 {
                     //stop listening for events
@@ -74,8 +78,6 @@ namespace DraleRel.Models
                     this.m_namespace = null;
                     this.m_data.Clear();
                     this.m_data = null;
-                    this.m_lock.Dispose();
-                    this.m_lock = null;
                     return;
                 }
                 this.m_data.AppendLine(e.ToString());
