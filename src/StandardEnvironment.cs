@@ -487,6 +487,8 @@ namespace DraleRel
 
           // The top-level folder is created before the database instance is built inside it. All
           // table mappings below are registered on the new instance before Initialize runs.
+          try
+          {
           var folder = await ZentezaFolderHandle.CreateTopLevelZentezaFolder(NameSpace);
           db = new DbInstance(NameSpace, folder);
 
@@ -537,6 +539,17 @@ namespace DraleRel
           db.Initialize();
           // Completing the source releases every caller that is waiting on the task.
           dbReady.SetResult(true);
+          }
+          catch (Exception ex)
+          {
+            var failed = dbReady;
+            lock (thisLock)
+            {
+              dbReady = null;
+            }
+            failed.SetException(ex);
+            throw;
+          }
 
         }
       }
