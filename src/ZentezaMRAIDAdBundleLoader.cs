@@ -23,7 +23,7 @@ namespace DraleRel
             adBundle.Campaign = response.GetNamedString("campaign");
 
             var templateSettings = response.GetNamedObject("templateSettings");
-            var normalReplacements = templateSettings.GetNamedObject("normal_replacements");
+            var normalReplacements = templateSettings.GetNamedObject("normal_replacements", null);
             if (normalReplacements != null)
             {
                 foreach (var key in normalReplacements.Keys)
@@ -34,7 +34,7 @@ namespace DraleRel
                 }
             }
 
-            var cacheableReplacements = templateSettings.GetNamedObject("cacheable_replacements");
+            var cacheableReplacements = templateSettings.GetNamedObject("cacheable_replacements", null);
             if (cacheableReplacements != null)
             {
                 foreach (var key in cacheableReplacements.Keys)
