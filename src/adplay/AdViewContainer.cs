@@ -193,11 +193,14 @@ namespace DraleRel.adplay
                                 VideoViewController controller = viewControllers[VideoViewController.VideoViewControllerTag] as VideoViewController;
                                 await controller.ReloadMediaElement();
                             }
-                            resuming = false;
                         }
                         catch (Exception ex)
                         {
                             Log?.Error(ex.ToString());
+                        }
+                        finally
+                        {
+                            resuming = false;
                         }
                     });
                 }
@@ -1137,6 +1140,7 @@ namespace DraleRel.adplay
                         OnStartEnd = null;
 
                         Window.Current.CoreWindow.Activated -= CoreWindow_Activated;
+                        SystemNavigationManager.GetForCurrentView().BackRequested -= Uwp_BackPressed;
                         Page.Unloaded -= MainView_Unloaded;
                         m_rootGrid.Tapped -= RootGrid_Tapped;
 
