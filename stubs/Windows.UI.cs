@@ -581,9 +581,12 @@ namespace Windows.UI.Xaml.Media.Imaging
 
 namespace Windows.UI.Xaml.Media.Animation
 {
+    public enum FillBehavior { HoldEnd = 0, Stop = 1 }
+
     public class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
+        public FillBehavior FillBehavior { get; set; }
         public event EventHandler<object> Completed;
         internal void RaiseCompleted() => Completed?.Invoke(this, null);
     }

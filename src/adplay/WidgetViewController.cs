@@ -764,7 +764,7 @@ namespace DraleRel.adplay
             {
                 return;
             }
-            var animation = new DoubleAnimation() { Duration = new Duration(TimeSpan.FromMilliseconds(300)) };
+            var animation = new DoubleAnimation() { Duration = new Duration(TimeSpan.FromMilliseconds(300)), FillBehavior = FillBehavior.Stop };
             Storyboard.SetTargetProperty(animation, "Opacity");
             // A fade-in starts from 0 and turns taps on before the animation runs, so the element
             // is clickable while it fades in.
@@ -811,6 +811,7 @@ namespace DraleRel.adplay
             Storyboard.SetTarget(animation, target);
             var storyboard = new Storyboard();
             storyboard.Children.Add(animation);
+            target.Opacity = (double)animation.To;
             storyboard.Begin();
         }
         /// <summary>
