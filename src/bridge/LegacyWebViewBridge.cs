@@ -263,18 +263,21 @@ namespace DraleRel.bridge
                 // Only key code 1 is handled here; every other key does nothing.
                 if (key == 1)
                 {
+                    bool goDownload = false;
                     await MiscUtils.ExecuteActionInUIThreadAsync(() =>
                     {
 
                         if (UwpWebViewHandle.IsPointerInsideWebView(out var position, webView) == true || (position.X <= 0 && position.Y <= 0))
                         {
                             Log.Debug("Process Enter button, go to download");
+                            goDownload = true;
                             return;
                         }
                     });
 
                     // Calls the page's doSomething function with 'download'.
-                    UwpWebViewHandle.InvokeScriptAsync(Log, webView, "doSomething('download')");
+                    if (goDownload)
+                        UwpWebViewHandle.InvokeScriptAsync(Log, webView, "doSomething('download')");
                     return;
                 }
             }
