@@ -140,6 +140,10 @@ namespace DraleRel.bridge
         /// </summary>
         public virtual void Dispose()
         {
+            if (this.webView == null)
+            {
+                return;
+            }
             this.webView.ScriptNotify -= this.WebView_ScriptNotify;
             this.webView.SizeChanged -= this.WebView_SizeChanged;
             this.webView.ContentLoading -= this.WebView_ContentLoading;
