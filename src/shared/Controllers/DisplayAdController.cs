@@ -97,11 +97,16 @@ namespace DraleRel.shared.Controllers
             {
                 try
                 {
-                    // After an unexpected end, neither popup removal nor content restore runs;
-                    // only the finally block does.
+                    // After an unexpected end, any popup is removed but content restore does not
+                    // run; the finally block still does.
                     if (playerEndedUnexpectantly)
                     {
                         m_log.Warn("Window content changed unexpectedly");
+
+                        if (m_zentezaAdPopup != null)
+                        {
+                            m_zentezaAdPopup.RemoveAd();
+                        }
                     }
                     else
                     {
@@ -142,8 +147,7 @@ namespace DraleRel.shared.Controllers
 
                     m_log.Info("Done with restoring of Publisher Content!");
 
-                    // Clears the popup reference on every path, including the unexpected-end path
-                    // where RemoveAd was never called.
+                    // Clears the popup reference on every path, including the unexpected-end path.
                     m_zentezaAdPopup = null;
                 }
             }, m_log);
