@@ -191,8 +191,6 @@ namespace DraleRel.shared.Controllers._6._11.x
                             limit = k_defaultLimit;
                         }
                         m_sessionDataDatabase.SetRecordLimit(limit);
-
-                        OnConfigReceived();
                     }
 
                     OnConfigReceived();
