@@ -97,6 +97,7 @@ namespace DraleRel.Tests
             string body = await NextAdsRequestAsync(ad);
             Assert.Contains("\"vision\":{\"aggregate\":[{\"window\":1", body);
             Assert.Contains("\"campaign_id\":\"campaign-FLEX-0003\"", body);
+            Assert.Contains("\"advertiser_id\":\"test_app\"", body);
         }
     }
 }

@@ -195,7 +195,7 @@ namespace AdServer
                 ["vision"] = new JsonObject
                 {
                     ["enabled"] = true,
-                    ["aggregation_filters"] = new JsonArray("campaign_details", "creative_details"),
+                    ["aggregation_filters"] = new JsonArray("campaign_details", "creative_details", "advertiser_details"),
                     ["aggregation_time_windows"] = new JsonArray(1, 7),
                     ["view_limit"] = new JsonObject { ["device"] = 100, ["wifi"] = 100, ["mobile"] = 50 },
                 },

@@ -313,9 +313,9 @@ JsonObject obj = jsonObj.GetObject();
 if (obj.Keys.Contains("app_id"))
 {
     string app_id = obj["app_id"].GetString();
-    // The regex runs on the app_id string value itself, so it succeeds only when that value
-    // contains an app_id":"..." fragment; group 1 is the text inside those quotes.
-    Match m = s_advertiserIdRegex.Match(app_id);
+    // The regex runs on the whole reply text, so it finds the first app_id":"..." fragment; group
+    // 1 is the text inside those quotes.
+    Match m = s_advertiserIdRegex.Match(requestAdResponse);
 
     if (!m.Success)
     {
