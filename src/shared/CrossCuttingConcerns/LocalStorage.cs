@@ -74,8 +74,8 @@ namespace DraleRel.shared.CrossCuttingConcerns
 
 
         /// <summary>
-        /// Names are deleted in list order. The first name not found throws FileNotFoundException,
-        /// which is caught, so the names after it are skipped; a missing folder also ends quietly.
+        /// Names are deleted in list order. A name not found throws FileNotFoundException, which is
+        /// caught, so the names after it are still deleted; a missing folder also ends quietly.
         /// </summary>
         async public static Task DeleteAllFilesInFolder(string folderName, List<string> files)
         {
@@ -85,8 +85,15 @@ namespace DraleRel.shared.CrossCuttingConcerns
                     await ApplicationData.Current.LocalFolder.GetFolderAsync(folderName);
                 foreach (var file in files)
                 {
-                    var fileHandle = await folder.GetFileAsync(file);
-                    await fileHandle.DeleteAsync();
+                    try
+                    {
+                        var fileHandle = await folder.GetFileAsync(file);
+                        await fileHandle.DeleteAsync();
+                    }
+                    catch (System.IO.FileNotFoundException)
+                    {
+
+                    }
                 }
             }
             // currently no way to check if a folder doesn't exist so catch the exception
