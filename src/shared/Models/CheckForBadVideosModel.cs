@@ -269,6 +269,7 @@ namespace DraleRel.shared.Models
         /// </summary>
         public void Resume()
         {
+            m_lastCommandTime = DateTime.UtcNow;
             m_paused = false;
         }
 
