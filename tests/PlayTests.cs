@@ -32,6 +32,18 @@ namespace DraleRel.Tests
             Assert.True(reported());
         }
 
+        [Fact]
+        public async Task CacheGivesUpTheLeastRecentlyUsedFileFirst()
+        {
+            await SdkHost.StartAsync();
+            var cache = new DraleRel.shared.Models.CleverCache.CleverCacheDatabase(AdFactory2.k_sdkNamespace);
+            await cache.Initialize();
+            await cache.SaveRecord(new DraleRel.shared.Models.CleverCache.CleverCacheDataRow { Url = "http://cache.test/recent", CacheFileName = "recent.bin", LastUsed = new DateTime(2001, 1, 1), DateCreated = DateTime.UtcNow });
+            await cache.SaveRecord(new DraleRel.shared.Models.CleverCache.CleverCacheDataRow { Url = "http://cache.test/oldest", CacheFileName = "oldest.bin", LastUsed = new DateTime(2000, 1, 1), DateCreated = DateTime.UtcNow });
+            Assert.Equal("oldest.bin", await cache.RemoveOldestRecord());
+            Assert.Equal("recent.bin", await cache.RemoveOldestRecord());
+        }
+
         private static async Task<AdEndEventArgs> PlayAsync(ZentezaAd ad, string placement, Func<Task> whilePlaying)
         {
             var ended = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);

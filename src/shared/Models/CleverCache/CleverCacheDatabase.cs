@@ -233,10 +233,10 @@ namespace DraleRel.shared.Models.CleverCache
                 });
                 if (records.Count > 0)
                 {
-                    // The last entry of the LastUsed index query is the one taken as the least
+                    // The first entry of the LastUsed index query is the one taken as the least
                     // recently used record. Its file name and url are read before the record is
                     // removed.
-                    var oldestRecord = records[records.Count - 1];
+                    var oldestRecord = records[0];
                     string fileName = oldestRecord.CacheFileName;
 
                     var url = oldestRecord.Url;
@@ -277,18 +277,17 @@ namespace DraleRel.shared.Models.CleverCache
                     {
                         if (records[i].DateCreated <= expirationDate)
                         {
-                            fileNamesToDelete.Add(records[i].CacheFileName);
                             await RemoveRecordFromDatabase(records[i].Url);
+                            fileNamesToDelete.Add(records[i].CacheFileName);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                // On failure null is returned rather than the partial list, even if some records
-                // were already removed.
+                // On failure the partial list is returned, naming the records already removed.
                 m_log.Error(e.ToString());
-                return null;
+                return fileNamesToDelete;
             }
 
             return fileNamesToDelete;
