@@ -1,6 +1,6 @@
 /*
  * Measures elapsed time that can be paused and resumed by wrapping one Stopwatch, with every call
- * but Dispose taking the same lock. Time builds up only while the stopwatch is running. Resume
+ * taking the same lock. Time builds up only while the stopwatch is running. Resume
  * after Pause continues from the earlier total, while Reset or RestartAtZero discard it. After
  * Dispose(true), both readers return 0.
  */
@@ -89,9 +89,12 @@ namespace DraleRel.shared.Models
         {
             // Only the disposing path stops and releases the stopwatch. A second call finds it
             // null and returns.
-            if (!disposing || m_stopwatch == null) return;
-            m_stopwatch.Stop();
-            m_stopwatch = null;
+            lock (m_syncObject)
+            {
+                if (!disposing || m_stopwatch == null) return;
+                m_stopwatch.Stop();
+                m_stopwatch = null;
+            }
         }
     }
 }
