@@ -10,24 +10,30 @@ namespace DraleRel.shared.Models
     internal static class HttpClientModel
     {
         private static HttpClient httpClient;
+        private static readonly object httpClientLock = new object();
         public static string ProxyAddress { get; set; }
         internal static HttpClient GetHttpClient()
         {
             // ProxyAddress is read only here, when the client is first created. Changing it later
             // leaves the cached client as it was.
-            if(httpClient == null)
+            lock(httpClientLock)
             {
-                if(!string.IsNullOrWhiteSpace(HttpClientModel.ProxyAddress))
+                if(httpClient == null)
                 {
-                    httpClient = new HttpClient(new HttpClientHandler { Proxy = new WebProxyForUnityIL2CPPBug(ProxyAddress), UseProxy = true });
+                    HttpClient client;
+                    if(!string.IsNullOrWhiteSpace(HttpClientModel.ProxyAddress))
+                    {
+                        client = new HttpClient(new HttpClientHandler { Proxy = new WebProxyForUnityIL2CPPBug(ProxyAddress), UseProxy = true });
+                    }
+                    else
+                    {
+                        client = new HttpClient();
+                    }
+                    client.Timeout = TimeSpan.FromMinutes(1);
+                    httpClient = client;
                 }
-                else
-                {
-                    httpClient = new HttpClient();
-                }
-                httpClient.Timeout = TimeSpan.FromMinutes(1);
+                return httpClient;
             }
-            return httpClient;
         }
     }
 }
