@@ -76,9 +76,9 @@ namespace DraleRel.shared.Models.OnDeviceDecisioning
                 return 0.0;
             // An id with no recorded views yields 0, so the weight tables are consulted only for
             // ids seen at least once.
-            if (!idsAndCounts.Keys.Contains(id))
-                return 0.0;
             if (string.IsNullOrWhiteSpace(id))
+                return 0.0;
+            if (!idsAndCounts.Keys.Contains(id))
                 return 0.0;
 
             // Example: count 3 with tiers {"1":0.5,"5":0.2,"other":0.1} picks 0.2, which gives 3 *
@@ -146,7 +146,8 @@ namespace DraleRel.shared.Models.OnDeviceDecisioning
             {
                 retval.Add(item.ToString());
             }
-            retval.Add(noneSortable);
+            if (noneSortable != null)
+                retval.Add(noneSortable);
             return retval;
         }
 
