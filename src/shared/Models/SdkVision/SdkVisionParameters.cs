@@ -98,11 +98,11 @@ namespace DraleRel.shared.Models.SdkVision
         }
 
         /// <summary>
-        /// This constructor doesn't chain to the parameterless one, so AggregateTimeWindow starts
-        /// empty here, while the other properties still take their defaults from their
+        /// This constructor chains to the parameterless one, so AggregateTimeWindow starts
+        /// with the default windows here, while the other properties still take their defaults from their
         /// initializers.
         /// </summary>
-        public SdkVisionParameters(string nameSpace)
+        public SdkVisionParameters(string nameSpace) : this()
         {
             m_nameSpace = nameSpace;
         }
