@@ -129,6 +129,7 @@ namespace DraleRel.shared.Models.SessionData.Events
                     }
                 case k_will_show_ad:
                 case k_dismiss_ad:
+                case k_did_close:
                 case k_rewarded:
                 case k_ad_expired:
                     {
