@@ -56,9 +56,16 @@ namespace DraleRel.shared.Models.SessionData
             // completed TaskCompletionSource.
             if (!IsInitialized)
             {
-                await SetupDatabase();
-                IsInitialized = true;
-                m_ready.SetResult(true);
+                try
+                {
+                    await SetupDatabase();
+                    IsInitialized = true;
+                }
+                finally
+                {
+                    // A failed setup still releases the waiters, with false.
+                    m_ready.TrySetResult(IsInitialized);
+                }
             }
         }
 
@@ -68,7 +75,8 @@ namespace DraleRel.shared.Models.SessionData
         /// </summary>
         public async void AddEvent(SessionDataRow2 sessionEvent, bool checkForMaxRecords = true)
         {
-            await m_ready.Task;
+            if (!await m_ready.Task)
+                return;
             if (string.IsNullOrWhiteSpace(sessionEvent.Event))
             {
                 m_log.Error("Session Data Record couldn't be saved because it doesn't have an Event.");
@@ -150,7 +158,7 @@ namespace DraleRel.shared.Models.SessionData
                             else
                             {
                                 // Truncate
-                                allRecords = allRecords.GetRange(0, Math.Min(m_maxNumRecords, allRecords.Count));
+                                allRecords = allRecords.GetRange(0, Math.Max(0, Math.Min(m_maxNumRecords, allRecords.Count)));
                                 // Remove
                                 for (int i = 0, c = allRecords.Count; i < c; i++)
                                 {
@@ -172,8 +180,8 @@ namespace DraleRel.shared.Models.SessionData
                     }
                 }
             });
-            // For the example above, 2500 - 1000 gives 1500; the result is never negative.
-            remainingRecordCount = Math.Max(0, originalCount - m_maxNumRecords);
+            // In limit mode, for the example above, 2500 - 1000 gives 1500; the result is never negative.
+            remainingRecordCount = useLimit ? Math.Max(0, originalCount - m_maxNumRecords) : 0;
             return allRecords;
         }
 
@@ -203,7 +211,7 @@ namespace DraleRel.shared.Models.SessionData
 
         private async Task SetupDatabase()
         {
-            // Exceptions from either lookup are logged here and not passed back to Initialize.
+            // Exceptions from either lookup are logged here and passed back to Initialize.
             await Task.Run(async () =>
             {
                 try
@@ -214,6 +222,7 @@ namespace DraleRel.shared.Models.SessionData
                 catch (Exception e)
                 {
                     m_log.Error(e.ToString());
+                    throw;
                 }
             }
             );
