@@ -190,8 +190,9 @@ namespace DraleRel.shared.Models.SkinnyBanners
                             // if we're in the process of loading an Ad, don't reload, wait until LoadAd finishes or errors out
                             
                             m_log.Info("We're ready to show next Banner Ad, but we don't have an Ad loaded; let's try again.");
-                            // Elapsed time is not reset on this path, so this branch runs again on
-                            // every tick until a load moves the state forward.
+                            // Restarting at zero spaces out the retries, so this branch runs again
+                            // only after another refresh interval of visible time.
+                            m_smartElapsedTimer.RestartAtZero();
                             OnAdPlayableChangedController.ForgetLastStatus(m_placement);
                             m_adControl.LoadAd();
                         }
