@@ -57,7 +57,7 @@ namespace DraleRel.shared.Models.Storage
 
 		internal async Task<ZentezaStreamHandle> OpenAsync2(FileAccessMode readWrite)
 		{
-			return new ZentezaStreamHandle(await UwpStorageFile.OpenAsync(FileAccessMode.ReadWrite));
+			return new ZentezaStreamHandle(await UwpStorageFile.OpenAsync(readWrite));
 		}
 
 		internal static ZentezaFileHandle CreateFileInDirectory(ZentezaFolderHandle m_path, string filename)
@@ -97,7 +97,7 @@ namespace DraleRel.shared.Models.Storage
 
 		internal async Task<IInputStream> GetRandomAccessStreamAsync(FileAccessMode fileAccessMode)
 		{
-			return await UwpStorageFile.OpenAsync(Windows.Storage.FileAccessMode.Read);
+			return await UwpStorageFile.OpenAsync(fileAccessMode);
 		}
 
 		internal async Task<String> GetMD5Hash()
