@@ -25,20 +25,16 @@ namespace DraleRel.shared.Views
             }
             set
             {
-                try
+                // Any exception from the assignment is passed on to the caller, so a failed swap
+                // does not go unnoticed.
+                if (!(Window.Current.Content is Windows.UI.Xaml.Controls.ContentControl))
                 {
-                    // Any exception from the assignment is caught and ignored, so a failed swap
-                    // leaves the previous content in place without notice.
-                    if (!(Window.Current.Content is Windows.UI.Xaml.Controls.ContentControl))
-                    {
-                        Window.Current.Content = value;
-                    }
-                    else
-                    {
-                        ((Windows.UI.Xaml.Controls.ContentControl)Window.Current.Content).Content = value;
-                    }
+                    Window.Current.Content = value;
                 }
-                catch (Exception) { }
+                else
+                {
+                    ((Windows.UI.Xaml.Controls.ContentControl)Window.Current.Content).Content = value;
+                }
             }
         }
     }
