@@ -67,7 +67,9 @@ namespace DraleRel.shared.Views
 
         internal static bool IsPointerInsideWebView(out Point p, WebView webView)
         {
-            p = Window.Current.CoreWindow.PointerPosition;
+            var pointer = Window.Current.CoreWindow.PointerPosition;
+            var bounds = Window.Current.Bounds;
+            p = new Point(pointer.X - bounds.X, pointer.Y - bounds.Y);
             var transform = webView.TransformToVisual(Window.Current.Content);
             // Mapping the view's origin into root-content coordinates gives its top-left corner.
             // The edges count as inside, so with origin (100, 50) and size 300 x 250, a pointer at
@@ -122,6 +124,8 @@ namespace DraleRel.shared.Views
                         {
                             log.Error("Couldn't get WebView to inject JavaScript!");
                             html = "Couldn't find WebView.  Are you playing the html portion of an Ad?";
+
+                            if (callback != null) await callback(html);
                         }
                         else
                         {
