@@ -31,18 +31,15 @@ namespace DraleRel.utils {
         }
 
         public async Task Load() {
-            try {
-                var randomAccessStream = await _zipFile.UwpStorageFile.OpenAsync(Windows.Storage.FileAccessMode.Read);
-                m_randomAccessStream = randomAccessStream;
-                m_zipMemoryStream = m_randomAccessStream.AsStream();
+            var randomAccessStream = await _zipFile.UwpStorageFile.OpenAsync(Windows.Storage.FileAccessMode.Read);
+            m_randomAccessStream = randomAccessStream;
+            m_zipMemoryStream = m_randomAccessStream.AsStream();
 
-                if (!MiscUtils.isZipArchive(m_zipMemoryStream)) {
-                    throw new ArgumentException("File is not a zip archive");
-                }
-
-                m_zipArchive = new ZipArchive(m_zipMemoryStream, ZipArchiveMode.Read);
-            } catch (Exception) {
+            if (!MiscUtils.isZipArchive(m_zipMemoryStream)) {
+                throw new ArgumentException("File is not a zip archive");
             }
+
+            m_zipArchive = new ZipArchive(m_zipMemoryStream, ZipArchiveMode.Read);
         }
         public async Task<IInputStream> getFileAsync(string path)
         {
