@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using DraleRel.shared.CrossCuttingConcerns;
 using DraleRel.utils;
@@ -76,11 +77,11 @@ namespace DraleRel
             }
             var posClass = new Dictionary<string, string>();
 
-            posClass.Add("device[ext][zenteza][windows][location][accuracyMeters]", Location.Accuracy.ToString());
-            posClass.Add("device[ext][zenteza][windows][location][lat]", Location.Point.Position.Latitude.ToString());
-            posClass.Add("device[ext][zenteza][windows][location][long]", Location.Point.Position.Longitude.ToString());
+            posClass.Add("device[ext][zenteza][windows][location][accuracyMeters]", Location.Accuracy.ToString(CultureInfo.InvariantCulture));
+            posClass.Add("device[ext][zenteza][windows][location][lat]", Location.Point.Position.Latitude.ToString(CultureInfo.InvariantCulture));
+            posClass.Add("device[ext][zenteza][windows][location][long]", Location.Point.Position.Longitude.ToString(CultureInfo.InvariantCulture));
             // Speed is optional and can be NaN or infinite. Each of those cases is sent as "0".
-            posClass.Add("device[ext][zenteza][windows][location][speedMetersPerSecond]", (Location.Speed.HasValue && !double.IsNaN(Location.Speed.Value) && !double.IsInfinity(Location.Speed.Value)) ? Location.Speed.Value.ToString() : "0");
+            posClass.Add("device[ext][zenteza][windows][location][speedMetersPerSecond]", (Location.Speed.HasValue && !double.IsNaN(Location.Speed.Value) && !double.IsInfinity(Location.Speed.Value)) ? Location.Speed.Value.ToString(CultureInfo.InvariantCulture) : "0");
             // Only the time of day is sent, not the date: a timestamp at 14:30:00.250 becomes
             // 52200250.
             posClass.Add("device[ext][zenteza][windows][location][timestampMillis]", Math.Round(Location.Timestamp.TimeOfDay.TotalMilliseconds).ToString());
