@@ -24,9 +24,9 @@ namespace DraleRel
 
         private string[] _extra;
 
-        public AdConfig2 Clone()
+        public AdConfig Clone()
         {
-            AdConfig2 tempConfig = new AdConfig2
+            AdConfig tempConfig = new AdConfig
             {
                 AdContainer = AdContainer,
                 Incentivized = Incentivized,

@@ -23,7 +23,7 @@ namespace DraleRel
     internal interface IEnvironment
     {
         // events
-        event EventHandler<DiagnosticLogEvent2> Diagnostic;
+        event EventHandler<DiagnosticLogEvent> Diagnostic;
         /// <summary>
         /// Suspending and Resuming report the app's lifecycle; Suspending carries the platform's
         /// SuspendingEventArgs.

@@ -72,7 +72,7 @@ namespace DraleRel
     /// Starting with an empty handler means invoking Diagnostic works even when no one has
     /// subscribed.
     /// </summary>
-    public event EventHandler<DiagnosticLogEvent2> Diagnostic = (s, e) => { };
+    public event EventHandler<DiagnosticLogEvent> Diagnostic = (s, e) => { };
 
     public string NameSpace { get; set; } = null;
 
@@ -681,7 +681,7 @@ namespace DraleRel
               message = string.Format(message, args);
             }
           }
-          Diagnostic(this, new DiagnosticLogEvent2 { Exception = ex, Message = message, Level = level, Type = t });
+          Diagnostic(this, new DiagnosticLogEvent { Exception = ex, Message = message, Level = level, Type = t });
         }
         catch (Exception ex)
         {
@@ -689,7 +689,7 @@ namespace DraleRel
           // error in that second attempt is swallowed.
           try
           {
-            Diagnostic(this, new DiagnosticLogEvent2 { Exception = ex, Message = "Log Consumer error", Level = LogLevel.Warn, Type = typeof(StandardEnvironment) });
+            Diagnostic(this, new DiagnosticLogEvent { Exception = ex, Message = "Log Consumer error", Level = LogLevel.Warn, Type = typeof(StandardEnvironment) });
           }
           catch (Exception)
           {

@@ -170,7 +170,7 @@ namespace DraleRel
                                     // GetOrCreateEventRegistrationTokenTable creates the parent's
                                     // token table on first use, so raising works even if no one
                                     // has subscribed yet. InvocationList is then null.
-                                    OnAdPlayableChangedController.NotifyAdLoadStateChanged(parent, EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref parent.onAdPlayableChangedTable).InvocationList, placement, this.m_adPlayable[placement].GetValueOrDefault());
+                                    OnAdPlayableChangedController.NotifyAdLoadStateChanged(parent, EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref parent.onAdPlayableChangedTable).InvocationList, placement, this.m_adPlayable[placement].GetValueOrDefault());
                                 }
                                 catch (Exception e_)
                                 {
@@ -219,7 +219,7 @@ namespace DraleRel
         /// object. The add accessor returns the EventRegistrationToken that Windows Runtime custom
         /// events need for removal.
         /// </summary>
-        public event EventHandler<DiagnosticLogEvent2> Diagnostic
+        public event EventHandler<DiagnosticLogEvent> Diagnostic
         {
             add
             {
@@ -245,42 +245,42 @@ namespace DraleRel
         /// field. The same field is read back through InvocationList wherever the event is raised
         /// in this class.
         /// </summary>
-        public event EventHandler<AdPlayableEventArgs2> OnAdPlayableChanged
+        public event EventHandler<AdPlayableEventArgs> OnAdPlayableChanged
         {
             add
             {
-                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).AddEventHandler(value);
             }
 
             remove
             {
-                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).RemoveEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).RemoveEventHandler(value);
             }
         }
 
-        public event EventHandler<AdEventArgs2> OnAdStart
+        public event EventHandler<AdEventArgs> OnAdStart
         {
             add
             {
-                EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).AddEventHandler(value);
             }
 
             remove
             {
-                EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).RemoveEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).RemoveEventHandler(value);
             }
         }
 
-        public event EventHandler<AdEndEventArgs2> OnAdEnd
+        public event EventHandler<AdEndEventArgs> OnAdEnd
         {
             add
             {
-                EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEndEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).AddEventHandler(value);
             }
 
             remove
             {
-                EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).RemoveEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEndEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).RemoveEventHandler(value);
             }
         }
 
@@ -540,7 +540,7 @@ namespace DraleRel
                     try
                     {
                         OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                             placement, false);
                     }
                     catch (Exception e)
@@ -729,7 +729,7 @@ namespace DraleRel
                     try
                     {
                         OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                             placement, false);
                     }
                     catch (Exception e)
@@ -754,7 +754,7 @@ namespace DraleRel
                         try
                         {
                             OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                                 placement, false);
                         }
                         catch (Exception e)
@@ -774,7 +774,7 @@ namespace DraleRel
                     try
                     {
                         OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                             placement, true);
                     }
                     catch (Exception e)
@@ -796,7 +796,7 @@ namespace DraleRel
                     {
                         Log.Warn(string.Format("InternalLoadAd: Can't download HB Assets because Ad Markup or EventID is bad. {0} {1}", placement, headerBiddingMarkup));
                         OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                            EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                             placement, false);
                         return false;
                     }
@@ -1040,13 +1040,13 @@ namespace DraleRel
         /// Lazily created token tables backing the events above, passed by ref to
         /// GetOrCreateEventRegistrationTokenTable.
         /// </summary>
-        private EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>
+        private EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>
             onAdPlayableChangedTable;
 
-        private EventRegistrationTokenTable<EventHandler<AdEventArgs2>>
+        private EventRegistrationTokenTable<EventHandler<AdEventArgs>>
             onAdStartTable;
 
-        private EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>
+        private EventRegistrationTokenTable<EventHandler<AdEndEventArgs>>
             onAdEndTable;
 
         private EventRegistrationTokenTable<EventHandler<InitCompletedEventArgs>>
@@ -1358,7 +1358,7 @@ namespace DraleRel
                         if (!await LowDiskSpaceController.GenerallyHaveEnoughDiskSpace())
                         {
                             OnAdPlayableChangedController.NotifyAdLoadStateChanged(this,
-                                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
+                                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdPlayableChangedTable).InvocationList,
                                 e.Placement, false);
                         }
                     }
@@ -1378,7 +1378,7 @@ namespace DraleRel
         /// expired bids, return a null ID at once and record a failed play against the event ID
         /// (empty when validation failed). Otherwise PlayMediatedAd_Impl runs.
         /// </summary>
-        public IAsyncOperation<string> PlayMediatedAd(string placementId, AdConfig2 config, string adMarkup)
+        public IAsyncOperation<string> PlayMediatedAd(string placementId, AdConfig config, string adMarkup)
         {
             try
             {
@@ -1414,7 +1414,7 @@ namespace DraleRel
         /// is parsed once more for its tracking URLs, which playAdAsync fires after saving a
         /// header-bidding session.
         /// </summary>
-        private Task<string> PlayMediatedAd_Impl(string placementId, AdConfig2 config, string adMarkup)
+        private Task<string> PlayMediatedAd_Impl(string placementId, AdConfig config, string adMarkup)
         {
             try
             {
@@ -1452,7 +1452,7 @@ namespace DraleRel
 		/// Plays a regular ad for a named placement. Header-bidding placements return null and log
 		/// the error text passed to IsPlacementAnHbPlacement.
 		/// </summary>
-		public IAsyncOperation<string> PlayAdAsync(AdConfig2 config, string placement)
+		public IAsyncOperation<string> PlayAdAsync(AdConfig config, string placement)
 		{
 			try
 			{
@@ -1469,7 +1469,7 @@ namespace DraleRel
         /// Plays the first placement in config order. It returns null when there are no placements
         /// or when that first one is header bidding.
         /// </summary>
-        public IAsyncOperation<string> PlayAdAsync(AdConfig2 config)
+        public IAsyncOperation<string> PlayAdAsync(AdConfig config)
         {
             try
             {
@@ -1495,7 +1495,7 @@ namespace DraleRel
 		/// m_isPlaying under a lock; showAd then creates the player on the UI thread, loads the
 		/// bundle, starts playback and saves the session.
 		/// </summary>
-		private async Task<string> playAdAsync(AdConfig2 config, string placement, string eventId = null, List<string> trackingUrls = null)
+		private async Task<string> playAdAsync(AdConfig config, string placement, string eventId = null, List<string> trackingUrls = null)
 		{
 			// Taken before awaiting m_ready, so time spent waiting for startup counts in the
 			// recorded timing.
@@ -1569,7 +1569,7 @@ namespace DraleRel
             {
                 if (config == null)
                 {
-                    config = new AdConfig2();
+                    config = new AdConfig();
                 }
 
                 // Orientation is recorded from the config as given, or from the default config
@@ -1955,7 +1955,7 @@ namespace DraleRel
                 ret = delegate ()
                 {
                     Log.Info(string.Format("Start Play of Creative ID {0} for Campaign {1}", creativeId, campaignId));
-                    EventHandler<AdEventArgs2> onAdStart = EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).InvocationList;
+                    EventHandler<AdEventArgs> onAdStart = EventRegistrationTokenTable<EventHandler<AdEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdStartTable).InvocationList;
                     if (onAdStart != null)
                     {
                         Log.Info(string.Format("Raising event OnAdStart(Id: {0}, placement: {1})", adid, placement));
@@ -1964,7 +1964,7 @@ namespace DraleRel
                             try
                             {
                                 InstanceManager.Environemnt[m_ns].SessionDataController.RememberWillShowAd(adid);
-                                onAdStart.Invoke(this, new AdEventArgs2(adid, placement, campaignId, creativeId));
+                                onAdStart.Invoke(this, new AdEventArgs(adid, placement, campaignId, creativeId));
                             }
                             catch (Exception ex)
                             {
@@ -2063,7 +2063,7 @@ namespace DraleRel
                     // task.
                     ret = delegate ()
                     {
-                        EventHandler<AdEndEventArgs2> onAdEnd = EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).InvocationList;
+                        EventHandler<AdEndEventArgs> onAdEnd = EventRegistrationTokenTable<EventHandler<AdEndEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref onAdEndTable).InvocationList;
                         if (onAdEnd != null)
                         {
                             // watched is the longest recorded play duration, or TimeSpan.MinValue
@@ -2085,7 +2085,7 @@ namespace DraleRel
                                     InstanceManager.Environemnt[m_ns].SessionDataController.RememberCloseEvent(adid);
                                     // The close event is recorded before the handlers run. The
                                     // last argument comes from CalculateMSFTNotify.
-                                    onAdEnd.Invoke(this, new AdEndEventArgs2(adid, ctaClicked, placement, session.IsCompletedView, watched, this.CalculateMSFTNotify(session)));
+                                    onAdEnd.Invoke(this, new AdEndEventArgs(adid, ctaClicked, placement, session.IsCompletedView, watched, this.CalculateMSFTNotify(session)));
                                 }
                                 catch (Exception endError)
                                 {
@@ -2196,7 +2196,7 @@ namespace DraleRel
         /// that setting becomes "true". Bundles without the key, and sound-enabled configs, are
         /// left unchanged.
         /// </summary>
-        private void SetupSoundBasedOnPublisherRequest(AdConfig2 config, AdBundle ad)
+        private void SetupSoundBasedOnPublisherRequest(AdConfig config, AdBundle ad)
         {
             try
             {
@@ -2497,14 +2497,14 @@ namespace DraleRel
                 JsonArray placements = InstanceManager.Environemnt[m_ns].ConfigController.GetPlacementsArray(reply);
                 ConcurrentDictionary<string, AdManager> adManagers = null;
                 string[] firstTimePlacements = null;
-                AdPlacementConfig2[] launches = null;
+                AdPlacementConfig[] launches = null;
 
                 if (placements != null)
                 {
                     // Each placement fills cfg.Placements[i] and launches[i] at the same index i.
                     Int32 count = placements.Count;
                     cfg.Placements = new Placement[count];
-                    launches = new AdPlacementConfig2[count];
+                    launches = new AdPlacementConfig[count];
                     for (UInt32 i = 0; i < count; i++)
                     {
                         obj = placements.GetObjectAt(i);
@@ -2568,7 +2568,7 @@ namespace DraleRel
                         else
                             adManagers[cfg.Placements[i].referenceId].AdFetch = AdManager.AdFetchMode.None;
 
-                        // is_incentivized is later copied into the AdConfig2 at play time.
+                        // is_incentivized is later copied into the AdConfig at play time.
                         cfg.Placements[i].isIncentivized = JsonUtils.GetBoolValueOrDefault(obj, "is_incentivized", false, this.Log);
                         cfg.Placements[i].SupportedAdFormats = JsonUtils.GetStringListFromJson(obj, "supported_ad_formats", this.Log);
                         cfg.Placements[i].SupportedTemplateTypes = JsonUtils.GetStringListFromJson(obj, "supported_template_types", this.Log);
@@ -2576,7 +2576,7 @@ namespace DraleRel
 
                         // launches carries the per-placement summary that OnInitCompleted and
                         // OnReInitCompleted hand to subscribers.
-                        launches[i] = new AdPlacementConfig2(cfg.Placements[i].referenceId, cfg.Placements[i].isAutoCached, cfg.Placements[i].isIncentivized, cfg.Placements[i].IsHeaderBidding, cfg.Placements[i].MaxHbCache );
+                        launches[i] = new AdPlacementConfig(cfg.Placements[i].referenceId, cfg.Placements[i].isAutoCached, cfg.Placements[i].isIncentivized, cfg.Placements[i].IsHeaderBidding, cfg.Placements[i].MaxHbCache );
                     }
                 }
 

@@ -55,8 +55,8 @@ namespace DraleRel.Models
         /// Handles the Diagnostic event of the Instance control when Zenteza is starting.
         /// </summary>
         /// <param name="sender">The sender.</param>
-        /// <param name="e">The <see cref="DiagnosticLogEvent2"/> instance containing the event data.</param>
-        private async void Instance_Diagnostic(object sender, DiagnosticLogEvent2 e)
+        /// <param name="e">The <see cref="DiagnosticLogEvent"/> instance containing the event data.</param>
+        private async void Instance_Diagnostic(object sender, DiagnosticLogEvent e)
         {
             await m_lock.WaitAsync();
             // Storage or formatting failures are swallowed, so logging never throws out of this

@@ -32,7 +32,7 @@ namespace DraleRel.UI
         public string Placement { get; set; }
 
         /// <summary>
-        /// Diagnostic uses DiagnosticLogEvent, not the DiagnosticLogEvent2 used by the internal
+        /// Diagnostic uses DiagnosticLogEvent, not the DiagnosticLogEvent used by the internal
         /// environment.
         /// </summary>
         public event EventHandler<DiagnosticLogEvent> Diagnostic;

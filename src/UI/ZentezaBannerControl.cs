@@ -40,7 +40,7 @@ namespace DraleRel.UI
         /// Passed with each play request. The pass-through properties below read and write it
         /// directly.
         /// </summary>
-        private AdConfig2 m_config;
+        private AdConfig m_config;
 
         /// <summary>
         /// Placement of the current play request. The start handler accepts only events for it, and
@@ -90,7 +90,7 @@ namespace DraleRel.UI
         /// </summary>
         public ZentezaAdControl()
         {
-            m_config = new AdConfig2();
+            m_config = new AdConfig();
             m_stopBannerLock = new object();
             m_syncObject = new object();
             initCompleted = new TaskCompletionSource<bool>();
@@ -132,7 +132,7 @@ namespace DraleRel.UI
         TaskCompletionSource<bool> initCompleted;
         #region IZentezaAdControlClass Interface
 
-        public AdConfig2 AdConfig
+        public AdConfig AdConfig
         {
             get
             {
@@ -734,7 +734,7 @@ namespace DraleRel.UI
         /// only when this control's placement turns playable and the state machine accepts the
         /// loaded notice.
         /// </summary>
-        private async void Banner_OnAdPlayableChanged(object sender, AdPlayableEventArgs2 e)
+        private async void Banner_OnAdPlayableChanged(object sender, AdPlayableEventArgs e)
         {
             try
             {
@@ -986,7 +986,7 @@ namespace DraleRel.UI
         /// <summary>
         /// Only events for the current Placement are passed on to the host.
         /// </summary>
-        private void M_zenteza_ad_OnAdPlayableChanged(object sender, AdPlayableEventArgs2 e)
+        private void M_zenteza_ad_OnAdPlayableChanged(object sender, AdPlayableEventArgs e)
         {
             try
             {
@@ -1005,7 +1005,7 @@ namespace DraleRel.UI
         /// Filters on targetPlacement rather than Placement, so only the start of the requested
         /// play is recorded. The banner state machine is notified after the host's handler has run.
         /// </summary>
-        private void M_zenteza_ad_OnAdStart(object sender, AdEventArgs2 e)
+        private void M_zenteza_ad_OnAdStart(object sender, AdEventArgs e)
         {
             try
             {
@@ -1035,7 +1035,7 @@ namespace DraleRel.UI
         /// placements are cleared first. Then, on a pool thread, the original Content is restored
         /// on the UI thread before OnAdEnd is raised and any PlayAd waiting on adEnded is released.
         /// </summary>
-        private void M_zenteza_ad_OnAdEnd(object sender, AdEndEventArgs2 e)
+        private void M_zenteza_ad_OnAdEnd(object sender, AdEndEventArgs e)
         {
             if (e.Placement.Equals(playingPlacement))
             {
@@ -1120,7 +1120,7 @@ namespace DraleRel.UI
         /// Forwards SDK diagnostics unfiltered; an exception from a host handler is logged instead
         /// of reaching the SDK.
         /// </summary>
-        private void M_zenteza_ad_Diagnostic(object sender, DiagnosticLogEvent2 e)
+        private void M_zenteza_ad_Diagnostic(object sender, DiagnosticLogEvent e)
         {
             try
             {

@@ -7,7 +7,7 @@ namespace DraleRel.adplay
     class AdContext
     {
         public BidirectionAPIMediator APIMediator { get; private set; }
-        public AdConfig2 AdConfig { get; set; }
+        public AdConfig AdConfig { get; set; }
         public Windows.UI.Xaml.UIElement PublisherView { get; set; }
         public string Namespace { get; }
 

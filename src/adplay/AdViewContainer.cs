@@ -280,7 +280,7 @@ namespace DraleRel.adplay
             }
         }
 
-        public async Task Initialize(AdConfig2 config, UIElement publisherView, string placement)
+        public async Task Initialize(AdConfig config, UIElement publisherView, string placement)
         {
             adContext = new AdContext(ns);
             Placement = placement;

@@ -30,7 +30,7 @@ namespace DraleRel.adplay
         Page Page { get; }
         string Placement { get; }
 
-        Task Initialize(AdConfig2 config, UIElement publisherView, string placement);
+        Task Initialize(AdConfig config, UIElement publisherView, string placement);
         bool PauseAd(bool pause);
         void SetAdDimensions(int width, int height);
     }

@@ -29,7 +29,7 @@ namespace DraleRel.shared.Controllers
         {
         }
 
-        internal void HidePublisherContentAndDisplayAd(AdConfig2 config, string placement, IAdViewPlay player)
+        internal void HidePublisherContentAndDisplayAd(AdConfig config, string placement, IAdViewPlay player)
         {
             // Full screen means the player's own config has no container. NeedToUsePopup reads
             // this flag again when the ad is removed.

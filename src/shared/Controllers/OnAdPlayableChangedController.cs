@@ -19,7 +19,7 @@ namespace DraleRel.shared.Controllers
             public bool m_status;
         }
 
-        internal static bool NotifyAdLoadStateChanged(ZentezaAdController zentezaAd, EventHandler<AdPlayableEventArgs2> onAdPlayableChanged, string placement, bool status)
+        internal static bool NotifyAdLoadStateChanged(ZentezaAdController zentezaAd, EventHandler<AdPlayableEventArgs> onAdPlayableChanged, string placement, bool status)
         {
             // One lock covers both the comparison and the update, so two callers cannot both see
             // the old status and both raise the event.
@@ -34,7 +34,7 @@ namespace DraleRel.shared.Controllers
 
                 // The status is stored only after the handler returns; if the handler throws,
                 // nothing is recorded and a repeat call with the same status raises again.
-                onAdPlayableChanged(zentezaAd, new AdPlayableEventArgs2(status, placement));
+                onAdPlayableChanged(zentezaAd, new AdPlayableEventArgs(status, placement));
 
                 var newInfo = new LastNotificationInfo()
                 {

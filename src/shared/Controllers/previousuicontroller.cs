@@ -40,7 +40,7 @@ namespace DraleRel.shared.Controllers
         }
         
 
-        internal void RememberOldUI(string placement, AdConfig2 config)
+        internal void RememberOldUI(string placement, AdConfig config)
         {
             if (!m_previousContent.ContainsKey(placement))
                 m_previousContent.TryAdd(placement, null);

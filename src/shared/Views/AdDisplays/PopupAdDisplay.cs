@@ -38,7 +38,7 @@ namespace DraleRel.shared.Views.AdDisplays
 			// and 50 gives 1180 by 670.
 			double width = GetDesiredWidth();
 			double height = GetDesiredHeight();
-			m_popup = new Windows.UI.Xaml.Controls.Primitives.Popup() { HorizontalOffset = PopupAdDisplaySettings2.XOffset, VerticalOffset = PopupAdDisplaySettings2.YOffset, Width = width, Height = height, Child = m_page };
+			m_popup = new Windows.UI.Xaml.Controls.Primitives.Popup() { HorizontalOffset = PopupAdDisplaySettings.XOffset, VerticalOffset = PopupAdDisplaySettings.YOffset, Width = width, Height = height, Child = m_page };
             m_page.Width = width;
             m_page.Height = height;
             m_popup.Child = m_page;
@@ -61,18 +61,18 @@ namespace DraleRel.shared.Views.AdDisplays
 
 		private double GetDesiredWidth()
 		{
-			return WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
+			return WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings.XOffset;
 		}
 
 		private double GetDesiredHeight()
 		{
-			return WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
+			return WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings.YOffset;
 		}
 
 		private void Window_SizeChanged(object sender, WindowSizeChangedEventArgs e)
         {
-            double width = WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings2.XOffset;
-            double height = WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings2.YOffset;
+            double width = WindowBoundsProvider.GetWindowWidth() - PopupAdDisplaySettings.XOffset;
+            double height = WindowBoundsProvider.GetWindowHeight() - PopupAdDisplaySettings.YOffset;
             
             m_popup.Width = width;
             m_popup.Height = height;
