@@ -155,7 +155,7 @@ namespace DraleRel
                     // types are considered.
                     if (prof.IsWwanConnectionProfile)
                     {
-                        if (prof.NetworkAdapter.IanaInterfaceType == (uint)243 || prof.NetworkAdapter.IanaInterfaceType == 244 /*IANA_INTERFACE_TYPE_WWANPP2  244 */)
+                        if (prof.NetworkAdapter.IanaInterfaceType == 243 || prof.NetworkAdapter.IanaInterfaceType == 244 /*IANA_INTERFACE_TYPE_WWANPP2  244 */)
                         {
                             // The first network name of a matching profile is used. If several
                             // profiles match, the last one wins, and NetworkOperator stays null if

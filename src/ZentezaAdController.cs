@@ -1687,9 +1687,9 @@ namespace DraleRel
                     {
                         bool isShown;
                         if (config.AdContainer != null)
-                            isShown = (object)config.AdContainer.Content == (object)player.Page;
+                            isShown = config.AdContainer.Content == player.Page;
                         else
-                            isShown = (object)ContentUtils.CurrentContent == (object)player.Page;
+                            isShown = ContentUtils.CurrentContent == player.Page;
                         // Skipping here avoids waiting for a Loaded event that has already fired.
                         if (isShown)
                             return;

@@ -187,7 +187,7 @@ namespace DraleRel.adplay
                     // percent. For example, "0.25" gives 25, so the key becomes
                     // "play_percentage_25"; "0.5" gives 50. The cast truncates toward zero. Two
                     // entries with the same checkpoint end up with the later entry's URLs.
-                    var checkpoint = (int)(Convert.ToDouble((string)JsonUtils.GetNamedValue<string>(obj, "checkpoint")) * 100);
+                    var checkpoint = (int)(Convert.ToDouble(JsonUtils.GetNamedValue<string>(obj, "checkpoint")) * 100);
                     var key = String.Format("play_percentage_{0}", checkpoint);
                     tpatUrls[key] = JsonUtils.ExtractUrlsFromJsonArrayIntoList( obj.GetNamedArray("urls"));
                 }

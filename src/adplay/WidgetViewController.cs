@@ -242,7 +242,7 @@ namespace DraleRel.adplay
 
             privacyText = new Grid();
             // Black backdrop at alpha 127 of 255, about half transparent, behind the label text.
-            privacyText.Background = new SolidColorBrush(Windows.UI.Color.FromArgb((byte)127, 0, 0, 0));
+            privacyText.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(127, 0, 0, 0));
             privacyText.HorizontalAlignment = HorizontalAlignment.Center;
             privacyText.VerticalAlignment = VerticalAlignment.Center;
             privacyText.Name = "privacyText";
@@ -450,7 +450,7 @@ namespace DraleRel.adplay
         {
             Log.Info("setMraidMode showClose: {0}, showPrivacy: {1}", mraidShowClose, mraidShowPrivacy);
             await MiscUtils.ExecuteActionInUIThreadAsync(applyMraidMode, null);
-            await Task.Run((Func<Task>)refreshMraidButtonsAsync);
+            await Task.Run(refreshMraidButtonsAsync);
         }
         /// <summary>
         /// Touches elements directly, so it must run on the UI thread. Mute and privacy show at

@@ -672,7 +672,7 @@ namespace DraleRel.shared.Models.DataSerialization
                 jsonObj.Add(k_Value, dataArray);
                 foreach (var dateValue in userActions[intValue].Keys)
                 {
-                    KeyValuePair<String, String> keyValuePair = (KeyValuePair<String, String>)userActions[intValue][dateValue];
+                    KeyValuePair<String, String> keyValuePair = userActions[intValue][dateValue];
                     var dateTimeJsonObj = new JsonObject();
                     dateTimeJsonObj.Add(k_Key, SerializeDateTime(dateValue));
                     dataArray.Add(dateTimeJsonObj);

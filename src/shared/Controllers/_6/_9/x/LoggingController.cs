@@ -29,7 +29,7 @@ namespace DraleRel.shared.Controllers._6._9.x
                     CollectFilter = JsonUtils.GetStringValue(crash_report, "collect_filter", m_log);
                     // A missing max_send_amount becomes 0, and the cast truncates, so 12.7 becomes
                     // 12.
-                    MaxSendAmount = (long)crash_report.GetNamedNumber("max_send_amount", (double)0);
+                    MaxSendAmount = (long)crash_report.GetNamedNumber("max_send_amount", 0);
                 }
             }
             catch (System.Exception e)

@@ -404,7 +404,7 @@ namespace DraleRel.shared.Controllers._6._9.x
                 var request = jsonObject[k_request].GetObject();
                 // Overrides the saved or default ordinal, so a count stored in an old token is not
                 // reused.
-                request.SetNamedValue("ordinal_view", JsonValue.CreateNumberValue((double)s_viewCountBeforeInitialization));
+                request.SetNamedValue("ordinal_view", JsonValue.CreateNumberValue(s_viewCountBeforeInitialization));
                 if (removeOldBidTokens)
                 {
                     var preCachedTokensArray = request[k_precached_tokens].GetArray();
