@@ -55,9 +55,9 @@ namespace DraleRel.shared.Models.Storage
 			return file.UwpStorageFile.OpenAsync(FileAccessMode.ReadWrite).AsTask().GetAwaiter().GetResult().AsStream();
 		}
 
-		internal async Task<ZentezaStreamHandle> OpenAsync2(FileAccessMode readWrite)
+		internal async Task<ZentezaStreamHandle> OpenAsync2(FileAccessMode accessMode)
 		{
-			return new ZentezaStreamHandle(await UwpStorageFile.OpenAsync(readWrite));
+			return new ZentezaStreamHandle(await UwpStorageFile.OpenAsync(accessMode));
 		}
 
 		internal static ZentezaFileHandle CreateFileInDirectory(ZentezaFolderHandle m_path, string filename)
