@@ -44,6 +44,9 @@ namespace DraleRel.Tests
         {
             for (int attempt = 0; ; attempt++)
             {
+                // Lets the last start's background work (database open, request queue recovery, ad
+                // removal) finish before its environment is dropped, as an app's process would.
+                await Task.Delay(500);
                 AdFactory2.DisposeInstance();
                 var completed = new TaskCompletionSource<ConfigEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
                 config ??= new DraleRelConfig();
