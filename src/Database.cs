@@ -61,19 +61,12 @@ namespace DraleRel
         }
 
         /// <summary>
-        /// Returns the stored map for T, or creates a TypedTypeMap&lt;T&gt;, tries to register it
-        /// and returns whichever map ended up stored. Indexes added to the stored map are what Table&lt;T&gt; later uses.
+        /// Returns the stored map for T, or creates and stores a TypedTypeMap&lt;T&gt;; two callers
+        /// racing get the same stored map. Indexes added to it are what Table&lt;T&gt; later uses.
         /// </summary>
         public TypedTypeMap<T> Map<T>()
         {
-            TypeMap map;
-            if (!maps.TryGetValue(typeof(T), out map))
-            {
-                map = new TypedTypeMap<T>();
-                map = maps.GetOrAdd(typeof(T), map);
-            }
-
-            return map as TypedTypeMap<T>;
+            return maps.GetOrAdd(typeof(T), _ => new TypedTypeMap<T>()) as TypedTypeMap<T>;
         }
         
         /// <summary>
@@ -206,7 +199,7 @@ namespace DraleRel
                         }
                         catch (Exception e)
                         {
-                            (errors = errors ?? new List<Exception>()).Add(e);
+                            (errors ??= new List<Exception>()).Add(e);
                         }
                     }
 

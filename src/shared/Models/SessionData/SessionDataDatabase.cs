@@ -52,8 +52,8 @@ namespace DraleRel.shared.Models.SessionData
 
         internal async Task Initialize()
         {
-            // The flag stops a second call from reaching SetResult, which throws on an already
-            // completed TaskCompletionSource.
+            // m_ready completes once, with the first outcome; a call after a failed setup tries
+            // the setup again but leaves m_ready at false.
             if (!IsInitialized)
             {
                 try
