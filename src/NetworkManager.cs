@@ -1088,11 +1088,12 @@ namespace DraleRel
                 );
             }
 
-            // We also can't expire things that we've already expired.
-            if (newExpire.HasValue && newExpire < nextExpire)
+            // We also can't expire things that we've already expired. A nextExpire that has
+            // passed (the end of expire) is no longer pending, so any candidate replaces it.
+            if (newExpire.HasValue && (newExpire < nextExpire || nextExpire <= now))
             {
                 // The timer is re-armed only when the new time is earlier than the one already
-                // scheduled.
+                // scheduled, or when none is pending.
                 nextExpire = (DateTime)newExpire;
 
                 // To deal with floating point issues (i.e., less than), we're going to add
@@ -1109,10 +1110,10 @@ namespace DraleRel
                 // 0 and pings straight away.
                 Task.Delay(delta).ContinueWith(task => ping());
             }
-            else
+            else if (nextExpire <= now)
             {
-                // Reached when there is no future BestBefore or the candidate is not earlier than
-                // the current value.
+                // Reached when there is no future BestBefore and the last expiry has passed; a
+                // pending expiry that is earlier than the candidate stays armed.
                 nextExpire = DateTime.MaxValue;
             }
         }
@@ -1392,10 +1393,17 @@ namespace DraleRel
                 FireNetworkResult(respEvent);
 
                 // Failures in the namespaced "_sdk_tpat" group are also recorded in the session
-                // data.
-                if (request.Group == GetCustomNameSpaceForDb(ns, "_sdk_tpat"))
+                // data; a failure there is logged, so the attempt still returns its result.
+                try
                 {
-                    InstanceManager.Environemnt[ns].SessionDataController.RememberTpatFailureEvent(request.Url, respEvent.Status, respEvent.Data);
+                    if (request.Group == GetCustomNameSpaceForDb(ns, "_sdk_tpat"))
+                    {
+                        InstanceManager.Environemnt[ns].SessionDataController.RememberTpatFailureEvent(request.Url, respEvent.Status, respEvent.Data);
+                    }
+                }
+                catch (Exception error)
+                {
+                    Log.Error(error.ToString());
                 }
             }
             // All others are unexpected.
@@ -1490,8 +1498,8 @@ namespace DraleRel
 
         /// <summary>
         /// Reads the body as text into netResult.Data, with a time limit: whichever finishes first,
-        /// the reading task or the timeout, decides when this returns, and the byte count read so
-        /// far is returned.
+        /// the reading task or the timeout, decides when this returns. The byte count is returned
+        /// when the whole body was read; a failed read or a timeout throws.
         /// </summary>
         private async Task<int> SafelyReadResponseStream(Stream responseStream, NetworkResult netResult)
         {
@@ -1531,6 +1539,7 @@ namespace DraleRel
                 catch (Exception e)
                 {
                     Log.Error(e.ToString());
+                    throw;
                 }
             }
             );
@@ -1541,13 +1550,15 @@ namespace DraleRel
 
             if (result == task)
             {
+                // A read that failed part way rethrows here, so a cut-off body is an ERROR.
+                await task;
                 return actualData;
             }
 
-            // A partial count returned after a timeout makes the Content-Length check in
-            // ExecuteRequest fail when the length is known.
+            // A timeout throws too, so a partial body is never taken for the whole one, with or
+            // without a Content-Length.
             Log.Error("Couldn't read network response -- possible Task memory leak.");
-            return actualData;
+            throw new TimeoutException("Couldn't read network response");
         }
 
 

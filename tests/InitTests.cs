@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -41,11 +44,40 @@ namespace DraleRel.Tests
                 var sent = SdkHost.Server.Requests.Skip(seen).ToList();
                 Assert.Contains(sent, r => r.Path == "/cache_bust" && r.Body.Contains("last_cache_bust"));
                 Assert.Contains(sent, r => r.Path == "/sdk_bi" && r.Body.Contains("\"session_events\":[{"));
+                // A request queued after the others keeps the earliest expiry armed rather than dropping it.
+                var network = InstanceManager.Environemnt[AdFactory2.k_sdkNamespace].NetworkManager;
+                string nextExpire = network.DumpContent().GetNamedString("nextExpire");
+                await network.AddRequestAsync(new NetworkRequest { Url = "loopback" });
+                Assert.NotEqual(DateTime.MaxValue.ToString(), nextExpire);
+                Assert.Equal(nextExpire, network.DumpContent().GetNamedString("nextExpire"));
             }
             finally
             {
                 SdkHost.Server.SessionLimit = 40;
             }
+        }
+
+        [Fact]
+        public async Task ABodyCutOffPartWayIsAnError()
+        {
+            await SdkHost.StartAsync();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                // A chunked reply whose connection closes before the last chunk.
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                await stream.ReadAtLeastAsync(new byte[4096], 1);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n"));
+            });
+            var request = new NetworkRequest { Url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/cut" };
+            var result = new TaskCompletionSource<NetworkResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var network = InstanceManager.Environemnt[AdFactory2.k_sdkNamespace].NetworkManager;
+            network.RequestComplete += (s, r) => { if (r.Id == request.Id) result.TrySetResult(r); };
+            await network.AddRequestAsync(request);
+            Assert.Equal(NetworkResultStatus.ERROR, (await result.Task.WaitAsync(TimeSpan.FromSeconds(20))).Result);
+            listener.Stop();
         }
 
         [Fact]
