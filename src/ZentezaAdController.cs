@@ -1560,9 +1560,9 @@ namespace DraleRel
                     return null;
                 }
                 // Example: a config with an AdContainer maps to Flex, a config without one maps to
-                // FullScreen, and a null config maps to Flex. The mapping uses the config before
-                // the null is replaced below.
-                this.m_isPlaying[placement] = config == null || config.AdContainer != null ? AdViewStyle.Flex : AdViewStyle.FullScreen;
+                // FullScreen, and so does a null config, which is replaced below by one without a
+                // container, so the ad fills the app's content.
+                this.m_isPlaying[placement] = config != null && config.AdContainer != null ? AdViewStyle.Flex : AdViewStyle.FullScreen;
             }
 
             try
@@ -1658,6 +1658,7 @@ namespace DraleRel
                     AdSession session = new AdSession(placement);
                     ConcurrentDictionary<string, AdManager> adManagers = null;
                     bool isAdViewLoaded = false;
+                    bool hasStarted = false;
 
                     // Registers the bundle in SessionToAd before PlayAd, so an end event can find
                     // its session. The entry's ready task stays open until the session row is
@@ -1751,6 +1752,12 @@ namespace DraleRel
                     {
                         try
                         {
+                            // An end with no start before it never gets its session saved, so the
+                            // entry that startPlayback registered is released with false here.
+                            if (!arg.IsEnd)
+                                hasStarted = true;
+                            else if (!hasStarted && SessionToAd.TryGetValue(player.Ad.Id, out adSessionInfo unstarted))
+                                unstarted.ready.TrySetResult(false);
                             Action onStateChanged = await this.OnStateChanged(sender, arg, placement);
                             // On end the ad is removed, publisher content comes back and
                             // disposePlayer runs. An end with no prior start also resolves
@@ -1882,11 +1889,20 @@ namespace DraleRel
                         session.BannerSize = playedAd.BannerSize;
                     session.IsHeaderBidding = InstanceManager.Environemnt[m_ns].AdManagers[placement].isHeaderBidding;
 
-                    // Saved inside a bulk write on db.
-                    await db.BulkWriteAsync(delegate ()
+                    // Saved inside a bulk write on db. A failed save releases the end handling
+                    // with false, as there is no row for it to finish.
+                    try
                     {
-                        sessions.Save(session);
-                    });
+                        await db.BulkWriteAsync(delegate ()
+                        {
+                            sessions.Save(session);
+                        });
+                    }
+                    catch (Exception)
+                    {
+                        this.SessionToAd[playedAd.Id].ready.TrySetResult(false);
+                        throw;
+                    }
 
                     // Releases OnStateChanged's end handling, which waits on this before loading
                     // the saved row.
@@ -2005,8 +2021,14 @@ namespace DraleRel
 
             try
             {
-                // Waits until playAdAsync has saved the row, so LoadByKey below finds it.
-                await sessionInfo.ready.Task;
+                // Waits until playAdAsync has saved the row, so LoadByKey below finds it. False
+                // means no row was saved (an end before any start, or a failed save): the entry
+                // is dropped and no OnAdEnd is raised.
+                if (!await sessionInfo.ready.Task)
+                {
+                    SessionToAd.TryRemove(adid, out sessionInfo);
+                    return ret;
+                }
 
                 AdSession session = null;
                 // Loading, updating and saving the row happen in one bulk write. adseen is set

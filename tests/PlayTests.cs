@@ -44,11 +44,11 @@ namespace DraleRel.Tests
             Assert.Equal("recent.bin", await cache.RemoveOldestRecord());
         }
 
-        private static async Task<AdEndEventArgs> PlayAsync(ZentezaAd ad, string placement, Func<Task> whilePlaying)
+        private static async Task<AdEndEventArgs> PlayAsync(ZentezaAd ad, string placement, Func<Task> whilePlaying, bool withConfig = true)
         {
             var ended = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             ad.OnAdEnd += (s, e) => { if (e.Placement == placement) ended.TrySetResult(e); };
-            Assert.StartsWith(placement, await ad.PlayAdAsync(new AdConfig(), placement));
+            Assert.StartsWith(placement, await ad.PlayAdAsync(withConfig ? new AdConfig() : null, placement));
             await whilePlaying();
             Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(10))));
             return ended.Task.Result;
@@ -77,19 +77,21 @@ namespace DraleRel.Tests
             await SdkHost.LoadAsync(ad, "DEFAULT-0001");
             Assert.Contains("adManager_FLEX-0003", ad.DumpContent());
 
-            var flexEnd = await PlayAsync(ad, "FLEX-0003", async () => ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1));
-            Assert.True(flexEnd.WatchedDuration >= TimeSpan.FromSeconds(0.9));
-
-            // A full-screen ad is not a flex view: CloseFlexViewAd leaves it playing until its page closes it.
+            // A full-screen ad (no config: the app's whole content) is not a flex view: CloseFlexViewAd
+            // leaves it playing until its page closes it, and no other ad plays on top of it.
             bool endedEarly = false;
             await PlayAsync(ad, "DEFAULT-0001", async () =>
             {
                 ad.OnAdEnd += (s, e) => endedEarly = true;
                 ad.CloseFlexViewAd("DEFAULT-0001");
+                Assert.True(string.IsNullOrEmpty(await ad.PlayAdAsync(new AdConfig(), "FLEX-0003")));
                 await Task.Delay(1000);
                 Assert.False(endedEarly);
                 (await SdkHost.FindAdPageAsync()).RaiseScriptNotify("mraid://close");
-            });
+            }, withConfig: false);
+
+            var flexEnd = await PlayAsync(ad, "FLEX-0003", async () => ad.SetFlexViewCloseTimeInSec("FLEX-0003", 1));
+            Assert.True(flexEnd.WatchedDuration >= TimeSpan.FromSeconds(0.9));
         }
 
         [Fact]
