@@ -57,7 +57,9 @@ namespace DraleRel.Tests
         {
             await SdkHost.StartAsync();
             var (control, starts, ends) = PlaceControl("BANNER-0004", 320, 50);
-            control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
+            // Called off the test's synchronization context, as the app's own code calls it, so an
+            // error that escapes the control ends the process.
+            await Task.Run(() => control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50));
             await SdkHost.WaitForAsync(() => starts() >= 2);
             Assert.Equal(2, starts());
 
@@ -101,6 +103,9 @@ namespace DraleRel.Tests
             control.OnAdStart += (s, e) => started = true;
             control.LoadBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
             control.PlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
+            // Called off the test's synchronization context, as the app's own code calls it, so an
+            // error that escapes the control ends the process.
+            await Task.Run(() => control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50));
             await Task.Delay(500);
             Assert.False(control.IsAdPlayable());
             Assert.False(started);

@@ -316,7 +316,7 @@ namespace DraleRel.UI
 
         /// <summary>
         /// Passes startBannerAd as true, and the new state machine receives it as its start flag.
-        /// Errors raised before setup's first await are logged here.
+        /// Setup logs its own errors.
         /// </summary>
         public void LoadAndPlayBannerAd(string placement, ZentezaBannerSizes bannerSize)
         {
@@ -535,68 +535,76 @@ namespace DraleRel.UI
         internal async void SetupAndLoadBannerAd(string placement, BannerSize bannerSize,
                                            bool startBannerAd, bool logSessionDataLoad = true)
         {
-            IsBannerAd = true;
-            this.Placement = placement;
-            // Initialises only when no SDK object exists yet; later setups reuse the one already
-            // held.
-            if (m_zenteza_ad == null)
+            try
             {
-                await initSdk();
-            }
-            this.m_loadedBannerSize = bannerSize;
-
-            InstanceManager.Environemnt[NameSpace].PersistentSettings.
-                            SetCleverCacheLastLoadedSize
-                                (placement, bannerSize);
-
-            var adManagers = InstanceManager.Environemnt[NameSpace].AdManagers;
-            if (adManagers.ContainsKey(placement))
-            {
-                var adManager = adManagers[placement];
+                IsBannerAd = true;
+                this.Placement = placement;
+                // Initialises only when no SDK object exists yet; later setups reuse the one already
+                // held.
+                if (m_zenteza_ad == null)
                 {
-                    var whatWeThinkTheBannerSizeIs = adManager.BannerSize;
+                    await initSdk();
+                }
+                this.m_loadedBannerSize = bannerSize;
 
-                    // Example: the manager recorded Banner_320x50, this call asks for MREC, and an
-                    // ad is playable. The bundles are marked bad and the placement's playable flag
-                    // is set to false.
-                    if (whatWeThinkTheBannerSizeIs != 0)
+                InstanceManager.Environemnt[NameSpace].PersistentSettings.
+                                SetCleverCacheLastLoadedSize
+                                    (placement, bannerSize);
+
+                var adManagers = InstanceManager.Environemnt[NameSpace].AdManagers;
+                if (adManagers.ContainsKey(placement))
+                {
+                    var adManager = adManagers[placement];
                     {
-                        if (whatWeThinkTheBannerSizeIs != bannerSize)
-                        {
-                            if (this.m_zenteza_ad.IsAdPlayable(placement))
-                            {
-                                await adManager.MarkBundlesAsBad();
+                        var whatWeThinkTheBannerSizeIs = adManager.BannerSize;
 
-                                this.m_zenteza_ad.m_adPlayable[placement] = false;
+                        // Example: the manager recorded Banner_320x50, this call asks for MREC, and an
+                        // ad is playable. The bundles are marked bad and the placement's playable flag
+                        // is set to false.
+                        if (whatWeThinkTheBannerSizeIs != 0)
+                        {
+                            if (whatWeThinkTheBannerSizeIs != bannerSize)
+                            {
+                                if (this.m_zenteza_ad.IsAdPlayable(placement))
+                                {
+                                    await adManager.MarkBundlesAsBad();
+
+                                    this.m_zenteza_ad.m_adPlayable[placement] = false;
+                                }
                             }
                         }
                     }
                 }
+                // An ad manager must exist for the placement; otherwise this indexer throws
+                // KeyNotFoundException, which the catch below logs.
+                adManagers[placement].BannerSize = bannerSize;
+
+                if (this.m_bannerStateMachine != null)
+                {
+                    await this.StopBannerAdInternal();
+                }
+
+                int adRefreshInSec = GetAdRefreshInSeconds(placement, bannerSize);
+
+                this.m_bannerStateMachine = new SkinnyBannerStateMachine(
+                    NameSpace, bannerSize, adRefreshInSec, this,
+                    startBannerAd, this.m_zenteza_ad, placement);
+
+                // The choice only selects between LoadAd and InternalLoadAd; both run on the thread
+                // pool and return at once.
+                if (logSessionDataLoad)
+                {
+                    this.LoadAd();
+                }
+                else
+                {
+                    this.InternalLoadAd();
+                }
             }
-            // An ad manager must exist for the placement, because this indexer throws
-            // KeyNotFoundException otherwise.
-            adManagers[placement].BannerSize = bannerSize;
-
-            if (this.m_bannerStateMachine != null)
+            catch (Exception ex)
             {
-                await this.StopBannerAdInternal();
-            }
-
-            int adRefreshInSec = GetAdRefreshInSeconds(placement, bannerSize);
-
-            this.m_bannerStateMachine = new SkinnyBannerStateMachine(
-                NameSpace, bannerSize, adRefreshInSec, this,
-                startBannerAd, this.m_zenteza_ad, placement);
-
-            // The choice only selects between LoadAd and InternalLoadAd; both run on the thread
-            // pool and return at once.
-            if (logSessionDataLoad)
-            {
-                this.LoadAd();
-            }
-            else
-            {
-                this.InternalLoadAd();
+                // An async void method has no caller to catch for it, so errors are logged here.
+                LogError(ex.ToString());
             }
         }
 
