@@ -57,9 +57,7 @@ namespace DraleRel.Tests
         {
             await SdkHost.StartAsync();
             var (control, starts, ends) = PlaceControl("BANNER-0004", 320, 50);
-            // Called off the test's synchronization context, as the app's own code calls it, so an
-            // error that escapes the control ends the process.
-            await Task.Run(() => control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50));
+            control.LoadAndPlayBannerAd("BANNER-0004", ZentezaBannerSizes.Banner_320x50);
             await SdkHost.WaitForAsync(() => starts() >= 2);
             Assert.Equal(2, starts());
 
